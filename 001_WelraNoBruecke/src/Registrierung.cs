@@ -23,7 +23,7 @@ namespace WelraNo.Bruecke
         internal const string FirefoxPfad = @"Software\Mozilla\NativeMessagingHosts\";
         private const string ChromiumDatei = "browser-chromium.json";
         private const string FirefoxDatei = "browser-firefox.json";
-        private const string Host = "com.belrifen.welrano";
+        private const string Host = BrowserVerbindung.HostName;
         private const string Beschreibung = "WelraNo";
         private const string Handlungsart = "stdio";
         private const string ChromiumHerkunftsschema = "chrome-extension://";
@@ -118,15 +118,14 @@ namespace WelraNo.Bruecke
         // Firefox will `allowed_extensions` mit der Kennung statt `allowed_origins`.
         internal static JObject FirefoxManifest(string exe)
         {
-            // The Firefox extension identifier is fixed here and does not come from
-            // BrowserVerbindung.
+            // The Firefox extension identifier is the one BrowserVerbindung accepts as origin.
             return new JObject
             {
                 ["name"] = Host,
                 ["description"] = Beschreibung,
                 ["path"] = exe,
                 ["type"] = Handlungsart,
-                ["allowed_extensions"] = new JArray("welrano@belrifen.com")
+                ["allowed_extensions"] = new JArray(BrowserVerbindung.FirefoxKennung)
             };
         }
     }

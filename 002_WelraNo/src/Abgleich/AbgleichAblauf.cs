@@ -815,6 +815,8 @@ namespace WelraNo.Abgleich
         private static readonly byte[] Zweck = Encoding.ASCII.GetBytes("WelraNo Anmeldung v1");
     }
 
+    // AnmeldeEreignis stands in Anmeldeverlauf.cs too; that copy is the one built.
+#if false
     /// <summary>
     /// Ein Anmeldeereignis für den Anmeldeverlauf.
     /// </summary>
@@ -833,4 +835,5 @@ namespace WelraNo.Abgleich
         public string? Ip;
         public bool AmGeraet;
     }
+#endif
 }

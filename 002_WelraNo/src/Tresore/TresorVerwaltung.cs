@@ -241,7 +241,7 @@ namespace WelraNo.Tresore {
                     TresorDatei.AtomarSchreiben(
                         Notfallumschlag.PfadZu(pfad),
                         Notfallumschlag.Erstellen(schluessel, bytes),
-                        sichern: false);
+                        sicherung: false);
                 } finally {
                     Array.Clear(bytes, 0, bytes.Length);
                 }
