@@ -324,7 +324,7 @@ public sealed class Datumsfeld : NativeWindow
     /// <summary>
     /// Kehrt die Helligkeit einer Farbe um und dämpft ihre Sättigung leicht.
     /// </summary>
-    private static Color Dunkelpunkt(Color farbe)
+    internal static Color Dunkelpunkt(Color farbe)
     {
         // Lightness l maps to 0.9 − 0.75·l, so white (1) becomes 0.15 and black (0) becomes 0.9.
         // The range is squeezed rather than fully flipped, and saturation is also scaled by 0.8.

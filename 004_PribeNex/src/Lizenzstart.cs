@@ -15,7 +15,20 @@ namespace PribeNex
         Hinweis,
 
         /// <summary>Eine Fehlermeldung, zum Beispiel keine Verbindung.</summary>
-        Fehler
+        Fehler,
+
+        // Results of the server check (OnlineLicenseManager.PruefeLizenzAsync). A valid answer is
+        // set under the Aktiv names and read under the Gueltig names: each pair is one value.
+        Kommunikationsfehler,
+        LizenzNichtGefunden,
+        ProduktUnbekannt,
+        LizenzAbgelaufen,
+        LizenzGesperrt,
+        LizenzUngueltig,
+        LizenzGueltigVollversion,
+        LizenzAktiv = LizenzGueltigVollversion,
+        LizenzGueltigTestversion,
+        ProbezeitAktiv = LizenzGueltigTestversion
     }
 
     /// <summary>Ergebnis der Lizenzprüfung im Starter.</summary>

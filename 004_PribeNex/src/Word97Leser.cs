@@ -4,7 +4,7 @@ using System.IO;
 using System.Security;
 using System.Text;
 using System.Threading;
-using Tabellenleser;
+using static PribeNex.Tabellenleser;
 
 namespace PribeNex
 {
