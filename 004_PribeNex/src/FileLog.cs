@@ -50,7 +50,7 @@ namespace PribeNex
             {
                 Directory.CreateDirectory(ordner);
                 FileInfo info = new FileInfo(Pfad);
-                if (info.Exists && info.Length + zeile.Length > hoechstBytes)
+                if (info.Exists && info.Length + Encoding.UTF8.GetByteCount(zeile) > hoechstBytes)
                     Weiterreichen();
                 File.AppendAllText(Pfad, zeile, Encoding.UTF8);
             }
