@@ -158,9 +158,9 @@ namespace WelraNo.App
         {
             switch (art)
             {
-                case EintragsArt.SichereNotiz:
+                case EintragsArt.Notiz:
                     return "notiz";
-                case EintragsArt.Kreditkarte:
+                case EintragsArt.Zahlungskarte:
                     return "karte";
                 case EintragsArt.Identitaet:
                     return "identitaet";
