@@ -69,28 +69,28 @@ namespace WelraNo.App
         internal static string StatusText(AbgleichErgebnis e)
         {
             string text;
-            // Aus and unknown states return early, so the hint about a pending password change is
+            // Gesperrt and unknown states return early, so the hint about a pending password change is
             // never added to them.
             switch (e.Zustand)
             {
-                case AbgleichZustand.Ohnehin:
+                case AbgleichZustand.Aktuell:
                 case AbgleichZustand.Hochgeladen:
                     // Both states get the same text, stamped with local clock time, e.g.
                     // "Abgeglichen um 14:05.".
                     text = "Abgeglichen um " + DateTime.Now.ToString("HH:mm") + ".";
                     break;
-                case AbgleichZustand.Uebernommen:
+                case AbgleichZustand.Zusammengefuehrt:
                     text = "Abgeglichen: " + Beschreibung(e.Zusammenfuehrung) + " vom Server übernommen.";
                     break;
-                case AbgleichZustand.Spaeter:
+                case AbgleichZustand.Offline:
                     text = "Abgleich ausstehend: Der Server ist gerade nicht erreichbar. Deine Daten sind lokal gespeichert.";
                     break;
-                case AbgleichZustand.HauptpasswortAnderswo:
+                case AbgleichZustand.Abgemeldet:
                     // The same state shows the general re-login text when the flag
                     // HauptpasswortAnderswo is false.
                     text = e.HauptpasswortAnderswo ? HauptpasswortAnderswoText : "Abgleich angehalten: Bitte unter Extras → Konto und Abgleich neu anmelden.";
                     break;
-                case AbgleichZustand.PasswortPasstNichtZusammen:
+                case AbgleichZustand.NeuesHauptpasswort:
                     text = e.EigenerWechsel
                         ? "Der Stand auf dem Server ist noch mit deinem bisherigen Hauptpasswort verschlüsselt."
                         : "Auf einem anderen Gerät wurde das Hauptpasswort geändert.";
@@ -98,7 +98,7 @@ namespace WelraNo.App
                 case AbgleichZustand.Fehler:
                     text = "Abgleich fehlgeschlagen: " + e.Text;
                     break;
-                case AbgleichZustand.Aus:
+                case AbgleichZustand.Gesperrt:
                     return "Dein Zugang zum Server ist gesperrt. Wende dich an den Betreiber.";
                 default:
                     return string.Empty;

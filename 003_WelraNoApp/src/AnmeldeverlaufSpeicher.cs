@@ -28,7 +28,7 @@ namespace WelraNo.App
             {
                 // Changing this prefix makes files written earlier unreadable. They then load as
                 // null, as if no history existed.
-                return Encoding.UTF8.GetBytes("WelraNo.Anmeldeverlauf.v1|" + wer.User.Value);
+                return Encoding.UTF8.GetBytes("WelraNo.Anmeldeverlauf.v1|" + Kontokennung.Aktuell());
             }
         }
 

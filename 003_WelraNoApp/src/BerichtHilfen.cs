@@ -20,9 +20,9 @@ namespace WelraNo.App
                 case BefundArt.Schwach: return "Schwach";
                 case BefundArt.Doppelt: return "Doppelt";
                 case BefundArt.Alt: return "Alt";
-                case BefundArt.OhneVerbindung: return "Kein https";
+                case BefundArt.KeinHttps: return "Kein https";
                 case BefundArt.Abgelaufen: return "Abgelaufen";
-                case BefundArt.BaldAbgelaufen: return "Läuft bald ab";
+                case BefundArt.LaeuftBald: return "Läuft bald ab";
                 // Every kind without its own case, leaks included, falls here. Loesung follows the
                 // same rule.
                 default: return "Datenleck";
@@ -37,9 +37,9 @@ namespace WelraNo.App
                 case BefundArt.Schwach: return "Neues, starkes Passwort vergeben.";
                 case BefundArt.Doppelt: return "Hier ein eigenes Passwort vergeben.";
                 case BefundArt.Alt: return "Passwort erneuern.";
-                case BefundArt.OhneVerbindung: return "Adresse auf https umstellen.";
+                case BefundArt.KeinHttps: return "Adresse auf https umstellen.";
                 case BefundArt.Abgelaufen: return "Neues Passwort vergeben und das Ablaufdatum anpassen.";
-                case BefundArt.BaldAbgelaufen: return "Rechtzeitig ein neues Passwort vergeben.";
+                case BefundArt.LaeuftBald: return "Rechtzeitig ein neues Passwort vergeben.";
                 default: return "Sofort ändern: Das Passwort ist öffentlich bekannt.";
             }
         }

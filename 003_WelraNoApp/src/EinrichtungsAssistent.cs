@@ -840,9 +840,9 @@ namespace WelraNo.App
                     }
                     catch (KdbxFehler e)
                     {
-                        _kMeldung.Text = e.Art == KdbxFehlerArt.FalscheSchluessel
+                        _kMeldung.Text = e.Art == KdbxFehlerArt.FalschesHauptpasswort
                             ? "Das Hauptpasswort öffnet den Tresor vom Server nicht."
-                            : e.Art == KdbxFehlerArt.UnbekannteCipher
+                            : e.Art == KdbxFehlerArt.NichtUnterstuetzt
                                 ? "Der Tresor auf dem Server hat ein Format, das dieses Programm nicht öffnet. " + e.Message
                                 : "Der Tresor auf dem Server ist beschädigt und lässt sich nicht lesen. Das Hauptpasswort ist nicht der Grund.";
                         return false;

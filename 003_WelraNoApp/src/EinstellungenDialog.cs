@@ -7,7 +7,6 @@ using System.Linq;
 using System.Security;
 using System.Windows.Forms;
 using WelraNo.Abgleich;
-using WelraNo.Ansicht;
 using WelraNo.Freigabe;
 using WelraNo.Sicherheit;
 using PribeNex;

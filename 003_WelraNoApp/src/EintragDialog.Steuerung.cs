@@ -102,7 +102,7 @@ namespace WelraNo.App
         {
             // The TOTP row only appears for password entries that already have a TOTP field;
             // otherwise _totpCode, _totpFeld and the timer stay null.
-            if (_art == EintragsArt.Kennwort && _eintrag != null && _eintrag.HatTotpFeld)
+            if (_art == EintragsArt.Anmeldung && _eintrag != null && _eintrag.HatTotpFeld)
             {
                 _totpVorhanden = _eintrag.HatTotpFeld;
                 _totp = _eintrag.LiesTotp();
@@ -343,7 +343,7 @@ namespace WelraNo.App
 
             ziel.Favorit = _favorit;
 
-            if (_art == EintragsArt.Kennwort)
+            if (_art == EintragsArt.Anmeldung)
             {
                 // A new key wins over a removal; removal deletes the "otp" field.
                 if (_totpNeu != null) { ziel.SetzeTotp(_totpNeu); }

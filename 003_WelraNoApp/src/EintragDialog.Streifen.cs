@@ -53,7 +53,7 @@ namespace WelraNo.App
 
             List<Control> knoepfe = new List<Control>();
             // The generator button only makes sense where a Password field exists.
-            if (befund.Erzeugen && _art == EintragsArt.Kennwort)
+            if (befund.Erzeugen && _art == EintragsArt.Anmeldung)
             {
                 Button erzeugen = Bau.Knopf("Erzeugen …", (s, e) => StreifenErzeugen());
                 Hinweise.SetToolTip(erzeugen, "Erzeugt ein neues Passwort mit dem Generator, setzt es ein und kopiert es für die Webseite.");
@@ -68,7 +68,7 @@ namespace WelraNo.App
             }
 
             // Eine gefundene https-Alternative wird als Knopf angeboten, nicht still umgestellt.
-            if (!string.IsNullOrEmpty(befund.HttpsAdresse) && _art == EintragsArt.Kennwort)
+            if (!string.IsNullOrEmpty(befund.HttpsAdresse) && _art == EintragsArt.Anmeldung)
             {
                 // Only sets the field text; the entry itself changes on save.
                 Button umstellen = Bau.Knopf("Auf https umstellen", (s, e) => _felder["URL"].Text = befund.HttpsAdresse);

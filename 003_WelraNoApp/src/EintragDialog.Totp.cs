@@ -124,7 +124,7 @@ namespace WelraNo.App
                 raster.Controls.Add(eingabe);
 
                 // The browser row goes directly below the URL row, and only for password entries.
-                if (_art == EintragsArt.Kennwort && f.Schluessel == "URL")
+                if (_art == EintragsArt.Anmeldung && f.Schluessel == "URL")
                 {
                     BrowserZeile(raster);
                 }

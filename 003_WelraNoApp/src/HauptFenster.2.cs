@@ -1,4 +1,3 @@
-using WelraNo.Core;
 using WelraNo.Tresore;
 using PribeNex;
 using System;
@@ -53,7 +52,7 @@ namespace WelraNo.App
             _aktionen = new Aktionsleiste(_hinweise);
             _aktionen.Rueckfokus = _liste;
 
-            _kontext.Items.AddRange(EintragsPunkte(ueberschrift: true).ToArray());
+            _kontext.Items.AddRange(EintragsPunkte(kontext: true).ToArray());
             // The menu is scaled and its items updated on every opening, so they match the current
             // selection.
             _kontext.Opening += (s, e) => { Oberflaeche.MenueSkalieren(_kontext); MenueAnpassen(); };
@@ -154,7 +153,7 @@ namespace WelraNo.App
 
             _erfolgUhr.Tick += (s, e) => ErfolgSchliessen();
 
-            _abgleichUhr.Tick += (s, e) => AbgleichAnstossen(von_hand: false);
+            _abgleichUhr.Tick += (s, e) => AbgleichAnstossen(vomNutzer: false);
             _kandidatenUhr.Tick += (s, e) =>
             {
                 _kandidaten.Aufraeumen(BrowserUhr());
@@ -165,7 +164,7 @@ namespace WelraNo.App
             {
                 // Stopping first makes this a one-shot delay: each start triggers one sync.
                 _abgleichVerzoegerung.Stop();
-                AbgleichAnstossen(von_hand: false);
+                AbgleichAnstossen(vomNutzer: false);
             };
 
             _erfolg.Controls.Add(_erfolgFigur, 0, 0);

@@ -48,7 +48,7 @@ namespace WelraNo.App
             import.DropDownItems.Add(Punkt("Aus Norton …", NortonImport,
                 "Übernimmt Passwörter aus einem CSV-Export des Norton Password Manager.\n"
                 + "Vorher siehst du eine Vorschau."));
-            foreach (ImportFormat format in new[] { ImportFormat.OnePassword, ImportFormat.Keepass, ImportFormat.BitwardenCsv, ImportFormat.Windows })
+            foreach (ImportFormat format in new[] { ImportFormat.Firefox, ImportFormat.KeePass, ImportFormat.Bitwarden, ImportFormat.ChromeEdge })
             {
                 ImportFormat gewaehltes = format;
                 import.DropDownItems.Add(Punkt("Aus " + CsvImport.Anzeigename(format) + " …", () => ImportStarten(gewaehltes),

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Drawing;
 using System.Windows.Forms;
 using PribeNex;
-using WelraNo.App.Design;
 using WelraNo.Sicherheit;
 using Button = System.Windows.Forms.Button;
 using TextBox = System.Windows.Forms.TextBox;
@@ -97,9 +96,10 @@ namespace WelraNo.App
       {
         _sperrMeldung.Text = f.Message;
         Protokoll.Ereignis("Entsperren abgelehnt: " + f.Art);
-        // Only an invalid signature counts as an integrity problem. Every other KdbxFehler is
-        // reported as deleted.
-        return f.Art == KdbxFehlerArt.SignaturUngueltig ? EntsperrErgebnis.Integritaet : EntsperrErgebnis.Geloescht;
+        // A wrong key is Falsch, a damaged file (block MAC) an integrity problem; every other
+        // KdbxFehler is reported as deleted.
+        return f.Art == KdbxFehlerArt.FalschesHauptpasswort ? EntsperrErgebnis.Falsch
+          : f.Art == KdbxFehlerArt.Beschaedigt ? EntsperrErgebnis.Integritaet : EntsperrErgebnis.Geloescht;
       }
       catch (Exception f) when (f is IOException || f is UnauthorizedAccessException)
       {
@@ -258,13 +258,13 @@ namespace WelraNo.App
 
       try
       {
-        if (!NochOffen(t) || ergebnis.Zustand == AbgleichZustand.AbgemeldetWaehrenddessen)
+        if (!NochOffen(t) || ergebnis.Zustand == AbgleichZustand.Abgebrochen)
         {
           RueckStatus(vorherText, vorherSichtbar, vomNutzer);
           return;
         }
 
-        if (ergebnis.Zustand == AbgleichZustand.TresorSpaeterFrei)
+        if (ergebnis.Zustand == AbgleichZustand.Verschoben)
         {
           RueckStatus(vorherText, vorherSichtbar, vomNutzer);
           AbgleichSpaeter();
@@ -275,7 +275,7 @@ namespace WelraNo.App
         _abgleichStatus.Visible = ergebnis.Zustand != AbgleichZustand.Aktuell;
         _abgleichStatus.Text = Abgleich.StatusText(ergebnis);
 
-        if (ergebnis.Zustand == AbgleichZustand.GesperrtImServer)
+        if (ergebnis.Zustand == AbgleichZustand.Gesperrt)
         {
           ZugangGesperrt();
           return;
@@ -295,7 +295,7 @@ namespace WelraNo.App
         // for upload.
         if (_bisherigerSchluessel != null && !EigenerWechselOffen()) BisherigenSchluesselVerwerfen();
 
-        if (ergebnis.Zustand == AbgleichZustand.ServerStandVersucht)
+        if (ergebnis.Zustand == AbgleichZustand.NeuesHauptpasswort)
         {
           ServerDatei angenommen = ergebnis.Fremd;
           // The callee clears fern.Daten in its own finally block.
@@ -890,7 +890,7 @@ namespace WelraNo.App
       }
 
       Geoeffnet(antwort.Tresor, antwort.Schluessel);
-      VerlaufEintragen(AnmeldeArt.Notfallblatt, erfolg: true);
+      VerlaufEintragen(AnmeldeArt.Notfall, erfolg: true);
       // Mit dem Notfallblatt gilt ein neues Hauptpasswort: bisherige Schnellentsperrungen nicht mehr
       Schnellentsperren.AllesUngueltig("Notfallblatt", null);
       if (antwort.NotfalldateiNichtGeschrieben)

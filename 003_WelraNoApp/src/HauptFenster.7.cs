@@ -341,7 +341,7 @@ namespace WelraNo.App
                 });
                 return liste;
             }
-            if (e.Art == EintragsArt.Zugang)
+            if (e.Art == EintragsArt.Anmeldung)
             {
                 if (Eintragsliste.IstLink(e.Webseite))
                     liste.Add(new Aktionsleiste.Aktion
@@ -366,7 +366,7 @@ namespace WelraNo.App
                                   "Zeit geleert."
                     });
             }
-            else if (e.Art == EintragsArt.Karte && !IstLeer(e, "Kartennummer"))
+            else if (e.Art == EintragsArt.Zahlungskarte && !IstLeer(e, "Kartennummer"))
                 liste.Add(new Aktionsleiste.Aktion
                 {
                     Text = "Kartennummer kopieren", Symbol = "payment",
@@ -440,7 +440,7 @@ namespace WelraNo.App
             // undo.
             if (keyData == (Keys.Control | Keys.Z) && Offen && _letztGeloeschte.Count > 0 &&
                 ActiveControl is not TextBoxBase)
-            { Rueckgaengig(); return true; }
+            { GeloeschteZurueckholen(); return true; }
             if (keyData == (Keys.Control | Keys.T) && Offen && Gewaehlt != null && ActiveControl is not TextBoxBase)
             { TotpKopieren(); return true; }
             if (keyData == Keys.F5 && Offen) { AbgleichAnstossen(true); return true; }

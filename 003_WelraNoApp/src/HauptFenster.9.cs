@@ -165,12 +165,12 @@ namespace WelraNo.App
             new ArtEintrag(EintragsArt.Anmeldung, "Anmeldungen", "key",
                 "Nur Anmeldungen: Benutzer, Passwort und Webseite.",
                 "Anmeldung", "Nur Anmeldungen"),
-            new ArtEintrag(EintragsArt.Karte, "Zahlungskarten", "payment",
+            new ArtEintrag(EintragsArt.Zahlungskarte, "Zahlungskarten", "payment",
                 "Nur Kredit- und Bankkarten.", "Zahlungskarte", "Nur Zahlungskarten"),
             new ArtEintrag(EintragsArt.Notiz, "Sichere Notizen", "note",
                 "Nur sichere Notizen. Ihr Inhalt wird nie durchsucht.",
                 "sichere Notiz", "Nur sichere Notizen"),
-            new ArtEintrag(EintragsArt.Adresse, "Adressen", "contact_card",
+            new ArtEintrag(EintragsArt.Identitaet, "Adressen", "contact_card",
                 "Nur Adressen und Identitäten.", "Adresse", "Nur Adressen"),
         };
         internal static Func<DateTime> BrowserUhr = () => DateTime.UtcNow;
@@ -351,7 +351,7 @@ namespace WelraNo.App
                 // checked. With fresh data, none are passed.
                 IEnumerable<string> schonGeprueft = lecks != null ? Enumerable.Empty<string>()
                     : (einstellungen.BerichtBekannt ?? new List<string>())
-                        .Where(k => k.EndsWith("|" + BefundArt.BekanntesDatenleck, StringComparison.Ordinal))
+                        .Where(k => k.EndsWith("|" + BefundArt.Datenleck, StringComparison.Ordinal))
                         .ToList();
                 BerichtHilfen.Gesehen(einstellungen, befunde, DateTime.UtcNow, schonGeprueft);
                 Oberflaeche.EinstellungenSpeichern();

@@ -221,7 +221,7 @@ internal sealed partial class HauptFenster : Form
         _berichtFaellig.LinkColor = _rueckgaengig.LinkColor;
         _berichtFaellig.VisitedLinkColor = _rueckgaengig.LinkColor;
         _rueckgaengig.VisitedLinkColor = _rueckgaengig.LinkColor;
-        _rueckgaengig.Click += (s, e) => Rueckgaengig();
+        _rueckgaengig.Click += (s, e) => GeloeschteZurueckholen();
 
         _abgleichStatus.Click += (s, e) =>
         {

@@ -408,7 +408,7 @@ namespace WelraNo.App
 				// is missing or does not match. In that case the file is rewritten before
 				// printing.
 				TresorPruefung.Notfallstand stand = TresorPruefung.Notfalldatei(_pfad, t, _schluessel);
-				if (stand != TresorPruefung.Notfallstand.InOrdnung)
+				if (stand != TresorPruefung.Notfallstand.Passt)
 				{
 					string fehler = NotfalldateiNeuAnlegen(t);
 					if (fehler != null)

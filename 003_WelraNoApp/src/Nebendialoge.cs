@@ -23,7 +23,7 @@ namespace WelraNo.App
     /// </summary>
     internal sealed class FassungenDialog : Dialog
     {
-        private readonly Abgleich.ServerVerbindung _verbindung;
+        private readonly WelraNo.Abgleich.ServerVerbindung _verbindung;
         private readonly string _ordner;
         // Der Tresor, der gerade im Fenster offen ist. Eine Fassung mit diesem Namen würde ihn
         // überschreiben.
@@ -44,7 +44,7 @@ namespace WelraNo.App
         /// </summary>
         internal Func<string, string> Zielpfad;
 
-        public FassungenDialog(Abgleich.ServerVerbindung verbindung, string tresorPfad)
+        public FassungenDialog(WelraNo.Abgleich.ServerVerbindung verbindung, string tresorPfad)
         {
             _verbindung = verbindung;
             _tresorPfad = tresorPfad;
@@ -115,7 +115,7 @@ namespace WelraNo.App
             await Laden();
         }
 
-        private static string FehlerText(Abgleich.ServerFehler ex)
+        private static string FehlerText(WelraNo.Abgleich.ServerFehler ex)
         {
             // The code "offline" gets a hint to check the address. All other errors show the
             // server's own text.
@@ -130,12 +130,12 @@ namespace WelraNo.App
             _meldung.Text = "Verbinde mit dem Server …";
             try
             {
-                System.Collections.Generic.IReadOnlyList<Abgleich.Fassung> liste = await _verbindung.Fassungen().ConfigureAwait(true);
+                System.Collections.Generic.IReadOnlyList<WelraNo.Abgleich.Fassung> liste = await _verbindung.Fassungen().ConfigureAwait(true);
                 // The window may have been closed while waiting for the server. In that case no
                 // control is touched anymore.
                 if (IsDisposed) return;
                 _liste.Items.Clear();
-                foreach (Abgleich.Fassung f in liste)
+                foreach (WelraNo.Abgleich.Fassung f in liste)
                 {
                     ListViewItem zeile = new ListViewItem(f.Version.ToString(CultureInfo.CurrentCulture)) { Tag = f.Version };
                     zeile.SubItems.Add(f.ErstelltAm.ToLocalTime().ToString("g", CultureInfo.CurrentCulture));
@@ -159,7 +159,7 @@ namespace WelraNo.App
                     ? "Der Server hat noch keine ältere Fassung."
                     : string.Empty;
             }
-            catch (Abgleich.ServerFehler ex)
+            catch (WelraNo.Abgleich.ServerFehler ex)
             {
                 if (!IsDisposed) _meldung.Text = FehlerText(ex);
             }
@@ -209,7 +209,7 @@ namespace WelraNo.App
             _meldung.Text = "Verbinde mit dem Server …";
             try
             {
-                Abgleich.ServerDatei datei = await _verbindung.FassungLaden(version).ConfigureAwait(true);
+                WelraNo.Abgleich.ServerDatei datei = await _verbindung.FassungLaden(version).ConfigureAwait(true);
                 if (IsDisposed) return;
                 byte[] daten = datei.Daten;
                 // The write runs off the UI thread so the window stays responsive. The data is
@@ -219,7 +219,7 @@ namespace WelraNo.App
                 _meldung.ForeColor = PribeNex.Farbschema.Farbe(Color.SeaGreen);
                 _meldung.Text = "Gespeichert: " + System.IO.Path.GetFileName(ziel);
             }
-            catch (Abgleich.ServerFehler ex)
+            catch (WelraNo.Abgleich.ServerFehler ex)
             {
                 if (!IsDisposed) _meldung.Text = FehlerText(ex);
             }
@@ -430,7 +430,7 @@ namespace WelraNo.App
                     : Sicherheit.PassphraseGenerator.Erzeugen((int)_anzahl.Value, '-'))
                 {
                     _vorschau.Text = werk.AlsText();
-                    Sicherheit.StaerkePruefung pruefung = Sicherheit.StaerkePruefung.Bewerten(werk);
+                    Sicherheit.StaerkeErgebnis pruefung = Sicherheit.StaerkePruefung.Bewerten(werk);
                     _staerke.Text = "Stärke: " + HauptpasswortFelder.Bezeichnung(pruefung.Stufe);
                 }
             }

@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using PribeNex;
 using WelraNo.Abgleich;
-using WelraNo.Anwendung;
-using WelraNo.Anzeige;
 using WelraNo.Kdbx;
 using WelraNo.Sicherheit;
 using WelraNo.Tresore;
@@ -184,7 +182,7 @@ namespace WelraNo.App
                 // task only touches _daten and k.
                 fremd = await Task.Run(() => Lesen(_daten, k));
             }
-            catch (KdbxFehler ausnahme) when (ausnahme.Art == KdbxFehlerArt.PasswortFehlt)
+            catch (KdbxFehler ausnahme) when (ausnahme.Art == KdbxFehlerArt.FalschesHauptpasswort)
             {
                 fehler = "Dieses Hauptpasswort öffnet den Tresor vom Server nicht. Versuch es noch einmal.";
             }

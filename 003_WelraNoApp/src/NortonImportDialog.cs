@@ -53,7 +53,7 @@ namespace WelraNo.App
 
         /// <summary>Die Formate der Auswahlliste, in dieser Reihenfolge.</summary>
         private static readonly ImportFormat[] FormatListe = new[]
-            { ImportFormat.Lastpass, ImportFormat.Firefox, ImportFormat.Tresor, ImportFormat.Keepassxc };
+            { ImportFormat.ChromeEdge, ImportFormat.Firefox, ImportFormat.Bitwarden, ImportFormat.KeePass };
         /// <summary>Das Format, das der Dialog prüft.</summary>
         private readonly ImportFormat _format;
         /// <summary>Auswahl „Automatisch erkennen“, die anderen Formate folgen in FormatListe.</summary>
@@ -71,9 +71,9 @@ namespace WelraNo.App
         {
             switch (format)
             {
-                case ImportFormat.Lastpass: return "Einstellungen, Passwörter, Passwörter exportieren";
+                case ImportFormat.ChromeEdge: return "Einstellungen, Passwörter, Passwörter exportieren";
                 case ImportFormat.Firefox: return "Seite about:logins, Menü ⋯, Passwörter exportieren";
-                case ImportFormat.Tresor: return "Tresor, Extras, Tresor exportieren, Format .csv";
+                case ImportFormat.Bitwarden: return "Tresor, Extras, Tresor exportieren, Format .csv";
                 // Keepassxc and every format without its own case get this path.
                 default: return "KeePassXC: Datenbank, Exportieren, In CSV-Datei";
             }

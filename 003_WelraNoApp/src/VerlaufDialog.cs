@@ -86,7 +86,7 @@ namespace WelraNo.App
             _wiederherstellen = Bau.Hauptknopf("Wiederherstellen", (s, e) => Wiederherstellen());
             Hinweise.SetToolTip(_wiederherstellen, "Macht die gewählte Fassung zur aktuellen. Die jetzige Fassung wandert in den Verlauf, nichts geht verloren.");
             _wiederherstellen.Visible = _fassungen.Count > 0;
-            var schliessen = Bau.Knopf("Schließen");
+            var schliessen = Bau.Knopf("Schließen", null);
             schliessen.DialogResult = DialogResult.Cancel;
             Hinweise.SetToolTip(schliessen, "Schließt das Fenster, ohne etwas zu ändern.");
             var knoepfe = Bau.Zeile(_wiederherstellen, schliessen);

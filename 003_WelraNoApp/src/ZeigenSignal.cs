@@ -90,7 +90,7 @@ namespace WelraNo.App
                 // "Local\" limits the name to the current session. The user SID keeps different
                 // users apart within one.
                 using (WindowsIdentity identität = WindowsIdentity.GetCurrent())
-                    return "Local\\WelraNo.Zeigen." + identität.User.Value;
+                    return "Local\\WelraNo.Zeigen." + Kontokennung.Aktuell();
             }
         }
 

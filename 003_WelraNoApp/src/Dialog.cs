@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.Windows.Forms;
+
+namespace WelraNo.App
+{
+    /// <summary>
+    /// Grundlage aller Nebenfenster: Hinweise, Hilfe mit F1, feste oder veränderbare Größe.
+    /// </summary>
+    internal class Dialog : Form
+    {
+        private string _lage;
+        private Control _spalte;
+        private Control _waechst;
+        private Control[] _umbrechend = new Control[0];
+        private Size _grund;
+        private Size _grundWaechst;
+        private readonly Dictionary<Control, int> _grundBreiten = new Dictionary<Control, int>();
+
+        public Dialog()
+        {
+            // Same delays as the main window, long enough to read the longer hints.
+            Hinweise = new ToolTip { AutoPopDelay = 20000, InitialDelay = 400, ReshowDelay = 100 };
+            Font = SystemFonts.MessageBoxFont;
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = false;
+            MinimizeBox = false;
+            ShowInTaskbar = false;
+            StartPosition = FormStartPosition.CenterParent;
+            AutoSize = true;
+            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            Oberflaeche.Anmelden(this);
+        }
+
+        /// <summary>Die Hinweise an den Steuerelementen dieses Fensters.</summary>
+        protected ToolTip Hinweise { get; }
+
+        /// <summary>Der Abschnitt der Hilfe, den F1 öffnet.</summary>
+        protected string Hilfeabschnitt { get; set; }
+
+        /// <summary>Die Zeile mit den Knöpfen des Fensters; die Unterklasse setzt sie in ihr Layout.</summary>
+        protected FlowLayoutPanel Knopfleiste { get; set; }
+
+        /// <summary>
+        /// Macht das Fenster in der Größe veränderbar. <paramref name="waechst"/> nimmt den
+        /// gewonnenen Platz auf, die Texte in <paramref name="umbrechend"/> brechen in der neuen
+        /// Breite um; die Größe bleibt unter <paramref name="name"/> in den Einstellungen.
+        /// </summary>
+        protected void GroesseAenderbar(string name, Control spalte, Control waechst, params Control[] umbrechend)
+        {
+            _lage = name;
+            _spalte = spalte;
+            _waechst = waechst;
+            _umbrechend = umbrechend ?? new Control[0];
+            FormBorderStyle = FormBorderStyle.Sizable;
+            MaximizeBox = true;
+        }
+
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == Keys.F1)
+            {
+                Oberflaeche.HilfeOeffnen(this, Hilfeabschnitt);
+                return true;
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            if (_lage == null) return;
+            // The laid-out size is the smallest one; from here on the size is the user's.
+            Size natuerlich = Size;
+            AutoSize = false;
+            MinimumSize = natuerlich;
+            _grund = ClientSize;
+            _grundWaechst = _waechst.Size;
+            foreach (Control c in _umbrechend)
+                if (c != null) _grundBreiten[c] = c.MaximumSize.Width > 0 ? c.MaximumSize.Width : c.Width;
+            if (Oberflaeche.Einstellungen.Fensterlagen.TryGetValue(_lage, out string lage))
+            {
+                string[] teile = lage.Split(',');
+                if (teile.Length == 2
+                    && int.TryParse(teile[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int breite)
+                    && int.TryParse(teile[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int hoehe))
+                    Size = new Size(Math.Max(breite, natuerlich.Width), Math.Max(hoehe, natuerlich.Height));
+            }
+        }
+
+        protected override void OnResize(EventArgs e)
+        {
+            base.OnResize(e);
+            if (_lage == null || _grund.IsEmpty || WindowState == FormWindowState.Minimized) return;
+            int dx = Math.Max(0, ClientSize.Width - _grund.Width);
+            int dy = Math.Max(0, ClientSize.Height - _grund.Height);
+            _spalte.SuspendLayout();
+            _waechst.Size = new Size(_grundWaechst.Width + dx, _grundWaechst.Height + dy);
+            foreach (KeyValuePair<Control, int> u in _grundBreiten)
+                u.Key.MaximumSize = new Size(u.Value + dx, 0);
+            _spalte.ResumeLayout(true);
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            if (_lage != null && !_grund.IsEmpty && WindowState == FormWindowState.Normal)
+            {
+                string lage = Width.ToString(CultureInfo.InvariantCulture) + "," + Height.ToString(CultureInfo.InvariantCulture);
+                Dictionary<string, string> lagen = Oberflaeche.Einstellungen.Fensterlagen;
+                // Written only when the size changed, so closing an untouched window costs no file access.
+                if (!lagen.TryGetValue(_lage, out string bisher) || bisher != lage)
+                {
+                    lagen[_lage] = lage;
+                    Oberflaeche.EinstellungenSpeichern();
+                }
+            }
+            base.OnFormClosed(e);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) Hinweise.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+}
