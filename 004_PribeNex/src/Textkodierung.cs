@@ -41,8 +41,8 @@ namespace PribeNex
                     if (i % 2 == 0) geradeNull++; else ungeradeNull++;
                 }
 
-            if (ungeradeNull > n / 4 && geradeNull < n / 50) return new UnicodeEncoding(false, false); // UTF-16 LE
-            if (geradeNull > n / 4 && ungeradeNull < n / 50) return new UnicodeEncoding(true, false);  // UTF-16 BE
+            if (ungeradeNull > n / 4 && geradeNull * 50 < n) return new UnicodeEncoding(false, false); // UTF-16 LE
+            if (geradeNull > n / 4 && ungeradeNull * 50 < n) return new UnicodeEncoding(true, false);  // UTF-16 BE
 
             return Encoding.GetEncoding(1252);
         }
