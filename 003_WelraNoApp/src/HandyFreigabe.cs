@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using WelraNo.Abgleich;
 using WelraNo.Freigabe;
 
@@ -570,13 +571,13 @@ namespace WelraNo.App
                         }
                         switch (stand.Status)
                         {
-                            case Freigabe.FreigabeStatus.Fertig:
+                            case Freigabe.FreigabeStatus.Beantwortet:
                                 return Oeffnen(stand.Antwort, nonce);
                             case Freigabe.FreigabeStatus.Abgelehnt:
                                 return HandyAntwort.Nur(HandyErgebnis.Abgelehnt);
                             case Freigabe.FreigabeStatus.Abgelaufen:
                                 return HandyAntwort.Nur(HandyErgebnis.Abgelaufen);
-                            case Freigabe.FreigabeStatus.Wartet:
+                            case Freigabe.FreigabeStatus.Offen:
                                 // The deadline is checked only while the status is still waiting.
                                 // Any other status returns at once.
                                 if (Uhr() >= ende)
