@@ -94,7 +94,7 @@ namespace WelraNo.App
         {
             var sicherheit = new PipeSecurity();
             sicherheit.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
-                PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance, AccessControlType.Allow));
+                PipeAccessRights.FullControl, AccessControlType.Allow));
             return sicherheit;
         }
 
