@@ -75,6 +75,19 @@ namespace WelraNo.Tests.PribeNex
                 Assert.Equal("Frage an Anna", titel);
                 Assert.Equal(DialogResult.Cancel, Beantworten(() => Meldung.Zeige("Weiter?", "", MessageBoxButtons.YesNoCancel),
                     m => ((Button)m.CancelButton).PerformClick()));
+                // An explanation is wider and closes with "Schließen"; Ctrl+C copies title and text.
+                string knopf = null;
+                int breite = 0;
+                Beantworten(() => { Meldung.Erklaerung("Der Tresor ist {name}s Datei.", "Tresor"); return DialogResult.OK; }, m =>
+                {
+                    knopf = ((Button)m.AcceptButton).Text;
+                    breite = m.ClientSize.Width;
+                    Ereignis(m, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.C));
+                    m.AcceptButton.PerformClick();
+                });
+                Assert.Equal("Schließen", knopf);
+                Assert.True(breite > 470);
+                Assert.Equal("Tresor\n\nDer Tresor ist Annas Datei.", Clipboard.GetText().Replace("\r", ""));
             }
             finally { Meldung.Textfilter = null; }
         }
