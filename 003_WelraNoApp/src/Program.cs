@@ -11,6 +11,9 @@ namespace WelraNo.App
     /// </summary>
     internal static class Program
     {
+        /// <summary>Das laufende Hauptfenster, auch wenn es verborgen im Infobereich läuft; sonst null.</summary>
+        internal static HauptFenster Fenster { get; private set; }
+
         [STAThread]
         private static int Main(string[] args)
         {
@@ -69,12 +72,14 @@ namespace WelraNo.App
                 if (verborgen) fenster.VerborgenGestartet = true;
                 infobereich.Zeigen();
                 ZeigenSignal signal = SignalEinrichten(fenster);
+                Fenster = fenster;
                 try
                 {
                     Application.Run(fenster);
                 }
                 finally
                 {
+                    Fenster = null;
                     signal?.Dispose();
                 }
             }
