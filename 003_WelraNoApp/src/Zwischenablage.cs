@@ -3,7 +3,9 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
+using Timer = System.Threading.Timer;
 using WelraNo.Sicherheit;
 
 namespace WelraNo.App
@@ -14,7 +16,11 @@ namespace WelraNo.App
     /// </summary>
     internal sealed class Zwischenablage : IDisposable
     {
-        private readonly Timer _uhr = new Timer();
+        // A thread-pool timer posting back to the UI thread: a Forms timer does not tick under Mono
+        // while the window is hidden in the tray, where the browser still copies.
+        private readonly Timer _uhr;
+        private SynchronizationContext _oberflaeche;
+        private int _stand;
         private TimeSpan _haltezeit;
         // Only a hash of the copied text is kept, never the text itself.
         private byte[] _unserer;
@@ -22,7 +28,7 @@ namespace WelraNo.App
         internal Zwischenablage(TimeSpan haltezeit)
         {
             _haltezeit = haltezeit;
-            _uhr.Tick += delegate { LeerenWennUnserer(); };
+            _uhr = new Timer(Abgelaufen, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         internal static TimeSpan HaltezeitAus(int sekunden)
@@ -44,15 +50,22 @@ namespace WelraNo.App
             string text = wert.AlsText();
             Clipboard.SetText(text);
             _unserer = Pruefsumme(text);
-            _uhr.Stop();
-            _uhr.Interval = Math.Max(1, (int)_haltezeit.TotalMilliseconds);
-            _uhr.Start();
+            _oberflaeche = SynchronizationContext.Current;
+            _stand++;
+            _uhr.Change(Math.Max(1, (int)_haltezeit.TotalMilliseconds), Timeout.Infinite);
+        }
+
+        private void Abgelaufen(object zustand)
+        {
+            int stand = _stand;
+            // Cleared on the UI thread, and only if nothing was copied since.
+            _oberflaeche?.Post(delegate { if (stand == _stand) LeerenWennUnserer(); }, null);
         }
 
         /// <summary>Leert die Zwischenablage, falls dort noch der zuletzt kopierte Wert steht.</summary>
         internal void LeerenWennUnserer()
         {
-            _uhr.Stop();
+            _uhr.Change(Timeout.Infinite, Timeout.Infinite);
             byte[] unserer = _unserer;
             _unserer = null;
             if (unserer == null) return;
@@ -76,6 +89,8 @@ namespace WelraNo.App
         public void Dispose()
         {
             LeerenWennUnserer();
+            // A clearing still on its way to the UI thread finds a newer state and does nothing.
+            _stand++;
             _uhr.Dispose();
         }
     }
