@@ -15,8 +15,10 @@ namespace WelraNo.App
         private Control _spalte;
         private Control _waechst;
         private Control[] _umbrechend = new Control[0];
-        private Size _grund;
         private Size _grundWaechst;
+        private Size _rand;
+        private bool _geladen;
+        private bool _passtAn;
         private readonly Dictionary<Control, int> _grundBreiten = new Dictionary<Control, int>();
 
         public Dialog()
@@ -76,10 +78,13 @@ namespace WelraNo.App
             Size natuerlich = Size;
             AutoSize = false;
             MinimumSize = natuerlich;
-            _grund = ClientSize;
             _grundWaechst = _waechst.Size;
+            _rand = new Size(ClientSize.Width - _spalte.Right, ClientSize.Height - _spalte.Bottom);
             foreach (Control c in _umbrechend)
                 if (c != null) _grundBreiten[c] = c.MaximumSize.Width > 0 ? c.MaximumSize.Width : c.Width;
+            _geladen = true;
+            // A message line that appears later makes the column taller.
+            _spalte.SizeChanged += delegate { Anpassen(); };
             if (Oberflaeche.Einstellungen.Fensterlagen.TryGetValue(_lage, out string lage))
             {
                 string[] teile = lage.Split(',');
@@ -93,19 +98,35 @@ namespace WelraNo.App
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
-            if (_lage == null || _grund.IsEmpty || WindowState == FormWindowState.Minimized) return;
-            int dx = Math.Max(0, ClientSize.Width - _grund.Width);
-            int dy = Math.Max(0, ClientSize.Height - _grund.Height);
-            _spalte.SuspendLayout();
-            _waechst.Size = new Size(_grundWaechst.Width + dx, _grundWaechst.Height + dy);
-            foreach (KeyValuePair<Control, int> u in _grundBreiten)
-                u.Key.MaximumSize = new Size(u.Value + dx, 0);
-            _spalte.ResumeLayout(true);
+            Anpassen();
+        }
+
+        // The growing control takes the free room, the texts wrap in the new width, and content
+        // that still does not fit enlarges the window.
+        private void Anpassen()
+        {
+            if (!_geladen || _passtAn || WindowState == FormWindowState.Minimized) return;
+            _passtAn = true;
+            try
+            {
+                int breite = Math.Max(_grundWaechst.Width, _waechst.Width + ClientSize.Width - _spalte.Right - _rand.Width);
+                int hoehe = Math.Max(_grundWaechst.Height, _waechst.Height + ClientSize.Height - _spalte.Bottom - _rand.Height);
+                foreach (KeyValuePair<Control, int> u in _grundBreiten)
+                    u.Key.MaximumSize = new Size(u.Value + breite - _grundWaechst.Width, 0);
+                _waechst.Size = new Size(breite, hoehe);
+                Size noetig = new Size(_spalte.Right + _rand.Width, _spalte.Bottom + _rand.Height);
+                if (noetig.Width > ClientSize.Width || noetig.Height > ClientSize.Height)
+                    ClientSize = new Size(Math.Max(noetig.Width, ClientSize.Width), Math.Max(noetig.Height, ClientSize.Height));
+            }
+            finally
+            {
+                _passtAn = false;
+            }
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            if (_lage != null && !_grund.IsEmpty && WindowState == FormWindowState.Normal)
+            if (_geladen && WindowState == FormWindowState.Normal)
             {
                 string lage = Width.ToString(CultureInfo.InvariantCulture) + "," + Height.ToString(CultureInfo.InvariantCulture);
                 Dictionary<string, string> lagen = Oberflaeche.Einstellungen.Fensterlagen;
