@@ -128,5 +128,34 @@ namespace WelraNo.Tests.App
                 }
             }
         }
+        /// <summary>
+        /// The vault's password changed elsewhere (only the file here): the stored key no longer
+        /// opens it, the code way is dropped and the hint says why.
+        /// </summary>
+        [Fact]
+        public void GespeicherterSchluesselVeraltet()
+        {
+            using (var f = new SchnellFenster())
+            {
+                try
+                {
+                    f.MitPasswort();
+                    var totp = new Totp(CodeEinrichten(f));
+                    f.Sperren();
+                    using (var k = SchnellFenster.Schluessel())
+                    using (var t = WelraNo.Tresore.TresorDatei.Oeffnen(f.Pfad, k.KlarBytes()))
+                    using (var neu = GeschuetzterWert.AusText("Anders-Ufer-3"))
+                        WelraNo.Tresore.TresorVerwaltung.HauptpasswortAendern(f.Pfad, t, neu);
+                    CodeSchloss.Uhr = () => Anfang.AddSeconds(60);
+                    Assert.Equal(CodeErgebnis.Veraltet, f.Auf(() => f.Fenster.EntsperrenMitCode(totp.Code(Anfang.AddSeconds(60)))));
+                    Assert.Contains("auf einem anderen Gerät geändert", f.Meldung);
+                    Assert.Equal(WegZustand.NichtEingerichtet, Schnellentsperren.Zustand(EntsperrWeg.Code, out _));
+                }
+                finally
+                {
+                    CodeSchloss.Uhr = () => DateTime.UtcNow;
+                }
+            }
+        }
     }
 }
