@@ -28,12 +28,16 @@ namespace WelraNo.App
                 using (ServerVerbindung v = Verbindung(server))
                 {
                     v.Token = konto.Token;
-                    VorabAntwort vorab = await v.Vorab(email).ConfigureAwait(true);
+                    // Offline the keys are derived with the values the account was made with, so
+                    // the change can wait for the next sync.
+                    VorabAntwort vorab = null;
+                    try { vorab = await v.Vorab(email).ConfigureAwait(true); }
+                    catch (ServerFehler f) when (f.Code == "offline") { }
                     bool werteOk = true;
-                    try { Anmeldeschluessel.WertePruefen(vorab.Iterationen, vorab.Speicher); }
+                    try { if (vorab != null) Anmeldeschluessel.WertePruefen(vorab.Iterationen, vorab.Speicher); }
                     catch (ServerFehler) { werteOk = false; }
-                    long iterationen = werteOk ? vorab.Iterationen : Anmeldeschluessel.Iterationen;
-                    int speicher = werteOk ? vorab.Speicher : Anmeldeschluessel.Speicher;
+                    long iterationen = werteOk && vorab != null ? vorab.Iterationen : Anmeldeschluessel.Iterationen;
+                    int speicher = werteOk && vorab != null ? vorab.Speicher : Anmeldeschluessel.Speicher;
                     neu = await Task.Run(() => Anmeldeschluessel.Ableiten(neues, salzNeu, iterationen, speicher)).ConfigureAwait(true);
                     if (!werteOk)
                     {
