@@ -202,6 +202,9 @@ namespace WelraNo.App
                     ? "Legt den Eintrag nach einer Rückfrage in den Papierkorb und öffnet das nächste Problem. Im Hauptfenster holst du ihn mit „Rückgängig“ zurück."
                     : "Legt den Eintrag nach einer Rückfrage in den Papierkorb und schließt das Fenster. Im Hauptfenster holst du ihn mit „Rückgängig“ zurück.");
                 Knopfleiste.Controls.Add(_papierkorbKnopf);
+                // A row to spare for every control: Mono's table layout throws instead of adding
+                // the row that the spanning bar wraps into.
+                raster.RowCount = raster.Controls.Count;
                 raster.SetColumnSpan(Knopfleiste, 2);
             }
 
