@@ -46,8 +46,10 @@ namespace WelraNo.App
                         AusstehendMerken(server, email, pfad, null, salzNeu, neu, zweiterFaktor, true);
                         throw new ServerFehler(0, "ableitung", "Der Server verlangt unzulässige Werte für die Anmeldung.");
                     }
+                    // While an earlier change is still pending, the server knows that change's previous key.
                     byte[] salzAlt = Convert.FromBase64String(konto.Salz);
-                    bisher = await Task.Run(() => Anmeldeschluessel.Ableiten(bisheriges, salzAlt, iterationen, speicher)).ConfigureAwait(true);
+                    bisher = !string.IsNullOrEmpty(konto.AusstehendBisher) ? Convert.FromBase64String(konto.AusstehendBisher)
+                        : await Task.Run(() => Anmeldeschluessel.Ableiten(bisheriges, salzAlt, iterationen, speicher)).ConfigureAwait(true);
 
                     string code = null;
                     while (true)
@@ -73,6 +75,8 @@ namespace WelraNo.App
                 {
                     if (!KontoPasst(k, server, email, pfad)) return false;
                     k.Salz = Convert.ToBase64String(salzNeu);
+                    k.AusstehendBisher = k.AusstehendSalz = k.AusstehendNeu = null;
+                    k.AusstehendNurMitEingabe = false;
                     if (zweiterFaktor) k.ZweiterFaktor = true;
                     return true;
                 });

@@ -69,9 +69,9 @@ namespace WelraNo.Tests.App
         private const string NeuesPasswort = "Fluss-Stein-Nebel-8";
 
         /// <summary>Datei → Hauptpasswort ändern … after the dialog's OK (J10).</summary>
-        internal static Task<bool> Wechseln(HauptFenster w)
+        internal static Task<bool> Wechseln(HauptFenster w, string neu = NeuesPasswort, string bisher = SchnellFenster.Passwort)
         {
-            return w.HauptpasswortSetzen(GeschuetzterWert.AusText(NeuesPasswort), GeschuetzterWert.AusText(SchnellFenster.Passwort));
+            return w.HauptpasswortSetzen(GeschuetzterWert.AusText(neu), GeschuetzterWert.AusText(bisher));
         }
 
         /// <summary>Runs was while the server cannot be reached.</summary>
@@ -327,9 +327,12 @@ namespace WelraNo.Tests.App
             }
         }
 
-        /// <summary>J10: a change made while the server is unreachable stays pending and the next sync finishes it.</summary>
+        /// <summary>
+        /// J10: a change made while the server is unreachable stays pending; a second change finishes
+        /// it, since the server still knows the key before the first.
+        /// </summary>
         [Fact]
-        public void HauptpasswortWechselSpaeterNachgeholt()
+        public void HauptpasswortWechselAusstehend()
         {
             using (var f = new SchnellFenster())
             {
@@ -339,7 +342,7 @@ namespace WelraNo.Tests.App
                 Abgleichen(f);
                 Assert.True(Offline(() => { bool ok = f.Auf(() => Wechseln(f.Fenster)); Ruhig(f, f.Fenster); return ok; }));
                 Assert.NotNull(KontoSpeicher.Laden().AusstehendNeu);
-                Assert.Contains("Abgeglichen um", Abgleichen(f));
+                Assert.True(f.Auf(() => Wechseln(f.Fenster, "Dritt-Pass-Wort-9", NeuesPasswort)));
                 KontoDaten k = KontoSpeicher.Laden();
                 Assert.Null(k.AusstehendNeu);
                 Assert.Equal(ServerSalz(email), k.Salz);
