@@ -437,7 +437,7 @@ namespace WelraNo.App
                 }
             };
             Versionsabgleich.BeimAnzeigen(this, "WelraNo", Oberflaeche.Version,
-                "https://hersteller.example/downloads/welrano-version.json", delegate (Versionsabgleich.NeueVersion neu)
+                Oberflaeche.VersionsAdresse, delegate (Versionsabgleich.NeueVersion neu)
                 {
                     _neueVersion.Text = "Neue Version " + neu.Version + " herunterladen";
                     // Der Link springt in den Browser, also nur auf meine eigene Seite.

@@ -76,7 +76,7 @@ namespace WelraNo.App
                 _status.Text = "Der Ordner der Browser-Erweiterung fehlt. Installiere WelraNo mit dem Setup, es legt ihn an.";
                 return;
             }
-            Oberflaeche.Oeffnen(ordner);
+            if (!Oberflaeche.OeffnenMitHinweis(this, ordner, "Der Ordner der Browser-Erweiterung")) return;
             _status.Text = "Ordner der Browser-Erweiterung geöffnet. Wie du sie lädst, steht in der Hilfe unter „Im Browser ausfüllen“.";
         }
 

@@ -20,7 +20,7 @@ namespace WelraNo.App
 		public const string Programmname = "WelraNo";
 		public const string HomepageUrl = "https://www.softwarehaus.example";
 		public const string SpendenUrl = "https://paypal.me/BeispielSpenden";
-		public const string VersionsAdresse = "https://softwarehaus.example/downloads/welrano-version.json";
+		public static string VersionsAdresse = "https://softwarehaus.example/downloads/welrano-version.json";
 
 		private static Einstellungen? _einstellungen;
 
