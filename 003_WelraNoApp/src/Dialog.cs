@@ -109,8 +109,9 @@ namespace WelraNo.App
             _passtAn = true;
             try
             {
-                int breite = Math.Max(_grundWaechst.Width, _waechst.Width + ClientSize.Width - _spalte.Right - _rand.Width);
-                int hoehe = Math.Max(_grundWaechst.Height, _waechst.Height + ClientSize.Height - _spalte.Bottom - _rand.Height);
+                // A hidden growing control takes no room: the room it would get is its own once it shows.
+                int breite = !_waechst.Visible ? _waechst.Width : Math.Max(_grundWaechst.Width, _waechst.Width + ClientSize.Width - _spalte.Right - _rand.Width);
+                int hoehe = !_waechst.Visible ? _waechst.Height : Math.Max(_grundWaechst.Height, _waechst.Height + ClientSize.Height - _spalte.Bottom - _rand.Height);
                 foreach (KeyValuePair<Control, int> u in _grundBreiten)
                     u.Key.MaximumSize = new Size(u.Value + breite - _grundWaechst.Width, 0);
                 _waechst.Size = new Size(breite, hoehe);
