@@ -70,10 +70,10 @@ namespace WelraNo.App
             return liste.FirstOrDefault(b => string.Equals(b.Kennung, kennung, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>Der im Eintrag gewählte Browser; leer, wenn keiner gewählt ist.</summary>
+        /// <summary>Der im Eintrag gewählte Browser; leer, wenn keiner gewählt ist oder der Eintrag erst entsteht.</summary>
         internal static string KennungVon(Eintrag eintrag)
         {
-            return eintrag.LiesFeld(Feld).Trim();
+            return eintrag == null ? string.Empty : eintrag.LiesFeld(Feld).Trim();
         }
 
         // The program path of a shell command: the quoted part, or everything up to the first
