@@ -223,7 +223,7 @@ namespace WelraNo.Tests.App
 
         /// <summary>
         /// J18: copy the user, a field and the password; the clipboard is cleared after the holding
-        /// time, but only while it still holds the copied value.
+        /// time, but only while it still holds the copied value, and at once on locking.
         /// </summary>
         [Fact]
         public void KopierenUndZwischenablageLeeren()
@@ -244,6 +244,13 @@ namespace WelraNo.Tests.App
                 l.Auf(() => Clipboard.SetText("von woanders"));
                 System.Threading.Thread.Sleep(2000);
                 Assert.Equal("von woanders", Ablage(l));
+                // Locking clears a copied value at once.
+                l.Feld<Zwischenablage>("_zwischenablage").NeueHaltezeit = TimeSpan.FromMinutes(1);
+                l.Menue("Bearbeiten", "Benutzer kopieren");
+                Assert.Equal("anna", Ablage(l));
+                l.Menue("Datei", "Sperren");
+                l.Bis(() => l.Fenster.IstGesperrt);
+                Assert.Equal("", Ablage(l));
             }
         }
 

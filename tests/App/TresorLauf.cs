@@ -44,6 +44,8 @@ namespace WelraNo.Tests.App
             HauptFenster.KanalName = "WelraNo.Test." + Guid.NewGuid().ToString("N");
             Oberflaeche.Einstellungen = Einstellungen.Laden();
             Meldung.Textfilter = t => { lock (Meldungen) Meldungen.Add(t); return t; };
+            // As in a new process: no licence options of an earlier start in this one.
+            typeof(Lizenzstart).GetField("startoptionen", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Pfad = Path.Combine(Ordner, "t.kdbx");
             if (!tresor) return;
             Directory.CreateDirectory(Ordner);
@@ -303,6 +305,8 @@ namespace WelraNo.Tests.App
             Meldung.Textfilter = null;
             HauptFenster.KanalName = null;
             Protokoll.Ordner = null;
+            // Loaded afresh by whoever comes next, from its own folder.
+            Oberflaeche.Einstellungen = null;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
             if (Directory.Exists(Ordner)) Directory.Delete(Ordner, true);

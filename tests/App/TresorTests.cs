@@ -82,6 +82,9 @@ namespace WelraNo.Tests.App
                 l.Los(() => TresorLauf.Verweis(l.Fenster, "Hauptpasswort vergessen?"));
                 l.Offen<WiederherstellungDialog>(d =>
                 {
+                    Privat<TextBox>(d, "_eingabe").Text = string.Join(" ", WiederherstellungDialog.Woerter(woerter).Skip(1));
+                    Privat<Button>(d, "_oeffnen").PerformClick();
+                    Assert.Equal("Es sind 23 von 24 Wörtern. Tippe alle Wörter vom Notfallblatt ein.", Privat<Label>(d, "_meldung").Text);
                     Privat<TextBox>(d, "_eingabe").Text = woerter;
                     Neues(Privat<HauptpasswortFelder>(d, "_neu"), "Neues-Haus-am-See-2030");
                     Privat<Button>(d, "_oeffnen").PerformClick();
@@ -101,7 +104,13 @@ namespace WelraNo.Tests.App
             {
                 Oberflaeche.Einstellungen.TresorPfad = null;
                 l.Starten();
-                EinrichtungsAssistent w = l.Offen<EinrichtungsAssistent>();
+                // A new vault is never put over an existing file.
+                EinrichtungsAssistent w = l.Offen<EinrichtungsAssistent>(a =>
+                {
+                    Privat<TextBox>(a, "_pfad").Text = Path.ChangeExtension(l.Pfad, null);
+                    Privat<Button>(a, "_weiter").PerformClick();
+                    Assert.StartsWith("Dort liegt schon eine Datei.", Privat<Label>(a, "_pfadMeldung").Text);
+                });
                 TresorLauf.Los(w, () => TresorLauf.Verweis(w, "Ich habe schon einen Tresor"));
                 l.Offen<Form>(d =>
                 {
