@@ -714,7 +714,7 @@ namespace WelraNo.App
         private FlowLayoutPanel KontoHolenSeite()
         {
             _kServer.Text = Einstellungen.ServerVorgabe(Oberflaeche.Einstellungen);
-            Hinweise.SetToolTip(_kServer, "Adresse des Servers. Vorgegeben ist der Abgleichserver des Anbieters (https://sync.beispielanbieter.example/); einen eigenen Server trägst du hier ein.");
+            Hinweise.SetToolTip(_kServer, "Adresse des Servers. Vorgegeben ist der Abgleichserver des Anbieters (" + Einstellungen.StandardServer + "); einen eigenen Server trägst du hier ein.");
             Hinweise.SetToolTip(_kEmail, "Die E-Mail-Adresse, mit der dein Konto angelegt wurde.");
             Hinweise.SetToolTip(_kPasswort, "Dein Hauptpasswort. Es verlässt diesen Rechner nicht, der Server bekommt nur einen daraus abgeleiteten Schlüssel.");
             Hinweise.SetToolTip(_kCode, "Der sechsstellige Code aus deiner Authenticator-App.");

@@ -51,7 +51,7 @@ namespace WelraNo.App
             _server.Text = Einstellungen.ServerVorgabe(Oberflaeche.Einstellungen);
             Hinweise.SetToolTip(_server,
                 "Adresse des Servers. Vorgegeben ist der Abgleichserver von PribeNex-820 "
-                + "(https://abgleich.anbieter.example/); einen eigenen Server trägst du hier ein.");
+                + "(" + Einstellungen.StandardServer + "); einen eigenen Server trägst du hier ein.");
 
             // Auswahl.
             var wahl = NeueSeite(KontoSeite.Wahl);
@@ -70,7 +70,7 @@ namespace WelraNo.App
             var wahlServer = Bau.Beschriftung("Server");
             Hinweise.SetToolTip(wahlServer,
                 "Adresse des Servers. Vorgegeben ist der Abgleichserver von PribeNex-820 "
-                + "(https://abgleich.anbieter.example/); einen eigenen Server trägst du hier ein.");
+                + "(" + Einstellungen.StandardServer + "); einen eigenen Server trägst du hier ein.");
             wahl.Controls.Add(wahlServer);
             wahl.Controls.Add(_server);
             var neu = Bau.Hauptknopf("Konto anlegen …", (s, e) => Wechsle(KontoSeite.Registrieren));
