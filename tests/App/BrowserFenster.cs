@@ -20,69 +20,27 @@ namespace WelraNo.Tests.App
     public class ProgrammfensterSammlung { }
 
     /// <summary>
-    /// Mono's WindowsFormsSynchronizationContext posts every await of every window to one control of
-    /// the process, made on the first UI thread; a UI thread of these tests calls this before its
-    /// first window so that the control is its own.
-    /// </summary>
-    internal static class FensterKontext
-    {
-        internal static void Einrichten() { SchnellFenster.KontextHierher(); }
-    }
-
-    /// <summary>
     /// The running program as the bridge meets it: a main window started hidden in the tray
-    /// (as with --infobereich) on its own UI thread, locked, over a vault with one login, with a
-    /// fresh settings folder, its channel on a name of its own. Frage does what the bridge does.
+    /// (as with --infobereich) by <see cref="TresorLauf"/>, locked, over a vault with one login, with
+    /// a fresh settings folder, its channel on a name of its own. Frage does what the bridge does.
     /// </summary>
     public sealed class BrowserFenster : IDisposable
     {
-        internal const string Passwort = "Haus-Baum-Kerze-42";
+        internal const string Passwort = SchnellFenster.Passwort;
         internal static readonly string Erweiterung = "chrome-extension://" + BrowserVerbindung.EntwicklungKennung + "/";
 
-        internal readonly string Ordner = Path.Combine(Path.GetTempPath(), "welrano-browser-" + Guid.NewGuid().ToString("N"));
-        internal readonly string Pfad;
-        internal readonly string Kennung;
-        internal HauptFenster Fenster;
+        internal string Kennung;
         /// <summary>Added to the window's clock, to step over the brakes' windows.</summary>
         internal TimeSpan Versatz;
-        private readonly Thread _oberflaeche;
+        private readonly TresorLauf _lauf;
+        internal string Pfad { get { return _lauf.Pfad; } }
+        internal HauptFenster Fenster { get { return _lauf.Fenster; } }
 
         public BrowserFenster()
         {
-            Directory.CreateDirectory(Ordner);
-            // Mono reads these for ApplicationData and LocalApplicationData on every call; the paths
-            // the program keeps may have been taken before.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Ordner, "config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Ordner, "daten"));
-            GeraeteEinstellungen.Pfad = Path.Combine(Ordner, "daten", "geraet.json");
-            Schnellentsperren.Ordner = Path.Combine(Ordner, "daten");
-            AnmeldeverlaufSpeicher.Pfad = Path.Combine(Ordner, "daten", "anmeldeverlauf.dat");
-            KontoSpeicher.Pfad = Path.Combine(Ordner, "config", "konto.dat");
-
-            Pfad = Path.Combine(Ordner, "t.kdbx");
-            using (var pw = GeschuetzterWert.AusText(Passwort))
-            {
-                var neu = TresorVerwaltung.Anlegen(Pfad, "Privat", pw, WelraNo.Tests.Kern.Hilfen.Kdf());
-                Kennung = WelraNo.Tests.Kern.Hilfen.Anmeldung(neu.Tresor, "Bank", "anna", "geheim!", "https://bank.example").Kennung;
-                TresorDatei.Speichern(Pfad, neu.Tresor, neu.Schluessel);
-                neu.Tresor.Dispose();
-            }
-
-            HauptFenster.KanalName = "WelraNo.Test." + Guid.NewGuid().ToString("N");
             HauptFenster.BrowserUhr = () => DateTime.UtcNow + Versatz;
-            var bereit = new ManualResetEventSlim();
-            _oberflaeche = new Thread(() =>
-            {
-                FensterKontext.Einrichten();
-                Fenster = new HauptFenster(Pfad);
-                // Creates the handle, and with it the channel.
-                Fenster.VerborgenGestartet = true;
-                bereit.Set();
-                Application.Run(Fenster);
-            });
-            _oberflaeche.SetApartmentState(ApartmentState.STA);
-            _oberflaeche.Start();
-            bereit.Wait();
+            _lauf = new TresorLauf(fuellen: t => Kennung = WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Bank", "anna", "geheim!", "https://bank.example").Kennung)
+                .Starten("--infobereich");
         }
 
         /// <summary>One request as the bridge relays it: the origin stamped, one frame each way.</summary>
@@ -115,17 +73,8 @@ namespace WelraNo.Tests.App
 
         public void Dispose()
         {
-            Fenster.Invoke(new Action(() =>
-            {
-                Fenster.Dispose();
-                Application.ExitThread();
-            }));
-            _oberflaeche.Join();
-            HauptFenster.KanalName = null;
+            _lauf.Dispose();
             HauptFenster.BrowserUhr = () => DateTime.UtcNow;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-            Directory.Delete(Ordner, true);
         }
     }
 }

@@ -15,68 +15,32 @@ using WelraNo.Tresore;
 namespace WelraNo.Tests.App
 {
     /// <summary>
-    /// The program for quick unlock: a locked main window on its own UI thread over a fresh vault,
-    /// with every file (settings, quick-unlock state, pairing, account, the Hello stand-in's keys)
-    /// in a fresh folder.
+    /// The program for quick unlock: started (<see cref="TresorLauf"/>) hidden in the tray and locked
+    /// over a fresh vault, with every file (settings, quick-unlock state, pairing, account, the Hello
+    /// stand-in's keys) in a fresh folder.
     /// </summary>
     public sealed class SchnellFenster : IDisposable
     {
         internal const string Passwort = "Wolke-Tanne-Licht-7";
-        internal readonly string Ordner = Path.Combine(Path.GetTempPath(), "welrano-schnell-" + Guid.NewGuid().ToString("N"));
-        internal readonly string Pfad;
-        internal HauptFenster Fenster;
-        private readonly Thread _oberflaeche;
-
-        public SchnellFenster()
-        {
-            Directory.CreateDirectory(Ordner);
-            // Mono reads these for ApplicationData and LocalApplicationData on every call.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Ordner, "config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Ordner, "daten"));
-            GeraeteEinstellungen.Pfad = Path.Combine(Ordner, "daten", "geraet.json");
-            Schnellentsperren.Ordner = Path.Combine(Ordner, "daten");
-            HandyFreigabe.Pfad = Path.Combine(Ordner, "daten", "freigabe.dat");
-            KontoSpeicher.Pfad = Path.Combine(Ordner, "config", "konto.dat");
-            AnmeldeverlaufSpeicher.Pfad = Path.Combine(Ordner, "daten", "verlauf.dat");
-
-            Pfad = Path.Combine(Ordner, "t.kdbx");
-            using (var pw = GeschuetzterWert.AusText(Passwort))
-            {
-                var neu = TresorVerwaltung.Anlegen(Pfad, "Privat", pw, WelraNo.Tests.Kern.Hilfen.Kdf());
-                TresorDatei.Speichern(Pfad, neu.Tresor, neu.Schluessel);
-                neu.Tresor.Dispose();
-            }
-            var bereit = new ManualResetEventSlim();
-            _oberflaeche = new Thread(() =>
-            {
-                _kontextVorher = KontextHierher();
-                Fenster = new HauptFenster(Pfad);
-                Fenster.VerborgenGestartet = true;
-                bereit.Set();
-                Application.Run(Fenster);
-            });
-            _oberflaeche.SetApartmentState(ApartmentState.STA);
-            _oberflaeche.Start();
-            bereit.Wait();
-        }
+        /// <summary>Started as with --infobereich: hidden in the tray, locked.</summary>
+        private readonly TresorLauf _lauf = new TresorLauf().Starten("--infobereich");
+        internal string Ordner { get { return _lauf.Ordner; } }
+        internal string Pfad { get { return _lauf.Pfad; } }
+        internal HauptFenster Fenster { get { return _lauf.Fenster; } }
 
         private static readonly FieldInfo Kontextziel =
             typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-        private object _kontextVorher;
 
         /// <summary>
         /// Mono's WindowsFormsSynchronizationContext posts every continuation to one static control,
         /// made on the first UI thread of the process; once that thread has ended, awaits in a later
-        /// window never resume. This points it at a control of the calling (new UI) thread and
-        /// gives the one before, which Dispose puts back.
+        /// window never resume. This points it at a control of the calling (new UI) thread.
         /// </summary>
-        internal static object KontextHierher()
+        internal static void KontextHierher()
         {
             var ziel = new Control();
             ziel.CreateControl();
-            object vorher = Kontextziel?.GetValue(null);
             Kontextziel?.SetValue(null, ziel);
-            return vorher;
         }
 
         /// <summary>Runs on the UI thread and waits for the result.</summary>
@@ -140,19 +104,7 @@ namespace WelraNo.Tests.App
             return (T)von.GetType().GetField(feld, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(von);
         }
 
-        public void Dispose()
-        {
-            Fenster.Invoke(new Action(() =>
-            {
-                Fenster.Dispose();
-                Application.ExitThread();
-            }));
-            _oberflaeche.Join();
-            Kontextziel?.SetValue(null, _kontextVorher);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-            Directory.Delete(Ordner, true);
-        }
+        public void Dispose() { _lauf.Dispose(); }
     }
 
     /// <summary>The server stand-in (out/stubs), with an account for the vault's master password.</summary>

@@ -34,10 +34,13 @@ namespace WelraNo.Tests.App
         /// <param name="fuellen">What the vault holds before the start.</param>
         public TresorLauf(bool tresor = true, Action<Tresor> fuellen = null)
         {
+            // Mono reads these for ApplicationData and LocalApplicationData on every call; the paths
+            // the program keeps may have been taken before.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Ordner, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Ordner, "daten"));
             GeraeteEinstellungen.Pfad = Path.Combine(Ordner, "daten", "geraet.json");
             Schnellentsperren.Ordner = Path.Combine(Ordner, "daten");
+            HandyFreigabe.Pfad = Path.Combine(Ordner, "daten", "freigabe.dat");
             KontoSpeicher.Pfad = Path.Combine(Ordner, "config", "konto.dat");
             AnmeldeverlaufSpeicher.Pfad = Path.Combine(Ordner, "daten", "verlauf.dat");
             Protokoll.Ordner = Path.Combine(Ordner, "protokoll");
