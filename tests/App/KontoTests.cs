@@ -55,6 +55,25 @@ namespace WelraNo.Tests.App
             }));
         }
 
+        /// <summary>Runs test on an unlocked window with a new account (J27) of the e-mail given, synced once unless not asked.</summary>
+        private void MitKonto(Action<SchnellFenster, string> test, bool abgleichen = true)
+        {
+            using (var f = new SchnellFenster())
+            {
+                f.MitPasswort();
+                string email = NeueEmail();
+                KontoAnlegen(f, email);
+                if (abgleichen) Abgleichen(f);
+                test(f, email);
+            }
+        }
+
+        /// <summary>As <see cref="MitKonto"/>, with a second PC that has fetched the vault.</summary>
+        private void MitZweitemPc(Action<SchnellFenster, ZweiterPc, string> test)
+        {
+            MitKonto((f, email) => { using (var b = new ZweiterPc(f, _server.Adresse, email)) test(f, b, email); });
+        }
+
         /// <summary>F5: one sync by hand; gives the status-bar text.</summary>
         internal static async Task<string> Abgleichen(HauptFenster w)
         {
@@ -159,6 +178,8 @@ namespace WelraNo.Tests.App
 
             internal KontoDaten Konto() { return Auf(() => Task.FromResult(KontoSpeicher.Laden())); }
 
+            internal string Abgleichen() { return Auf(() => KontoTests.Abgleichen(Fenster)); }
+
             public void Dispose() { Auf(() => { Fenster?.Dispose(); return Task.FromResult(0); }); }
         }
 
@@ -247,39 +268,32 @@ namespace WelraNo.Tests.App
         [Fact]
         public void ZweiPcsGleichenAb()
         {
-            using (var f = new SchnellFenster())
+            MitZweitemPc((f, b, _) =>
             {
+                f.Sperren();
+                b.Auf(() => Neu(b.Fenster, "Vom Zweiten"));
+                Assert.Contains("Abgeglichen um", b.Abgleichen());
                 f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
-                Abgleichen(f);
-                using (var b = new ZweiterPc(f, _server.Adresse, email))
-                {
-                    f.Sperren();
-                    b.Auf(() => Neu(b.Fenster, "Vom Zweiten"));
-                    Assert.Contains("Abgeglichen um", b.Auf(() => Abgleichen(b.Fenster)));
-                    f.MitPasswort();
-                    Ruhig(f, f.Fenster);
-                    Assert.Equal(new[] { "Vom Zweiten" }, f.Auf(() => Titel(f.Fenster)));
+                Ruhig(f, f.Fenster);
+                Assert.Equal(new[] { "Vom Zweiten" }, f.Auf(() => Titel(f.Fenster)));
 
-                    f.Auf(() => Neu(f.Fenster, "A"));
-                    Assert.True(f.Auf(() => SchnellFenster.Privat<Timer>(f.Fenster, "_abgleichVerzoegerung").Enabled));
-                    b.Auf(() => Neu(b.Fenster, "B"));
-                    KontoDaten kb = b.Konto();
-                    // B's state reaches the server just before A uploads: A's upload meets "konflikt".
-                    var vorher = HauptFenster.Verbindung;
-                    HauptFenster.Verbindung = a => new ServerVerbindung(a, new Dazwischen(async () =>
-                    {
-                        using (var v = new ServerVerbindung(a) { Token = kb.Token })
-                            await v.Hochladen(System.IO.File.ReadAllBytes(kb.TresorPfad), kb.Version);
-                    }));
-                    try { Assert.Equal("Abgeglichen: 1 neuer Eintrag vom Server übernommen.", Abgleichen(f)); }
-                    finally { HauptFenster.Verbindung = vorher; }
-                    Assert.False(KontoSpeicher.Laden().LokalGeaendert);
-                    b.Auf(() => Abgleichen(b.Fenster));
-                    Assert.Equal(new[] { "A", "B", "Vom Zweiten" }, b.Auf(() => Task.FromResult(Titel(b.Fenster))));
-                }
-            }
+                f.Auf(() => Neu(f.Fenster, "A"));
+                Assert.True(f.Auf(() => SchnellFenster.Privat<Timer>(f.Fenster, "_abgleichVerzoegerung").Enabled));
+                b.Auf(() => Neu(b.Fenster, "B"));
+                KontoDaten kb = b.Konto();
+                // B's state reaches the server just before A uploads: A's upload meets "konflikt".
+                var vorher = HauptFenster.Verbindung;
+                HauptFenster.Verbindung = a => new ServerVerbindung(a, new Dazwischen(async () =>
+                {
+                    using (var v = new ServerVerbindung(a) { Token = kb.Token })
+                        await v.Hochladen(System.IO.File.ReadAllBytes(kb.TresorPfad), kb.Version);
+                }));
+                try { Assert.Equal("Abgeglichen: 1 neuer Eintrag vom Server übernommen.", Abgleichen(f)); }
+                finally { HauptFenster.Verbindung = vorher; }
+                Assert.False(KontoSpeicher.Laden().LokalGeaendert);
+                b.Abgleichen();
+                Assert.Equal(new[] { "A", "B", "Vom Zweiten" }, b.Auf(() => Task.FromResult(Titel(b.Fenster))));
+            });
         }
 
         /// <summary>
@@ -289,42 +303,35 @@ namespace WelraNo.Tests.App
         [Fact]
         public void HauptpasswortWechselUndUebernahme()
         {
-            using (var f = new SchnellFenster())
+            MitZweitemPc((f, b, email) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
-                Abgleichen(f);
-                using (var b = new ZweiterPc(f, _server.Adresse, email))
-                {
-                    Assert.True(f.Auf(() => Wechseln(f.Fenster)));
-                    Ruhig(f, f.Fenster);
-                    KontoDaten k = KontoSpeicher.Laden();
-                    Assert.Null(k.AusstehendNeu);
-                    Assert.False(k.LokalGeaendert);
-                    Assert.Equal(ServerSalz(email), k.Salz);
+                Assert.True(f.Auf(() => Wechseln(f.Fenster)));
+                Ruhig(f, f.Fenster);
+                KontoDaten k = KontoSpeicher.Laden();
+                Assert.Null(k.AusstehendNeu);
+                Assert.False(k.LokalGeaendert);
+                Assert.Equal(ServerSalz(email), k.Salz);
 
-                    Assert.Equal(WelraNo.App.Abgleich.HauptpasswortAnderswoText, b.Auf(() => Abgleichen(b.Fenster)));
-                    Assert.Equal(KontoSeite.Verbunden, b.Auf(() => Konto(b.Fenster, async d =>
+                Assert.Equal(WelraNo.App.Abgleich.HauptpasswortAnderswoText, b.Abgleichen());
+                Assert.Equal(KontoSeite.Verbunden, b.Auf(() => Konto(b.Fenster, async d =>
+                {
+                    Assert.Equal(KontoSeite.Anmelden, d.Seite);
+                    await d.Anmelden(_server.Adresse, email, NeuesPasswort, null);
+                    return d.Seite;
+                })));
+                Assert.Equal("Das neue Hauptpasswort vom anderen Gerät gilt jetzt auch hier.", b.Auf(() =>
+                {
+                    Beantworten<NeuesHauptpasswortDialog>(d =>
                     {
-                        Assert.Equal(KontoSeite.Anmelden, d.Seite);
-                        await d.Anmelden(_server.Adresse, email, NeuesPasswort, null);
-                        return d.Seite;
-                    })));
-                    Assert.Equal("Das neue Hauptpasswort vom anderen Gerät gilt jetzt auch hier.", b.Auf(() =>
-                    {
-                        Beantworten<NeuesHauptpasswortDialog>(d =>
-                        {
-                            SchnellFenster.Privat<TextBox>(d, "_passwort").Text = NeuesPasswort;
-                            return d.Pruefen();
-                        });
-                        return Abgleichen(b.Fenster);
-                    }));
-                    KontoDaten kb = b.Konto();
-                    Assert.Equal(k.Salz, kb.Salz);
-                    TresorDatei.Oeffnen(kb.TresorPfad, WelraNo.Tests.Kern.Hilfen.Schluessel(NeuesPasswort)).Dispose();
-                }
-            }
+                        SchnellFenster.Privat<TextBox>(d, "_passwort").Text = NeuesPasswort;
+                        return d.Pruefen();
+                    });
+                    return Abgleichen(b.Fenster);
+                }));
+                KontoDaten kb = b.Konto();
+                Assert.Equal(k.Salz, kb.Salz);
+                TresorDatei.Oeffnen(kb.TresorPfad, WelraNo.Tests.Kern.Hilfen.Schluessel(NeuesPasswort)).Dispose();
+            });
         }
 
         /// <summary>
@@ -334,19 +341,15 @@ namespace WelraNo.Tests.App
         [Fact]
         public void HauptpasswortWechselAusstehend()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, email) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
-                Abgleichen(f);
                 Assert.True(Offline(() => { bool ok = f.Auf(() => Wechseln(f.Fenster)); Ruhig(f, f.Fenster); return ok; }));
                 Assert.NotNull(KontoSpeicher.Laden().AusstehendNeu);
                 Assert.True(f.Auf(() => Wechseln(f.Fenster, "Dritt-Pass-Wort-9", NeuesPasswort)));
                 KontoDaten k = KontoSpeicher.Laden();
                 Assert.Null(k.AusstehendNeu);
                 Assert.Equal(ServerSalz(email), k.Salz);
-            }
+            });
         }
 
         /// <summary>Turns two-factor on in the account dialog ("Zweiter Faktor …"); gives the secret.</summary>
@@ -374,11 +377,8 @@ namespace WelraNo.Tests.App
         [Fact]
         public void ZweiterFaktorUndAnmelden()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, email) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
                 string geheim = null;
                 f.Auf(() => Konto(f.Fenster, async d =>
                 {
@@ -404,52 +404,42 @@ namespace WelraNo.Tests.App
                     return 0;
                 }));
                 Assert.False(KontoSpeicher.Laden().ZweiterFaktor);
-            }
+            }, abgleichen: false);
         }
 
         /// <summary>J32: list the devices, sign the other PC out (its next sync asks for a new login), sign this PC out.</summary>
         [Fact]
         public void GeraeteAbmelden()
         {
-            using (var f = new SchnellFenster())
+            MitZweitemPc((f, b, _) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
-                Abgleichen(f);
-                using (var b = new ZweiterPc(f, _server.Adresse, email))
+                f.Auf(() => Konto(f.Fenster, async d =>
                 {
-                    f.Auf(() => Konto(f.Fenster, async d =>
-                    {
-                        await d.GeraeteLaden();
-                        Assert.Equal(2, d.GeraeteAnzahl);
-                        int fremd = Enumerable.Range(0, 2).First(i => !((Geraet)SchnellFenster.Privat<ListView>(d, "_geraete").Items[i].Tag).Dieses);
-                        d.WaehleGeraet(fremd);
-                        Assert.True(d.GeraetAbmeldenSichtbar);
-                        await d.GeraetAbmeldenKlick();
-                        Assert.Equal(1, d.GeraeteAnzahl);
-                        return 0;
-                    }));
-                    Assert.Equal("Abgleich angehalten: Bitte unter Extras → Konto und Abgleich neu anmelden.", b.Auf(() => Abgleichen(b.Fenster)));
-                    Assert.Equal(KontoSeite.Wahl, f.Auf(() => Konto(f.Fenster, async d =>
-                    {
-                        await d.DiesesGeraetAbmelden();
-                        return d.Seite;
-                    })));
-                    Assert.Null(KontoSpeicher.Laden());
-                }
-            }
+                    await d.GeraeteLaden();
+                    Assert.Equal(2, d.GeraeteAnzahl);
+                    int fremd = Enumerable.Range(0, 2).First(i => !((Geraet)SchnellFenster.Privat<ListView>(d, "_geraete").Items[i].Tag).Dieses);
+                    d.WaehleGeraet(fremd);
+                    Assert.True(d.GeraetAbmeldenSichtbar);
+                    await d.GeraetAbmeldenKlick();
+                    Assert.Equal(1, d.GeraeteAnzahl);
+                    return 0;
+                }));
+                Assert.Equal("Abgleich angehalten: Bitte unter Extras → Konto und Abgleich neu anmelden.", b.Abgleichen());
+                Assert.Equal(KontoSeite.Wahl, f.Auf(() => Konto(f.Fenster, async d =>
+                {
+                    await d.DiesesGeraetAbmelden();
+                    return d.Seite;
+                })));
+                Assert.Null(KontoSpeicher.Laden());
+            });
         }
 
         /// <summary>J33: list the older versions the server keeps and save one as a file; the open vault is refused as target.</summary>
         [Fact]
         public void AeltereFassungSpeichern()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, _) =>
             {
-                f.MitPasswort();
-                KontoAnlegen(f, NeueEmail());
-                Abgleichen(f);
                 f.Auf(() => Neu(f.Fenster, "Neu"));
                 Abgleichen(f);
                 string ziel = System.IO.Path.Combine(f.Ordner, "alt.kdbx");
@@ -475,17 +465,15 @@ namespace WelraNo.Tests.App
                 Assert.Equal("Gespeichert: alt.kdbx", meldung);
                 using (Tresor alt = TresorDatei.Oeffnen(ziel, WelraNo.Tests.Kern.Hilfen.Schluessel(SchnellFenster.Passwort)))
                     Assert.Empty(alt.Eintraege());
-            }
+            });
         }
 
         /// <summary>J34: the login history shows this PC's unlocks and the server's logins; the failures filter.</summary>
         [Fact]
         public void Anmeldeverlauf()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, _) =>
             {
-                f.MitPasswort();
-                KontoAnlegen(f, NeueEmail());
                 f.Sperren();
                 Assert.Equal(EntsperrErgebnis.Falsch, f.MitPasswort("falsch"));
                 f.MitPasswort();
@@ -507,18 +495,15 @@ namespace WelraNo.Tests.App
                 Assert.Contains("127.0.0.1 erfolgreich", zeilen);
                 Assert.Contains("am Gerät erfolgreich", zeilen);
                 Assert.StartsWith("1 fehlgeschlagen", zeilen.Last());
-            }
+            }, abgleichen: false);
         }
 
         /// <summary>J35: delete the account with the master password; it is gone at the server too.</summary>
         [Fact]
         public void KontoLoeschen()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, email) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
                 string meldung = f.Auf(() => Konto(f.Fenster, async d =>
                 {
                     Klick(d, "Mehr …");
@@ -531,7 +516,7 @@ namespace WelraNo.Tests.App
                     return d.MeldungText;
                 }));
                 Assert.Equal("E-Mail-Adresse oder Hauptpasswort stimmen nicht.", meldung);
-            }
+            }, abgleichen: false);
         }
 
         private void Sperre(string email, bool an)
@@ -551,12 +536,8 @@ namespace WelraNo.Tests.App
         [Fact]
         public void BetreiberSperre()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, email) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
-                Abgleichen(f);
                 Sperre(email, true);
                 string erst = null;
                 f.Auf(() =>
@@ -593,7 +574,7 @@ namespace WelraNo.Tests.App
                 for (int i = 0; i < 200 && KontoSpeicher.Laden() != null; i++) System.Threading.Thread.Sleep(50);
                 Assert.Null(KontoSpeicher.Laden());
                 Assert.Equal(EntsperrErgebnis.Offen, f.MitPasswort());
-            }
+            });
         }
 
         /// <summary>
@@ -603,11 +584,8 @@ namespace WelraNo.Tests.App
         [Fact]
         public void HauptpasswortWechselMitCode()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, email) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
                 string geheim = f.Auf(() => Konto(f.Fenster, d => Task.FromResult(ZweiterFaktorAn(d))));
                 Assert.True(f.Auf(() =>
                 {
@@ -626,34 +604,28 @@ namespace WelraNo.Tests.App
                 KontoDaten k = KontoSpeicher.Laden();
                 Assert.Null(k.AusstehendNeu);
                 Assert.Equal(ServerSalz(email), k.Salz);
-            }
+            }, abgleichen: false);
         }
 
         /// <summary>Offline the sync waits with the changes kept for upload; the next sync uploads them.</summary>
         [Fact]
         public void AbgleichOhneServer()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, _) =>
             {
-                f.MitPasswort();
-                KontoAnlegen(f, NeueEmail());
                 Assert.StartsWith("Abgleich ausstehend: Der Server ist gerade nicht erreichbar.", Offline(() => Abgleichen(f)));
                 Assert.True(KontoSpeicher.Laden().LokalGeaendert);
                 Assert.Contains("Abgeglichen um", Abgleichen(f));
                 Assert.False(KontoSpeicher.Laden().LokalGeaendert);
-            }
+            }, abgleichen: false);
         }
 
         /// <summary>J5 error paths: a wrong master password writes nothing; with two-factor on the wizard asks for the code.</summary>
         [Fact]
         public void AssistentFragtCode()
         {
-            using (var f = new SchnellFenster())
+            MitKonto((f, email) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
-                Abgleichen(f);
                 string geheim = f.Auf(() => Konto(f.Fenster, d => Task.FromResult(ZweiterFaktorAn(d))));
                 string pfad = System.IO.Path.Combine(f.Ordner, "geholt.kdbx");
                 f.Auf(async () =>
@@ -673,7 +645,7 @@ namespace WelraNo.Tests.App
                 });
                 Assert.True(System.IO.File.Exists(pfad));
                 Assert.True(KontoSpeicher.Laden().ZweiterFaktor);
-            }
+            });
         }
 
         /// <summary>
@@ -683,38 +655,31 @@ namespace WelraNo.Tests.App
         [Fact]
         public void AusstehenderWechselTrifftFremdenStand()
         {
-            using (var f = new SchnellFenster())
+            MitZweitemPc((f, b, _) =>
             {
-                f.MitPasswort();
-                string email = NeueEmail();
-                KontoAnlegen(f, email);
-                Abgleichen(f);
-                using (var b = new ZweiterPc(f, _server.Adresse, email))
+                Assert.True(Offline(() => { bool ok = f.Auf(() => Wechseln(f.Fenster)); Ruhig(f, f.Fenster); return ok; }));
+                b.Auf(() => Neu(b.Fenster, "B"));
+                b.Abgleichen();
+                f.Sperren();
+                f.Auf(async () =>
                 {
-                    Assert.True(Offline(() => { bool ok = f.Auf(() => Wechseln(f.Fenster)); Ruhig(f, f.Fenster); return ok; }));
-                    b.Auf(() => Neu(b.Fenster, "B"));
-                    b.Auf(() => Abgleichen(b.Fenster));
-                    f.Sperren();
-                    f.Auf(async () =>
+                    Beantworten<NeuesHauptpasswortDialog>(d =>
                     {
-                        Beantworten<NeuesHauptpasswortDialog>(d =>
-                        {
-                            SchnellFenster.Privat<TextBox>(d, "_passwort").Text = SchnellFenster.Passwort;
-                            return d.Pruefen();
-                        });
-                        return await f.Fenster.EntsperrenMitHauptpasswort(GeschuetzterWert.AusText(NeuesPasswort), EntsperrWeg.Hauptpasswort);
+                        SchnellFenster.Privat<TextBox>(d, "_passwort").Text = SchnellFenster.Passwort;
+                        return d.Pruefen();
                     });
-                    // The question comes after the sync after the unlock has ended.
-                    for (int i = 0; i < 200 && !Status(f).StartsWith("Stand"); i++) System.Threading.Thread.Sleep(50);
-                    Assert.Equal("Stand vom Server übernommen. Dein neues Hauptpasswort bleibt.", Status(f));
-                    Assert.Contains("Abgeglichen um", Abgleichen(f));
-                    Assert.Equal(new[] { "B" }, f.Auf(() => Titel(f.Fenster)));
-                    KontoDaten k = KontoSpeicher.Laden();
-                    Assert.Null(k.AusstehendNeu);
-                    Assert.False(k.LokalGeaendert);
-                    Assert.Equal(WelraNo.App.Abgleich.HauptpasswortAnderswoText, b.Auf(() => Abgleichen(b.Fenster)));
-                }
-            }
+                    return await f.Fenster.EntsperrenMitHauptpasswort(GeschuetzterWert.AusText(NeuesPasswort), EntsperrWeg.Hauptpasswort);
+                });
+                // The question comes after the sync after the unlock has ended.
+                for (int i = 0; i < 200 && !Status(f).StartsWith("Stand"); i++) System.Threading.Thread.Sleep(50);
+                Assert.Equal("Stand vom Server übernommen. Dein neues Hauptpasswort bleibt.", Status(f));
+                Assert.Contains("Abgeglichen um", Abgleichen(f));
+                Assert.Equal(new[] { "B" }, f.Auf(() => Titel(f.Fenster)));
+                KontoDaten k = KontoSpeicher.Laden();
+                Assert.Null(k.AusstehendNeu);
+                Assert.False(k.LokalGeaendert);
+                Assert.Equal(WelraNo.App.Abgleich.HauptpasswortAnderswoText, b.Abgleichen());
+            });
         }
     }
 }
