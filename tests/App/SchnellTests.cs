@@ -70,9 +70,8 @@ namespace WelraNo.Tests.App
             return geheimnis;
         }
 
-        /// <summary>J38: set up the code way, unlock with the current code; a used or wrong code is refused.</summary>
-        [Fact]
-        public void CodeEinrichtenUndEntsperren()
+        /// <summary>Runs test on a window with the code way set up and locked; puts the clock back after.</summary>
+        private static void MitCode(Action<SchnellFenster, Totp> test)
         {
             using (var f = new SchnellFenster())
             {
@@ -81,17 +80,24 @@ namespace WelraNo.Tests.App
                     f.MitPasswort();
                     var totp = new Totp(CodeEinrichten(f));
                     f.Sperren();
-                    Assert.Equal(CodeErgebnis.Falsch, f.Auf(() => f.Fenster.EntsperrenMitCode(totp.Code(Anfang))));
-                    Assert.Contains("schon benutzt", f.Meldung);
-                    CodeSchloss.Uhr = () => Anfang.AddSeconds(60);
-                    Assert.Equal(CodeErgebnis.Falsch, f.Auf(() => f.Fenster.EntsperrenMitCode("000000")));
-                    Assert.Equal(CodeErgebnis.Offen, f.Auf(() => f.Fenster.EntsperrenMitCode(totp.Code(Anfang.AddSeconds(60)))));
+                    test(f, totp);
                 }
-                finally
-                {
-                    CodeSchloss.Uhr = () => DateTime.UtcNow;
-                }
+                finally { CodeSchloss.Uhr = () => DateTime.UtcNow; }
             }
+        }
+
+        /// <summary>J38: set up the code way, unlock with the current code; a used or wrong code is refused.</summary>
+        [Fact]
+        public void CodeEinrichtenUndEntsperren()
+        {
+            MitCode((f, totp) =>
+            {
+                Assert.Equal(CodeErgebnis.Falsch, f.Auf(() => f.Fenster.EntsperrenMitCode(totp.Code(Anfang))));
+                Assert.Contains("schon benutzt", f.Meldung);
+                CodeSchloss.Uhr = () => Anfang.AddSeconds(60);
+                Assert.Equal(CodeErgebnis.Falsch, f.Auf(() => f.Fenster.EntsperrenMitCode("000000")));
+                Assert.Equal(CodeErgebnis.Offen, f.Auf(() => f.Fenster.EntsperrenMitCode(totp.Code(Anfang.AddSeconds(60)))));
+            });
         }
 
         /// <summary>
@@ -101,33 +107,24 @@ namespace WelraNo.Tests.App
         [Fact]
         public void FuenfFehlversucheUndNeuesHauptpasswort()
         {
-            using (var f = new SchnellFenster())
+            MitCode((f, totp) =>
             {
-                try
-                {
-                    f.MitPasswort();
-                    var totp = new Totp(CodeEinrichten(f));
-                    f.Sperren();
-                    CodeSchloss.Uhr = () => Anfang.AddSeconds(120);
-                    string richtig = totp.Code(Anfang.AddSeconds(120));
-                    for (int i = 1; i < 5; i++)
-                        Assert.Equal(CodeErgebnis.Falsch, f.Auf(() => f.Fenster.EntsperrenMitCode("000000")));
-                    Assert.Equal(CodeErgebnis.NurHauptpasswort, f.Auf(() => f.Fenster.EntsperrenMitCode("000000")));
-                    Assert.Equal(CodeErgebnis.NurHauptpasswort, f.Auf(() => f.Fenster.EntsperrenMitCode(richtig)));
-                    Assert.Equal(EntsperrErgebnis.Offen, f.MitPasswort());
-                    f.Sperren();
-                    Assert.Equal(CodeErgebnis.Offen, f.Auf(() => f.Fenster.EntsperrenMitCode(richtig)));
+                CodeSchloss.Uhr = () => Anfang.AddSeconds(120);
+                string richtig = totp.Code(Anfang.AddSeconds(120));
+                for (int i = 1; i < 5; i++)
+                    Assert.Equal(CodeErgebnis.Falsch, f.Auf(() => f.Fenster.EntsperrenMitCode("000000")));
+                Assert.Equal(CodeErgebnis.NurHauptpasswort, f.Auf(() => f.Fenster.EntsperrenMitCode("000000")));
+                Assert.Equal(CodeErgebnis.NurHauptpasswort, f.Auf(() => f.Fenster.EntsperrenMitCode(richtig)));
+                Assert.Equal(EntsperrErgebnis.Offen, f.MitPasswort());
+                f.Sperren();
+                Assert.Equal(CodeErgebnis.Offen, f.Auf(() => f.Fenster.EntsperrenMitCode(richtig)));
 
-                    Assert.True(f.Auf(() => f.Fenster.HauptpasswortSetzen(GeschuetzterWert.AusText("Neu-Fluss-Stein-9"),
-                        GeschuetzterWert.AusText(SchnellFenster.Passwort))));
-                    Assert.Equal(WegZustand.NichtEingerichtet, Schnellentsperren.Zustand(EntsperrWeg.Code, out _));
-                }
-                finally
-                {
-                    CodeSchloss.Uhr = () => DateTime.UtcNow;
-                }
-            }
+                Assert.True(f.Auf(() => f.Fenster.HauptpasswortSetzen(GeschuetzterWert.AusText("Neu-Fluss-Stein-9"),
+                    GeschuetzterWert.AusText(SchnellFenster.Passwort))));
+                Assert.Equal(WegZustand.NichtEingerichtet, Schnellentsperren.Zustand(EntsperrWeg.Code, out _));
+            });
         }
+
         /// <summary>
         /// The vault's password changed elsewhere (only the file here): the stored key no longer
         /// opens it, the code way is dropped and the hint says why.
@@ -135,27 +132,17 @@ namespace WelraNo.Tests.App
         [Fact]
         public void GespeicherterSchluesselVeraltet()
         {
-            using (var f = new SchnellFenster())
+            MitCode((f, totp) =>
             {
-                try
-                {
-                    f.MitPasswort();
-                    var totp = new Totp(CodeEinrichten(f));
-                    f.Sperren();
-                    using (var k = SchnellFenster.Schluessel())
-                    using (var t = WelraNo.Tresore.TresorDatei.Oeffnen(f.Pfad, k.KlarBytes()))
-                    using (var neu = GeschuetzterWert.AusText("Anders-Ufer-3"))
-                        WelraNo.Tresore.TresorVerwaltung.HauptpasswortAendern(f.Pfad, t, neu);
-                    CodeSchloss.Uhr = () => Anfang.AddSeconds(60);
-                    Assert.Equal(CodeErgebnis.Veraltet, f.Auf(() => f.Fenster.EntsperrenMitCode(totp.Code(Anfang.AddSeconds(60)))));
-                    Assert.Contains("auf einem anderen Gerät geändert", f.Meldung);
-                    Assert.Equal(WegZustand.NichtEingerichtet, Schnellentsperren.Zustand(EntsperrWeg.Code, out _));
-                }
-                finally
-                {
-                    CodeSchloss.Uhr = () => DateTime.UtcNow;
-                }
-            }
+                using (var k = SchnellFenster.Schluessel())
+                using (var t = WelraNo.Tresore.TresorDatei.Oeffnen(f.Pfad, k.KlarBytes()))
+                using (var neu = GeschuetzterWert.AusText("Anders-Ufer-3"))
+                    WelraNo.Tresore.TresorVerwaltung.HauptpasswortAendern(f.Pfad, t, neu);
+                CodeSchloss.Uhr = () => Anfang.AddSeconds(60);
+                Assert.Equal(CodeErgebnis.Veraltet, f.Auf(() => f.Fenster.EntsperrenMitCode(totp.Code(Anfang.AddSeconds(60)))));
+                Assert.Contains("auf einem anderen Gerät geändert", f.Meldung);
+                Assert.Equal(WegZustand.NichtEingerichtet, Schnellentsperren.Zustand(EntsperrWeg.Code, out _));
+            });
         }
     }
 }
