@@ -1,16 +1,11 @@
 using System;
-using System.IO;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text;
-using System.Threading;
-using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WelraNo.App;
 using WelraNo.Browser;
-using WelraNo.Sicherheit;
-using WelraNo.Tresore;
 using Xunit;
 
 namespace WelraNo.Tests.App
