@@ -347,7 +347,9 @@ namespace WelraNo.Tests.App
                 d = l.Offen<EintragDialog>();
                 TresorLauf.Los(d, () => d.TotpEntfernenFuerTest.PerformClick());
                 Assert.StartsWith("Den Einmalcode (TOTP) aus diesem Eintrag entfernen?", l.Antworten("Ja"));
-                TresorLauf.Auf(d, () => { Assert.Equal("wird beim Speichern entfernt", d.TotpCodeText); d.AcceptButton.PerformClick(); return 0; });
+                // The answer is taken once the message's modal loop has returned.
+                l.Bis(() => d.TotpCodeText == "wird beim Speichern entfernt");
+                TresorLauf.Auf(d, () => { d.AcceptButton.PerformClick(); return 0; });
                 l.BisGespeichert(t => !t.Eintraege().Single().HatTotpFeld);
             }
         }
