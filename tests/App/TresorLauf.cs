@@ -105,17 +105,32 @@ namespace WelraNo.Tests.App
         }
 
         /// <summary>Starts and unlocks with the master password through the lock screen.</summary>
-        internal TresorLauf Entsperrt()
+        internal TresorLauf Entsperrt(string passwort = Passwort)
         {
             Starten();
-            Entsperren();
+            Entsperren(passwort);
             return this;
         }
 
+        /// <summary>Unlocks through the lock screen; waits until the opened vault stands (its list, menus and bar).</summary>
         internal void Entsperren(string passwort = Passwort)
         {
-            Auf(() => { Feld<TextBox>("_passwortFeld").Text = passwort; Feld<Button>("_entsperren").PerformClick(); });
-            Bis(() => !Fenster.IstGesperrt);
+            var offen = new ManualResetEventSlim();
+            Auf(() =>
+            {
+                Fenster.ZustandGeaendert += (s, e) => offen.Set();
+                Feld<TextBox>("_passwortFeld").Text = passwort;
+                Feld<Button>("_entsperren").PerformClick();
+            });
+            Assert.True(offen.Wait(30000) && !Auf(() => Fenster.IstGesperrt));
+        }
+
+        /// <summary>Ends the program as Datei → Beenden does; waits until its window is gone.</summary>
+        internal void Beenden()
+        {
+            HauptFenster h = Fenster;
+            Auf(() => h.Beenden());
+            Assert.True(SpinWait.SpinUntil(() => Program.Fenster == null, 30000));
         }
 
         /// <summary>Waits until the program has ended.</summary>
@@ -195,22 +210,50 @@ namespace WelraNo.Tests.App
                 .Invoke(verweis, new object[] { new LinkLabelLinkClickedEventArgs(null) });
         }
 
-        /// <summary>Clicks the menu item under the given path of texts.</summary>
+        /// <summary>Clicks the menu item under the given path of texts once it is enabled.</summary>
         internal void Menue(params string[] pfad)
         {
+            Bis(() => Punkt(pfad, false)?.Enabled != false);
             Los(() =>
             {
-                ToolStripItemCollection punkte = Fenster.MainMenuStrip.Items;
-                ToolStripMenuItem punkt = null;
-                foreach (string text in pfad)
-                {
-                    punkt = punkte.OfType<ToolStripMenuItem>().First(p => p.Text.Replace("&", "") == text);
-                    punkt.ShowDropDown();
-                    punkte = punkt.DropDownItems;
-                }
+                ToolStripMenuItem punkt = Punkt(pfad, true);
                 punkt.Owner.Hide();
                 punkt.PerformClick();
             });
+        }
+
+        /// <summary>The item under the path; null while it stands in a submenu that fills itself on opening.</summary>
+        private ToolStripMenuItem Punkt(string[] pfad, bool zeigen)
+        {
+            ToolStripItemCollection punkte = Fenster.MainMenuStrip.Items;
+            ToolStripMenuItem punkt = null;
+            foreach (string text in pfad)
+            {
+                punkt = punkte.OfType<ToolStripMenuItem>().FirstOrDefault(p => p.Text.Replace("&", "") == text);
+                if (punkt == null) return null;
+                if (zeigen) punkt.ShowDropDown();
+                punkte = punkt.DropDownItems;
+            }
+            return punkt;
+        }
+
+        /// <summary>Clicks the button without waiting for what it opens.</summary>
+        internal void Klick(Form f, string knopf)
+        {
+            f.BeginInvoke(new Action(() => SchnellFenster.Privat<Button>(f, knopf).PerformClick()));
+        }
+
+        /// <summary>Closes the window and waits until the code that opened it has gone on.</summary>
+        internal void Schliessen(Form f)
+        {
+            Auf(() => f.Close());
+            Bis(() => f.IsDisposed);
+        }
+
+        /// <summary>Selects the entries with these titles in the main window's list.</summary>
+        internal void Waehle(params string[] titel)
+        {
+            Auf(() => { foreach (ListViewItem z in Feld<Eintragsliste>("_liste").Items) z.Selected = titel.Contains(z.Text); });
         }
 
         /// <summary>Waits until the UI thread sees the condition.</summary>
@@ -234,12 +277,18 @@ namespace WelraNo.Tests.App
             return form;
         }
 
-        /// <summary>Answers the next message with the button of that text; gives its text.</summary>
+        /// <summary>Answers the next message with the button of that text and waits until it is gone; gives its text.</summary>
         internal string Antworten(string knopf)
         {
-            Offen<Meldung>(m => Knopf(m, knopf).PerformClick());
-            // The filter sees the text, then the title.
-            lock (Meldungen) return Meldungen[Meldungen.Count - 2];
+            string text = null;
+            Meldung m = Offen<Meldung>(f =>
+            {
+                // The filter sees the text, then the title.
+                lock (Meldungen) text = Meldungen[Meldungen.Count - 2];
+                Knopf(f, knopf).PerformClick();
+            });
+            Assert.True(SpinWait.SpinUntil(() => m.IsDisposed || !m.Visible, 30000));
+            return text;
         }
 
         private static string Offene()
