@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using PribeNex;
 using WelraNo.App;
 using WelraNo.Sicherheit;
 using WelraNo.Tresore;
@@ -26,57 +25,6 @@ namespace WelraNo.Tests.App
             Oberflaeche.Starter = Starter;
         }
 
-        /// <summary>Adds entries to the vault file before the start.</summary>
-        internal static void Eintraege(TresorLauf l, Action<Tresor> was)
-        {
-            byte[] schluessel = Schluessel(TresorLauf.Passwort);
-            using (Tresor t = TresorDatei.Oeffnen(l.Pfad, schluessel))
-            {
-                was(t);
-                TresorDatei.Speichern(l.Pfad, t, schluessel);
-            }
-        }
-
-        /// <summary>Clicks the menu item once it is enabled.</summary>
-        internal static void Menue(TresorLauf l, params string[] pfad)
-        {
-            l.Bis(() => Punkt(l, pfad).Enabled);
-            l.Menue(pfad);
-        }
-
-        private static ToolStripMenuItem Punkt(TresorLauf l, params string[] pfad)
-        {
-            ToolStripItemCollection punkte = l.Fenster.MainMenuStrip.Items;
-            ToolStripMenuItem punkt = null;
-            foreach (string text in pfad)
-            {
-                punkt = punkte.OfType<ToolStripMenuItem>().First(p => p.Text.Replace("&", "") == text);
-                punkte = punkt.DropDownItems;
-            }
-            return punkt;
-        }
-
-        /// <summary>Starts and unlocks through the lock screen; waits until the opened vault stands (its list, menus and bar).</summary>
-        internal static TresorLauf Entsperrt(TresorLauf l, string passwort = TresorLauf.Passwort)
-        {
-            var offen = new ManualResetEventSlim();
-            if (l.Fenster == null) l.Starten();
-            l.Auf(() =>
-            {
-                l.Fenster.ZustandGeaendert += (s, e) => offen.Set();
-                l.Feld<TextBox>("_passwortFeld").Text = passwort;
-                l.Feld<Button>("_entsperren").PerformClick();
-            });
-            Assert.True(offen.Wait(30000) && !l.Auf(() => l.Fenster.IstGesperrt));
-            return l;
-        }
-
-        /// <summary>Clicks the button without waiting for what it opens.</summary>
-        internal static void Klick(Form f, string knopf)
-        {
-            f.BeginInvoke(new Action(() => SchnellFenster.Privat<Button>(f, knopf).PerformClick()));
-        }
-
         /// <summary>Sends the breach check's range requests to the server stand-in.</summary>
         internal sealed class Umleitung : DelegatingHandler
         {
@@ -91,32 +39,6 @@ namespace WelraNo.Tests.App
             }
         }
 
-        /// <summary>Answers the open message with the button of that text and waits until it is gone; gives its text.</summary>
-        internal static string Antwort(TresorLauf l, string knopf)
-        {
-            string text = null;
-            Meldung m = l.Offen<Meldung>(f =>
-            {
-                lock (l.Meldungen) text = l.Meldungen[l.Meldungen.Count - 2];
-                TresorLauf.Knopf(f, knopf).PerformClick();
-            });
-            Assert.True(SpinWait.SpinUntil(() => m.IsDisposed || !m.Visible, 30000));
-            return text;
-        }
-
-        /// <summary>Closes the window and waits until the code that opened it has gone on.</summary>
-        internal static void Schliessen(TresorLauf l, Form f)
-        {
-            l.Auf(() => f.Close());
-            l.Bis(() => f.IsDisposed);
-        }
-
-        /// <summary>Selects the entry in the main window's list.</summary>
-        internal static void Waehle(TresorLauf l, string titel)
-        {
-            l.Auf(() => { foreach (ListViewItem z in l.Feld<Eintragsliste>("_liste").Items) z.Selected = ((Eintrag)z.Tag).Titel == titel; });
-        }
-
         private static string Zeit(int tage)
         {
             return Convert.ToBase64String(BitConverter.GetBytes((long)(DateTime.UtcNow.AddDays(tage) - DateTime.MinValue).TotalSeconds));
@@ -127,31 +49,30 @@ namespace WelraNo.Tests.App
         {
             var geoeffnet = new List<string>();
             using (var server = new SchnellServer())
-            using (var l = new TresorLauf())
+            using (var l = new TresorLauf(fuellen: t =>
+            {
+                Anmeldung(t, "Schwach", "a", "abc", "https://schwach.example");
+                Anmeldung(t, "Doppelt A", "a", "Kiefer-Rabe-Mond-93!", "https://a.example");
+                Anmeldung(t, "Doppelt B", "b", "Kiefer-Rabe-Mond-93!", "https://b.example");
+                Anmeldung(t, "Alt", "a", "Ulme-Fuchs-Stern-17?", "https://alt.example").Element.Element("Times").SetElementValue("LastModificationTime", Zeit(-400));
+                Anmeldung(t, "Ohne", "a", "Birke-Dachs-Sonne-55%", "http://ohne.example");
+                Anmeldung(t, "Abgelaufen", "a", "Linde-Otter-Regen-21&", "https://ab.example").SetzeAblauf(DateTime.UtcNow.AddDays(-1));
+                Anmeldung(t, "Bald", "a", "Eiche-Luchs-Wolke-84#", "https://bald.example").SetzeAblauf(DateTime.UtcNow.AddDays(5));
+                Anmeldung(t, "Leck", "a", "qwertz", "");
+            }))
             {
                 DatenleckLauf.HandlerFabrik = () => new Umleitung(server.Adresse);
                 Oberflaeche.Starter = geoeffnet.Add;
-                Eintraege(l, t =>
-                {
-                    Anmeldung(t, "Schwach", "a", "abc", "https://schwach.example");
-                    Anmeldung(t, "Doppelt A", "a", "Kiefer-Rabe-Mond-93!", "https://a.example");
-                    Anmeldung(t, "Doppelt B", "b", "Kiefer-Rabe-Mond-93!", "https://b.example");
-                    Anmeldung(t, "Alt", "a", "Ulme-Fuchs-Stern-17?", "https://alt.example").Element.Element("Times").SetElementValue("LastModificationTime", Zeit(-400));
-                    Anmeldung(t, "Ohne", "a", "Birke-Dachs-Sonne-55%", "http://ohne.example");
-                    Anmeldung(t, "Abgelaufen", "a", "Linde-Otter-Regen-21&", "https://ab.example").SetzeAblauf(DateTime.UtcNow.AddDays(-1));
-                    Anmeldung(t, "Bald", "a", "Eiche-Luchs-Wolke-84#", "https://bald.example").SetzeAblauf(DateTime.UtcNow.AddDays(5));
-                    Anmeldung(t, "Leck", "a", "qwertz", "");
-                });
-                Entsperrt(l);
-                Menue(l, "Extras", "Sicherheitsbericht …");
+                l.Entsperrt();
+                l.Menue("Extras", "Sicherheitsbericht …");
                 var b = l.Offen<SicherheitsberichtFenster>();
                 Func<string> meldung = () => l.Auf(() => b.MeldungText);
                 Func<string, BefundArt, int> zeile = (titel, art) => b.Befunde.FindIndex(x => x.Eintrag.Titel == titel && x.Art == art);
                 Assert.Equal("8 Probleme bei 8 Einträgen. Datenlecks sind noch nicht geprüft.", meldung());
 
                 // J23 for all: with consent, against the stand-in's range route.
-                Klick(b, "_lecks");
-                Assert.Contains("Have I Been Pwned", Antwort(l, "Ja"));
+                l.Klick(b, "_lecks");
+                Assert.Contains("Have I Been Pwned", l.Antworten("Ja"));
                 l.Bis(() => b.MeldungText.StartsWith("8 Passwörter geprüft"));
                 Assert.Equal("8 Passwörter geprüft, 1 in Datenlecks gefunden.", meldung());
                 Assert.Equal(new[] { "Schwach", "Doppelt", "Alt", "KeinHttps", "Abgelaufen", "LaeuftBald", "Datenleck" },
@@ -159,45 +80,45 @@ namespace WelraNo.Tests.App
 
                 // Later, and back to the front.
                 l.Auf(() => b.Waehle(zeile("Alt", BefundArt.Alt)));
-                Klick(b, "_spaeterKnopf");
+                l.Klick(b, "_spaeterKnopf");
                 l.Bis(() => b.Befunde.Last().Eintrag.Titel == "Alt");
                 Assert.EndsWith("|Alt", Assert.Single(Einstellungen.Laden().BerichtSpaeter));
                 Assert.Equal("Alt (später)", l.Auf(() => SchnellFenster.Privat<Eintragsliste>(b, "_liste").Items[8].SubItems[1].Text));
 
                 // https, after the question; the entry is saved.
                 l.Auf(() => b.Waehle(zeile("Ohne", BefundArt.KeinHttps)));
-                Klick(b, "_https");
-                Assert.Contains("Neu: https://ohne.example", Antwort(l, "Ja"));
+                l.Klick(b, "_https");
+                Assert.Contains("Neu: https://ohne.example", l.Antworten("Ja"));
                 l.Bis(() => b.MeldungText.StartsWith("„Ohne“ nutzt jetzt https."));
 
                 // The change page, through the program's opener.
                 l.Auf(() => b.Waehle(zeile("Schwach", BefundArt.Schwach)));
-                Klick(b, "_webseite");
+                l.Klick(b, "_webseite");
                 l.Bis(() => geoeffnet.Count == 1);
                 Assert.Equal("https://schwach.example/.well-known/change-password", geoeffnet[0]);
 
                 // Go to the entry: it opens with the strip.
                 l.Auf(() => b.Waehle(zeile("Abgelaufen", BefundArt.Abgelaufen)));
-                Klick(b, "_zumEintrag");
+                l.Klick(b, "_zumEintrag");
                 l.Offen<EintragDialog>(d => { Assert.StartsWith("Problem: Abgelaufen am", d.StreifenText); d.Close(); });
 
                 // Ignore: the entry leaves the report.
                 l.Auf(() => b.Waehle(zeile("Bald", BefundArt.LaeuftBald)));
-                Klick(b, "_ignorieren");
+                l.Klick(b, "_ignorieren");
                 l.Bis(() => zeile("Bald", BefundArt.LaeuftBald) < 0);
 
                 // Into the bin, after the question.
                 l.Auf(() => b.Waehle(zeile("Doppelt B", BefundArt.Doppelt)));
-                Klick(b, "_papierkorb");
-                Assert.StartsWith("„Doppelt B“ löschen?", Antwort(l, "Ja"));
+                l.Klick(b, "_papierkorb");
+                Assert.StartsWith("„Doppelt B“ löschen?", l.Antworten("Ja"));
                 l.Bis(() => b.MeldungText.StartsWith("„Doppelt B“ liegt im Papierkorb."));
 
                 // Step through: skip the first, end at the second.
-                Klick(b, "_nacheinander");
+                l.Klick(b, "_nacheinander");
                 var erster = l.Offen<EintragDialog>(d => TresorLauf.Knopf(d, "Überspringen").PerformClick());
                 l.Offen<EintragDialog>(d => TresorLauf.Knopf(d, "Beenden").PerformClick(), d => d != erster);
                 l.Bis(() => b.MeldungText.StartsWith("Abarbeiten beendet: 0 von 4 erledigt."));
-                Schliessen(l, b);
+                l.Schliessen(b);
                 using (Tresor t = l.Gespeichert())
                 {
                     Assert.Equal("https://ohne.example", t.Eintraege().Single(e => e.Titel == "Ohne").Webseite);
@@ -211,26 +132,25 @@ namespace WelraNo.Tests.App
         public void J23EinEintragMitZustimmungOderPerEinstellungErlaubt()
         {
             using (var server = new SchnellServer())
-            using (var l = new TresorLauf())
+            using (var l = new TresorLauf(fuellen: t =>
+            {
+                Anmeldung(t, "Leck", "a", "hallo123", "https://leck.example");
+                Anmeldung(t, "Sicher", "a", "Kiefer-Rabe-Mond-93!", "https://sicher.example");
+            }))
             {
                 DatenleckLauf.HandlerFabrik = () => new Umleitung(server.Adresse);
-                Eintraege(l, t =>
-                {
-                    Anmeldung(t, "Leck", "a", "hallo123", "https://leck.example");
-                    Anmeldung(t, "Sicher", "a", "Kiefer-Rabe-Mond-93!", "https://sicher.example");
-                });
-                Entsperrt(l);
+                l.Entsperrt();
                 Func<string> status = () => l.Feld<ToolStripStatusLabel>("_status").Text;
-                Waehle(l, "Leck");
-                Menue(l, "Bearbeiten", "Auf Datenlecks prüfen");
-                Assert.Equal(DatenleckLauf.ZustimmungText, Antwort(l, "Ja"));
+                l.Waehle("Leck");
+                l.Menue("Bearbeiten", "Auf Datenlecks prüfen");
+                Assert.Equal(DatenleckLauf.ZustimmungText, l.Antworten("Ja"));
                 l.Bis(() => status().StartsWith("Achtung"));
                 Assert.Equal("Achtung: Das Passwort von „Leck“ steht in bekannten Datenlecks (54,321 Mal). Bitte ändern.", l.Status);
 
                 // Allowed in the options: no question.
                 Oberflaeche.Einstellungen.DatenleckPruefungErlauben = true;
-                Waehle(l, "Sicher");
-                Menue(l, "Bearbeiten", "Auf Datenlecks prüfen");
+                l.Waehle("Sicher");
+                l.Menue("Bearbeiten", "Auf Datenlecks prüfen");
                 l.Bis(() => status().StartsWith("Das Passwort von „Sicher“"));
                 Assert.EndsWith("ist in bekannten Datenlecks nicht gefunden worden.", l.Status);
             }
@@ -240,7 +160,7 @@ namespace WelraNo.Tests.App
         public void J23OhneZustimmungGehtNichtsHinausUndOhneServerKommtDieMeldung()
         {
             int anfragen = 0;
-            using (var l = new TresorLauf())
+            using (var l = new TresorLauf(fuellen: t => Anmeldung(t, "Leck", "a", "hallo123", "https://leck.example")))
             {
                 // Nothing listens on this port.
                 var frei = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -248,21 +168,20 @@ namespace WelraNo.Tests.App
                 string tot = "http://127.0.0.1:" + ((System.Net.IPEndPoint)frei.LocalEndpoint).Port + "/";
                 frei.Stop();
                 DatenleckLauf.HandlerFabrik = () => { anfragen++; return new Umleitung(tot); };
-                Eintraege(l, t => Anmeldung(t, "Leck", "a", "hallo123", "https://leck.example"));
-                Entsperrt(l);
-                Waehle(l, "Leck");
-                Menue(l, "Bearbeiten", "Auf Datenlecks prüfen");
-                Antwort(l, "Nein");
-                Menue(l, "Extras", "Sicherheitsbericht …");
+                l.Entsperrt();
+                l.Waehle("Leck");
+                l.Menue("Bearbeiten", "Auf Datenlecks prüfen");
+                l.Antworten("Nein");
+                l.Menue("Extras", "Sicherheitsbericht …");
                 var b = l.Offen<SicherheitsberichtFenster>();
-                Klick(b, "_lecks");
-                Antwort(l, "Nein");
+                l.Klick(b, "_lecks");
+                l.Antworten("Nein");
                 Assert.Equal(0, anfragen);
-                Klick(b, "_lecks");
-                Antwort(l, "Ja");
+                l.Klick(b, "_lecks");
+                l.Antworten("Ja");
                 l.Bis(() => b.MeldungText == "Die Prüfung ist fehlgeschlagen: Have I Been Pwned war nicht erreichbar.");
                 Assert.Equal(1, anfragen);
-                Schliessen(l, b);
+                l.Schliessen(b);
             }
         }
     }

@@ -11,10 +11,8 @@ using Microsoft.CSharp;
 using Microsoft.Win32;
 using PribeNex;
 using WelraNo.App;
-using WelraNo.Sicherheit;
 using WelraNo.Tresore;
 using Xunit;
-using static WelraNo.Tests.App.BerichtTests;
 
 namespace WelraNo.Tests.App
 {
@@ -68,14 +66,6 @@ namespace WelraNo.Tests.App
             finally { Directory.Delete(ordner, true); }
         }
 
-        /// <summary>Ends the running program as Datei → Beenden does.</summary>
-        private static void Beenden(TresorLauf l)
-        {
-            HauptFenster h = l.Fenster;
-            l.Auf(() => h.Beenden());
-            Assert.True(SpinWait.SpinUntil(() => Program.Fenster == null, 30000));
-        }
-
         [Fact]
         public void J44J47EinstellungenGeltenNachDemNeustart() { Kind(nameof(J44J47)); }
 
@@ -93,17 +83,15 @@ namespace WelraNo.Tests.App
                 using (RegistryKey befehl = k.CreateSubKey(@"shell\open\command")) befehl.SetValue(null, "\"" + browser + "\" %1");
             }
 
-            using (var l = new TresorLauf())
+            using (var l = new TresorLauf(fuellen: t =>
             {
-                Eintraege(l, t =>
-                {
-                    WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Web", "a", "Kiefer-Rabe-Mond-93!", "https://web.example")
-                        .Element.Element("Times").SetElementValue("LastModificationTime",
-                            Convert.ToBase64String(BitConverter.GetBytes((long)(DateTime.UtcNow.AddDays(-3) - DateTime.MinValue).TotalSeconds)));
-                    WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Bald", "a", "Ulme-Fuchs-Stern-17?", "https://bald.example").SetzeAblauf(DateTime.UtcNow.AddDays(20));
-                });
-                Entsperrt(l);
-                Menue(l, "Extras", "Optionen …");
+                WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Web", "a", "Kiefer-Rabe-Mond-93!", "https://web.example")
+                    .Element.Element("Times").SetElementValue("LastModificationTime",
+                        Convert.ToBase64String(BitConverter.GetBytes((long)(DateTime.UtcNow.AddDays(-3) - DateTime.MinValue).TotalSeconds)));
+                WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Bald", "a", "Ulme-Fuchs-Stern-17?", "https://bald.example").SetzeAblauf(DateTime.UtcNow.AddDays(20));
+            }).Entsperrt())
+            {
+                l.Menue("Extras", "Optionen …");
                 var optionen = l.Offen<EinstellungenDialog>(d =>
                 {
                     SchnellFenster.Privat<NumericUpDown>(d, "_minuten").Value = 7;
@@ -129,11 +117,11 @@ namespace WelraNo.Tests.App
                     Assert.Equal("\"" + Autostart.Programmpfad + "\" --infobereich", lauf.GetValue(Autostart.WertName));
 
                 // A new start reads the file; what the first one left in memory is put back.
-                Beenden(l);
+                l.Beenden();
                 PasswortFeld.BeimOeffnenAnzeigen = false;
                 Bildschirmschutz.Erlauben(false);
                 Oberflaeche.Einstellungen = Einstellungen.Laden();
-                Entsperrt(l);
+                l.Entsperrt();
                 l.Auf(() =>
                 {
                     Assert.Equal(TimeSpan.FromMinutes(7), l.Feld<SperrWaechter>("_sperre").SperreNach);
@@ -147,20 +135,20 @@ namespace WelraNo.Tests.App
                     Assert.Equal("Sicherheitsbericht ist fällig", l.Feld<ToolStripStatusLabel>("_berichtFaellig").Text);
                     Assert.True(DatenleckLauf.Erlaubt(l.Fenster));
                 });
-                Waehle(l, "Web");
-                Menue(l, "Bearbeiten", "Webseite öffnen");
+                l.Waehle("Web");
+                l.Menue("Bearbeiten", "Webseite öffnen");
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(ordner, "geoeffnet.txt")), 30000));
-                Menue(l, "Extras", "Sicherheitsbericht …");
+                l.Menue("Extras", "Sicherheitsbericht …");
                 var bericht = l.Offen<SicherheitsberichtFenster>();
                 Assert.Equal(new[] { "Bald LaeuftBald", "Web Alt" }, l.Auf(() => bericht.Befunde.Select(b => b.Eintrag.Titel + " " + b.Art).ToArray()));
-                Schliessen(l, bericht);
+                l.Schliessen(bericht);
 
                 // Closing keeps it running in the tray while autostart is on; switched off, the
                 // entry goes and the choice is marked.
                 l.Auf(() => l.Fenster.Close());
                 l.Bis(() => !l.Fenster.Visible && Program.Fenster != null);
                 l.Auf(() => l.Fenster.AusInfobereichZeigen());
-                Menue(l, "Extras", "Optionen …");
+                l.Menue("Extras", "Optionen …");
                 var aus = l.Offen<EinstellungenDialog>(d =>
                 {
                     SchnellFenster.Privat<CheckBox>(d, "_autostart").Checked = false;
@@ -169,10 +157,10 @@ namespace WelraNo.Tests.App
                 l.Bis(() => aus.IsDisposed);
                 Assert.False(Autostart.An);
                 Assert.True(Autostart.Abgeschaltet);
-                Beenden(l);
+                l.Beenden();
                 l.Starten(Autostart.Befehl.Split(' ').Skip(1).ToArray());
                 Assert.True(l.Auf(() => l.Fenster.VerborgenGestartet && l.Fenster.IstGesperrt && !l.Fenster.Visible));
-                Beenden(l);
+                l.Beenden();
             }
             Directory.Delete(ordner, true);
         }
@@ -207,7 +195,7 @@ namespace WelraNo.Tests.App
                 Assert.Equal(115, gemerkt.Schriftgroesse);
 
                 // A new process starts light at 100 %: the look is put back without being stored.
-                Beenden(l);
+                l.Beenden();
                 for (int i = 0; i < 10; i++)
                 {
                     Farbschema.Geaendert -= Oberflaeche.DesignMerken;
@@ -218,7 +206,7 @@ namespace WelraNo.Tests.App
                 Oberflaeche.Einstellungen = Einstellungen.Laden();
                 l.Starten();
                 Assert.True(l.Auf(() => Farbschema.Dunkel && Lesehilfe.Prozent == 115 && l.Fenster.BackColor.GetBrightness() < 0.5f));
-                Beenden(l);
+                l.Beenden();
             }
         }
 
@@ -226,38 +214,38 @@ namespace WelraNo.Tests.App
         public void J46HilfeAmAbschnittNutzungsbedingungenUndUeber()
         {
             string hilfe = Path.Combine(Path.GetTempPath(), "WelraNo", "hilfe.html");
-            using (var l = Entsperrt(new TresorLauf()))
+            using (var l = new TresorLauf().Entsperrt())
             {
-                Menue(l, "Hilfe", "Hilfe");
+                l.Menue("Hilfe", "Hilfe");
                 Assert.Equal(hilfe, Geoeffnet(1));
                 Assert.DoesNotContain("location.replace", File.ReadAllText(hilfe));
                 Assert.Contains("<html lang=\"de\" class=\"hell\">", File.ReadAllText(hilfe));
 
                 // F1 in a dialog opens the page at the dialog's section.
-                Menue(l, "Extras", "Optionen …");
+                l.Menue("Extras", "Optionen …");
                 var d = l.Offen<EinstellungenDialog>(f => typeof(Dialog).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                     .Invoke(f, new object[] { new Message(), Keys.F1 }));
                 Assert.Equal(hilfe, Geoeffnet(2));
                 Assert.Contains("<script>location.replace('#einstellungen');</script>", File.ReadAllText(hilfe));
-                Schliessen(l, d);
+                l.Schliessen(d);
 
                 // No LICENSE.txt lies beside the program here: the homepage.
-                Menue(l, "Hilfe", "Nutzungsbedingungen");
+                l.Menue("Hilfe", "Nutzungsbedingungen");
                 Assert.Equal(Oberflaeche.HomepageUrl, Geoeffnet(3));
 
-                Menue(l, "Hilfe", "Über WelraNo");
+                l.Menue("Hilfe", "Über WelraNo");
                 var ueber = l.Offen<UeberDialog>(f =>
                 {
                     Assert.Contains(TresorLauf.Alle(f), c => c.Text == "Version " + Oberflaeche.Version);
                     TresorLauf.Verweis(f, "www.werkzeugseite.example");
                 });
                 Assert.Equal("https://www.werkzeugseite.example", Geoeffnet(4));
-                Schliessen(l, ueber);
+                l.Schliessen(ueber);
 
                 // Without an opener on this machine: the message about default apps.
                 Oberflaeche.Starter = Starter;
-                Menue(l, "Hilfe", "Hilfe");
-                Assert.StartsWith("Die Hilfe ließ sich nicht öffnen.", Antwort(l, "OK"));
+                l.Menue("Hilfe", "Hilfe");
+                Assert.StartsWith("Die Hilfe ließ sich nicht öffnen.", l.Antworten("OK"));
             }
         }
 
@@ -311,22 +299,22 @@ namespace WelraNo.Tests.App
         public void J49OrdnerDerBrowserErweiterungUeberDenOeffner()
         {
             string ordner = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Browser-Erweiterung");
-            using (var l = Entsperrt(new TresorLauf()))
+            using (var l = new TresorLauf().Entsperrt())
             {
-                Menue(l, "Extras", "Browser-Erweiterung …");
+                l.Menue("Extras", "Browser-Erweiterung …");
                 l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text.StartsWith("Der Ordner der Browser-Erweiterung fehlt."));
                 Directory.CreateDirectory(ordner);
                 try
                 {
-                    Menue(l, "Extras", "Browser-Erweiterung …");
+                    l.Menue("Extras", "Browser-Erweiterung …");
                     Assert.Equal(ordner, Geoeffnet(1));
                     l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text.StartsWith("Ordner der Browser-Erweiterung geöffnet."));
 
                     // Without an opener on this machine: the message, and no word of an opened folder.
                     Oberflaeche.Starter = Starter;
                     l.Auf(() => l.Feld<ToolStripStatusLabel>("_status").Text = "");
-                    Menue(l, "Extras", "Browser-Erweiterung …");
-                    Assert.StartsWith("Der Ordner der Browser-Erweiterung ließ sich nicht öffnen.", Antwort(l, "OK"));
+                    l.Menue("Extras", "Browser-Erweiterung …");
+                    Assert.StartsWith("Der Ordner der Browser-Erweiterung ließ sich nicht öffnen.", l.Antworten("OK"));
                     Assert.Equal("", l.Status);
                 }
                 finally { Directory.Delete(ordner); }

@@ -34,14 +34,6 @@ namespace WelraNo.Tests.App
             return l.Auf(() => l.Feld<Eintragsliste>("_liste").Items.Cast<ListViewItem>().Select(z => z.Text).ToArray());
         }
 
-        private static void Waehle(TresorLauf l, params string[] titel)
-        {
-            l.Auf(() =>
-            {
-                foreach (ListViewItem z in l.Feld<Eintragsliste>("_liste").Items) z.Selected = titel.Contains(z.Text);
-            });
-        }
-
         private static string Ablage(TresorLauf l) { return l.Auf(() => Clipboard.GetText()); }
 
         /// <summary>J12: Datei → Neuer Eintrag for each kind; saving without a title is refused.</summary>
@@ -127,7 +119,7 @@ namespace WelraNo.Tests.App
         {
             using (var l = new TresorLauf(fuellen: t => { Anmeldung(t, "A", "a"); Anmeldung(t, "B", "b"); Anmeldung(t, "C", "c"); }).Entsperrt())
             {
-                Waehle(l, "A");
+                l.Waehle("A");
                 l.Menue("Bearbeiten", "Löschen");
                 Assert.Equal("„A“ löschen? Der Eintrag wandert in den Papierkorb des Tresors.", l.Antworten("Ja"));
                 l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text == "„A“ in den Papierkorb gelegt.");
@@ -135,22 +127,22 @@ namespace WelraNo.Tests.App
                 l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text == "„A“ zurückgeholt.");
                 Assert.Equal(new[] { "A", "B", "C" }, Titel(l));
 
-                Waehle(l, "A", "B");
+                l.Waehle("A", "B");
                 l.Menue("Bearbeiten", "Löschen");
                 Assert.StartsWith("2 Einträge löschen?", l.Antworten("Ja"));
                 l.Bis(() => Titel(l).SequenceEqual(new[] { "C" }));
                 l.Menue("Ansicht", "Papierkorb");
                 l.Bis(() => Titel(l).Length == 2);
-                Waehle(l, "A");
+                l.Waehle("A");
                 l.Menue("Bearbeiten", "Wiederherstellen");
                 l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text == "„A“ wiederhergestellt.");
-                Waehle(l, "B");
+                l.Waehle("B");
                 l.Menue("Bearbeiten", "Endgültig löschen …");
                 Assert.StartsWith("„B“ endgültig löschen?", l.Antworten("Ja"));
                 l.BisGespeichert(t => t.AnzahlPapierkorb() == 0 && t.Eintraege().Count() == 2);
 
                 l.Menue("Ansicht", "Alle Einträge");
-                Waehle(l, "C");
+                l.Waehle("C");
                 l.Menue("Bearbeiten", "Löschen");
                 l.Antworten("Ja");
                 l.Bis(() => Titel(l).SequenceEqual(new[] { "A" }));
@@ -265,11 +257,11 @@ namespace WelraNo.Tests.App
             {
                 using (var l = new TresorLauf(fuellen: t => { Anmeldung(t, "Bank", "anna", "bank.example/login"); Anmeldung(t, "Datei", "x", "file:///etc/passwd"); }).Entsperrt())
                 {
-                    Waehle(l, "Bank");
+                    l.Waehle("Bank");
                     l.Menue("Bearbeiten", "Webseite öffnen");
                     l.Bis(() => { lock (geoeffnet) return geoeffnet.Count == 1; });
                     Assert.Equal("https://bank.example/login", geoeffnet[0]);
-                    Waehle(l, "Datei");
+                    l.Waehle("Datei");
                     l.Menue("Bearbeiten", "Webseite öffnen");
                     Assert.Equal("Die Webseite ist keine http- oder https-Adresse und wird nicht geöffnet.", l.Status);
                     Assert.Single(geoeffnet);

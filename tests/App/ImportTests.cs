@@ -1,12 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using WelraNo.App;
 using WelraNo.Tresore;
 using Xunit;
-using static WelraNo.Tests.App.BerichtTests;
 
 namespace WelraNo.Tests.App
 {
@@ -18,7 +16,7 @@ namespace WelraNo.Tests.App
         private static NortonImportDialog Laden(TresorLauf l, string punkt, string datei, string inhalt, out string[] zuordnung, out string gefunden)
         {
             File.WriteAllText(datei, inhalt);
-            Menue(l, "Datei", "Importieren", punkt);
+            l.Menue("Datei", "Importieren", punkt);
             string[] zeilen = null;
             string text = null;
             var d = l.Offen<NortonImportDialog>(f =>
@@ -36,7 +34,7 @@ namespace WelraNo.Tests.App
         [Fact]
         public void J24JedesFormatMitZuordnungUndZahlenDieDateiWeg()
         {
-            using (var l = Entsperrt(new TresorLauf()))
+            using (var l = new TresorLauf().Entsperrt())
             {
                 var faelle = new[]
                 {
@@ -66,8 +64,8 @@ namespace WelraNo.Tests.App
                     var d = Laden(l, fall[0], datei, fall[1], out string[] zuordnung, out string gefunden);
                     Assert.Equal(fall[2], string.Join("|", zuordnung.Take(fall[2].Split('|').Length)));
                     Assert.Equal(fall[3], gefunden);
-                    Klick(d, "_uebernehmen");
-                    string meldung = Antwort(l, "OK");
+                    l.Klick(d, "_uebernehmen");
+                    string meldung = l.Antworten("OK");
                     Assert.StartsWith(fall[4] + " übernommen und gespeichert.", meldung);
                     Assert.Contains("Die CSV-Datei ist gelöscht.", meldung);
                     Assert.False(File.Exists(datei));
@@ -83,7 +81,7 @@ namespace WelraNo.Tests.App
         [Fact]
         public void J24FormatPerHandZuordnungGeaendertDoppelteUebersprungen()
         {
-            using (var l = Entsperrt(new TresorLauf()))
+            using (var l = new TresorLauf().Entsperrt())
             {
                 string datei = Path.Combine(l.Ordner, "x.csv");
                 // Not to be recognised: the dialog asks for the format; a wrong one is named; cancelling keeps the file.
@@ -92,7 +90,7 @@ namespace WelraNo.Tests.App
                 Assert.StartsWith("Das Format der Datei ist nicht zu erkennen. Wähle es oben aus", l.Auf(meldung));
                 l.Auf(() => d.GewaehltesFormat = WelraNo.Import.ImportFormat.ChromeEdge);
                 Assert.Equal("Die Spalten der Datei passen nicht zu Chrome / Edge. Prüfe die Formatwahl.", l.Auf(meldung));
-                Schliessen(l, d);
+                l.Schliessen(d);
                 Assert.True(File.Exists(datei));
 
                 // The notes column left out by hand; the same file a second time: nothing new, the file goes all the same.
@@ -101,8 +99,8 @@ namespace WelraNo.Tests.App
                 {
                     d = Laden(l, "Aus Chrome / Edge …", datei, inhalt, out _, out _);
                     l.Auf(() => SchnellFenster.Privat<DataGridView>(d, "_zuordnung").Rows[4].Cells[2].Value = "nicht übernehmen");
-                    Klick(d, "_uebernehmen");
-                    Assert.StartsWith(mal == 0 ? "1 Eintrag übernommen und gespeichert." : "0 Einträge übernommen und gespeichert, 1 war schon da.", Antwort(l, "OK"));
+                    l.Klick(d, "_uebernehmen");
+                    Assert.StartsWith(mal == 0 ? "1 Eintrag übernommen und gespeichert." : "0 Einträge übernommen und gespeichert, 1 war schon da.", l.Antworten("OK"));
                     Assert.False(File.Exists(datei));
                 }
                 using (Tresor t = l.Gespeichert())
@@ -120,7 +118,7 @@ namespace WelraNo.Tests.App
                 Assert.Equal("Das Hauptpasswort stimmt nicht.", SchnellFenster.Privat<Label>(d, "_meldung").Text);
                 SchnellFenster.Privat<TextBox>(d, "_passwort").Text = TresorLauf.Passwort;
             });
-            Klick(l.Offen<HauptpasswortBestaetigenDialog>(), "_weiter");
+            l.Klick(l.Offen<HauptpasswortBestaetigenDialog>(), "_weiter");
         }
 
         /// <summary>Sets the target the file dialog would give and clicks "Speichern unter …"; gives the dialog's message.</summary>
@@ -137,14 +135,12 @@ namespace WelraNo.Tests.App
         [Fact]
         public void J25J26CsvExportUndKdbxKopieMitAnderemHauptpasswortDieSichWiederOeffnet()
         {
-            using (var l = new TresorLauf())
+            using (var l = new TresorLauf(fuellen: t => WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Mail", "anna", "Pw-2", "https://mail.example")).Entsperrt())
             {
-                Eintraege(l, t => WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Mail", "anna", "Pw-2", "https://mail.example"));
-                Entsperrt(l);
 
                 // J25: the vault's own name is refused; the CSV holds the entry in the KeePassXC columns.
                 string csv = Path.Combine(l.Ordner, "export.csv");
-                Menue(l, "Datei", "Exportieren", "CSV-Datei …");
+                l.Menue("Datei", "Exportieren", "CSV-Datei …");
                 Bestaetigen(l);
                 var export = l.Offen<CsvExportDialog>();
                 Assert.StartsWith("Dieser Ziel-Name ist für Tresordateien reserviert.", Speichern(l, export, l.Pfad));
@@ -157,7 +153,7 @@ namespace WelraNo.Tests.App
 
                 // J26: the copy gets its own master password.
                 string kopie = Path.Combine(l.Ordner, "kopie.kdbx");
-                Menue(l, "Datei", "Exportieren", "KDBX-Kopie speichern unter …");
+                l.Menue("Datei", "Exportieren", "KDBX-Kopie speichern unter …");
                 Bestaetigen(l);
                 var kopieren = l.Offen<KdbxKopieDialog>(d =>
                 {
@@ -172,15 +168,11 @@ namespace WelraNo.Tests.App
                 Assert.Equal("Kopie gespeichert: " + kopie, l.Status);
 
                 // Reopened in the program: the start with the copy's path, unlocked with its password.
-                HauptFenster h = l.Fenster;
-                l.Auf(() => h.Beenden());
-                Assert.True(SpinWait.SpinUntil(() => Program.Fenster == null, 30000));
+                l.Beenden();
                 Oberflaeche.Einstellungen.TresorPfad = kopie;
-                Entsperrt(l, "Tanne-Kiesel-Abend-62");
+                l.Entsperrt("Tanne-Kiesel-Abend-62");
                 Assert.Equal("Mail", l.Auf(() => ((Eintrag)l.Feld<Eintragsliste>("_liste").Items[0].Tag).Titel));
-                h = l.Fenster;
-                l.Auf(() => h.Beenden());
-                Assert.True(SpinWait.SpinUntil(() => Program.Fenster == null, 30000));
+                l.Beenden();
             }
         }
     }
