@@ -140,18 +140,17 @@ namespace WelraNo.Tests.App
             {
                 DatenleckLauf.HandlerFabrik = () => new Umleitung(server.Adresse);
                 l.Entsperrt();
-                Func<string> status = () => l.Feld<ToolStripStatusLabel>("_status").Text;
                 l.Waehle("Leck");
                 l.Menue("Bearbeiten", "Auf Datenlecks prüfen");
                 Assert.Equal(DatenleckLauf.ZustimmungText, l.Antworten("Ja"));
-                l.Bis(() => status().StartsWith("Achtung"));
+                l.Bis(() => l.Status.StartsWith("Achtung"));
                 Assert.Equal("Achtung: Das Passwort von „Leck“ steht in bekannten Datenlecks (54,321 Mal). Bitte ändern.", l.Status);
 
                 // Allowed in the options: no question.
                 Oberflaeche.Einstellungen.DatenleckPruefungErlauben = true;
                 l.Waehle("Sicher");
                 l.Menue("Bearbeiten", "Auf Datenlecks prüfen");
-                l.Bis(() => status().StartsWith("Das Passwort von „Sicher“"));
+                l.Bis(() => l.Status.StartsWith("Das Passwort von „Sicher“"));
                 Assert.EndsWith("ist in bekannten Datenlecks nicht gefunden worden.", l.Status);
             }
         }

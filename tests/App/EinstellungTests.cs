@@ -302,13 +302,13 @@ namespace WelraNo.Tests.App
             using (var l = new TresorLauf().Entsperrt())
             {
                 l.Menue("Extras", "Browser-Erweiterung …");
-                l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text.StartsWith("Der Ordner der Browser-Erweiterung fehlt."));
+                l.Bis(() => l.Status.StartsWith("Der Ordner der Browser-Erweiterung fehlt."));
                 Directory.CreateDirectory(ordner);
                 try
                 {
                     l.Menue("Extras", "Browser-Erweiterung …");
                     Assert.Equal(ordner, Geoeffnet(1));
-                    l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text.StartsWith("Ordner der Browser-Erweiterung geöffnet."));
+                    l.Bis(() => l.Status.StartsWith("Ordner der Browser-Erweiterung geöffnet."));
 
                     // Without an opener on this machine: the message, and no word of an opened folder.
                     Oberflaeche.Starter = Starter;

@@ -122,9 +122,9 @@ namespace WelraNo.Tests.App
                 l.Waehle("A");
                 l.Menue("Bearbeiten", "Löschen");
                 Assert.Equal("„A“ löschen? Der Eintrag wandert in den Papierkorb des Tresors.", l.Antworten("Ja"));
-                l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text == "„A“ in den Papierkorb gelegt.");
+                l.Bis(() => l.Status == "„A“ in den Papierkorb gelegt.");
                 l.Auf(() => l.Feld<ToolStripStatusLabel>("_rueckgaengig").PerformClick());
-                l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text == "„A“ zurückgeholt.");
+                l.Bis(() => l.Status == "„A“ zurückgeholt.");
                 Assert.Equal(new[] { "A", "B", "C" }, Titel(l));
 
                 l.Waehle("A", "B");
@@ -135,7 +135,7 @@ namespace WelraNo.Tests.App
                 l.Bis(() => Titel(l).Length == 2);
                 l.Waehle("A");
                 l.Menue("Bearbeiten", "Wiederherstellen");
-                l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text == "„A“ wiederhergestellt.");
+                l.Bis(() => l.Status == "„A“ wiederhergestellt.");
                 l.Waehle("B");
                 l.Menue("Bearbeiten", "Endgültig löschen …");
                 Assert.StartsWith("„B“ endgültig löschen?", l.Antworten("Ja"));
@@ -149,7 +149,7 @@ namespace WelraNo.Tests.App
                 l.Menue("Ansicht", "Papierkorb");
                 l.Menue("Bearbeiten", "Papierkorb leeren …");
                 Assert.StartsWith("Papierkorb leeren? Ein Eintrag wird endgültig gelöscht.", l.Antworten("Ja"));
-                l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text == "Papierkorb geleert.");
+                l.Bis(() => l.Status == "Papierkorb geleert.");
                 l.BisGespeichert(t => t.AnzahlPapierkorb() == 0 && t.Eintraege().Single().Titel == "A");
             }
         }
@@ -161,7 +161,7 @@ namespace WelraNo.Tests.App
             using (var l = new TresorLauf(fuellen: t => Anmeldung(t, "Bank", "anna")).Entsperrt())
             {
                 l.Menue("Bearbeiten", "Duplizieren");
-                l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text == "„Bank (Kopie)“ angelegt.");
+                l.Bis(() => l.Status == "„Bank (Kopie)“ angelegt.");
                 l.Menue("Bearbeiten", "Als Favorit markieren");
                 l.BisGespeichert(t => t.Eintraege().Any(e => e.Favorit));
                 l.Menue("Ansicht", "Favoriten");

@@ -197,18 +197,6 @@ namespace WelraNo.Tests.App
             zeit.Start();
         }
 
-        /// <summary>Clicks the button with this text, as the user does.</summary>
-        internal static void Klick(Control wurzel, string text)
-        {
-            Button b = Knoepfe(wurzel).First(k => k.Text == text);
-            b.PerformClick();
-        }
-
-        private static System.Collections.Generic.IEnumerable<Button> Knoepfe(Control c)
-        {
-            return c.Controls.Cast<Control>().SelectMany(k => (k is Button b ? new[] { b } : new Button[0]).Concat(Knoepfe(k)));
-        }
-
         private long _schritt;
 
         /// <summary>The authenticator app: the code of a fresh 30-s step each time (the server takes each once).</summary>
@@ -244,7 +232,7 @@ namespace WelraNo.Tests.App
                 string erster = SchnellFenster.Privat<string>(_server, "_mailcode");
                 f.Auf(() => Konto(f.Fenster, async d =>
                 {
-                    Klick(d, "Konto anlegen …");
+                    TresorLauf.Knopf(d, "Konto anlegen …").PerformClick();
                     await d.Registrieren(_server.Adresse, NeueEmail(), "probe", SchnellFenster.Passwort, true);
                     erster = Mailcode(erster);
                     await d.CodeNeuKlick();
@@ -365,7 +353,7 @@ namespace WelraNo.Tests.App
                 z.Code = Code(geheim);
                 await z.BestaetigenKlick();
             });
-            Klick(d, "Zweiter Faktor …");
+            TresorLauf.Knopf(d, "Zweiter Faktor …").PerformClick();
             Assert.True(KontoSpeicher.Laden().ZweiterFaktor);
             return geheim;
         }
@@ -385,7 +373,7 @@ namespace WelraNo.Tests.App
                     geheim = ZweiterFaktorAn(d);
                     await d.DiesesGeraetAbmelden();
                     Assert.Null(KontoSpeicher.Laden());
-                    Klick(d, "Ich habe schon ein Konto");
+                    TresorLauf.Knopf(d, "Ich habe schon ein Konto").PerformClick();
                     await d.Anmelden(_server.Adresse, email, NeuesPasswort, null);
                     Assert.StartsWith("Das ist nicht das Hauptpasswort dieses Tresors.", d.MeldungText);
                     await d.Anmelden(_server.Adresse, email, SchnellFenster.Passwort, null);
@@ -400,7 +388,7 @@ namespace WelraNo.Tests.App
                         z.Code = Code(geheim);
                         await z.BestaetigenKlick();
                     });
-                    Klick(d, "Zweiter Faktor …");
+                    TresorLauf.Knopf(d, "Zweiter Faktor …").PerformClick();
                     return 0;
                 }));
                 Assert.False(KontoSpeicher.Laden().ZweiterFaktor);
@@ -458,7 +446,7 @@ namespace WelraNo.Tests.App
                         meldung = a.MeldungText;
                         a.Close();
                     });
-                    Klick(d, "Ältere Fassung holen …");
+                    TresorLauf.Knopf(d, "Ältere Fassung holen …").PerformClick();
                     return Task.FromResult(0);
                 }));
                 Assert.StartsWith("Das ist dein offener Tresor.", verboten);
@@ -506,12 +494,12 @@ namespace WelraNo.Tests.App
             {
                 string meldung = f.Auf(() => Konto(f.Fenster, async d =>
                 {
-                    Klick(d, "Mehr …");
-                    Klick(d, "Konto löschen …");
+                    TresorLauf.Knopf(d, "Mehr …").PerformClick();
+                    TresorLauf.Knopf(d, "Konto löschen …").PerformClick();
                     await d.KontoLoeschen(SchnellFenster.Passwort, null);
                     Assert.Equal(KontoSeite.Wahl, d.Seite);
                     Assert.Null(KontoSpeicher.Laden());
-                    Klick(d, "Ich habe schon ein Konto");
+                    TresorLauf.Knopf(d, "Ich habe schon ein Konto").PerformClick();
                     await d.Anmelden(_server.Adresse, email, SchnellFenster.Passwort, null);
                     return d.MeldungText;
                 }));

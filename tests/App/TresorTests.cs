@@ -90,8 +90,7 @@ namespace WelraNo.Tests.App
                     Privat<Button>(d, "_oeffnen").PerformClick();
                 });
                 l.Bis(() => !l.Fenster.IstGesperrt);
-                Assert.Equal("Neues Hauptpasswort gespeichert. Dein Notfallblatt bleibt gültig.",
-                    l.Auf(() => l.Feld<ToolStripStatusLabel>("_status").Text));
+                Assert.Equal("Neues Hauptpasswort gespeichert. Dein Notfallblatt bleibt gültig.", l.Status);
                 l.Gespeichert("Neues-Haus-am-See-2030").Dispose();
             }
         }
@@ -220,7 +219,7 @@ namespace WelraNo.Tests.App
                     Neues(Privat<HauptpasswortFelder>(d, "_neu"), "Neues-Haus-am-See-2030");
                     Privat<Button>(d, "_aendern").PerformClick();
                 });
-                l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text.StartsWith("Neues Hauptpasswort"));
+                l.Bis(() => l.Status.StartsWith("Neues Hauptpasswort"));
                 Assert.Equal("Neues Hauptpasswort gilt ab sofort. Dein Notfallblatt bleibt gültig.", l.Status);
                 Assert.Throws<KdbxFehler>(() => l.Gespeichert());
                 l.Menue("Datei", "Sperren");
@@ -245,7 +244,7 @@ namespace WelraNo.Tests.App
                 l.Menue("Datei", "Neues Notfallblatt erstellen …");
                 Assert.StartsWith("Neue 24 Wörter erzeugen?", l.Antworten("Ja"));
                 Drucken(l);
-                l.Bis(() => l.Feld<ToolStripStatusLabel>("_status").Text.StartsWith("Neues Notfallblatt"));
+                l.Bis(() => l.Status.StartsWith("Neues Notfallblatt"));
                 Assert.Equal("Neues Notfallblatt gilt, ist aber noch nicht gedruckt. Drucke es über Datei → Notfallblatt drucken.", l.Status);
                 Assert.NotEqual(vorher, File.ReadAllBytes(l.Pfad + ".notfall"));
                 Assert.Throws<KdbxFehler>(() => TresorVerwaltung.MitNotfallblattOeffnen(l.Pfad, l.Woerter, out _));
