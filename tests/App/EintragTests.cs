@@ -7,6 +7,7 @@ using WelraNo.App;
 using WelraNo.Sicherheit;
 using WelraNo.Tresore;
 using Xunit;
+using static WelraNo.Tests.App.SchnellFenster;
 
 namespace WelraNo.Tests.App
 {
@@ -15,8 +16,6 @@ namespace WelraNo.Tests.App
     public class EintragTests
     {
         private const string Otp = "otpauth://totp/Bank:anna?secret=JBSWY3DPEHPK3PXP";
-
-        private static T Privat<T>(object von, string feld) { return SchnellFenster.Privat<T>(von, feld); }
 
         private static Eintrag Anmeldung(Tresor t, string titel, string benutzer, string webseite = "", string notizen = "")
         {

@@ -8,6 +8,7 @@ using WelraNo.Kdbx;
 using WelraNo.Sicherheit;
 using WelraNo.Tresore;
 using Xunit;
+using static WelraNo.Tests.App.SchnellFenster;
 
 namespace WelraNo.Tests.App
 {
@@ -15,8 +16,6 @@ namespace WelraNo.Tests.App
     [Collection("Programmfenster")]
     public class TresorTests
     {
-        private static T Privat<T>(object von, string feld) { return SchnellFenster.Privat<T>(von, feld); }
-
         private static void Neues(HauptpasswortFelder felder, string passwort)
         {
             Privat<TextBox>(felder, "_neu").Text = passwort;
