@@ -503,7 +503,6 @@ namespace WelraNo.App
                 Protokoll.Fehler("Windows Hello prüfen", ex);
                 v.Grund = "Windows Hello ist auf diesem PC nicht verfügbar.";
             }
-            v.Tpm = WindowsHello.TpmFassung();
             return v;
         }
     }
