@@ -64,7 +64,7 @@ namespace PribeNex
         }
 
         /// <summary>
-        /// A wrong key or damaged data fails the padding check and throws
+        /// A wrong key or damaged data almost always fails the padding check and throws
         /// CryptographicException.
         /// </summary>
         public string Entschluesseln(byte[] daten)

@@ -37,7 +37,7 @@ namespace PribeNex
             this.anzahl = Math.Max(1, anzahl);
         }
 
-        public string Pfad
+        private string Pfad
         {
             get { return Path.Combine(ordner, datei); }
         }

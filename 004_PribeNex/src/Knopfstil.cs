@@ -91,7 +91,7 @@ namespace PribeNex
             // The symbol is drawn into the button's image in the text colour.
             Image alt = stil.Bild;
             stil.Bild = null;
-            if (!string.IsNullOrEmpty(symbol) && Symbole.Gibt(symbol))
+            if (Symbole.Gibt(symbol))
             {
                 int groesse = Lesehilfe.Skaliere(16);
                 Bitmap bild = new Bitmap(groesse, groesse);

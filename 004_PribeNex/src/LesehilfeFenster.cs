@@ -31,7 +31,7 @@ namespace PribeNex
         /// <summary>Ein Maß in Bildpunkten bei 96 dpi und 100 %, umgerechnet für die Stufe und die Anzeige.</summary>
         public static int Mass(Control steuer, int punkte)
         {
-            // All controls share the system DPI here; for example 20 at 115 % and 144 dpi gives 35.
+            // All controls share the system DPI here; for example 20 at 130 % and 144 dpi gives 39.
             return (int)Math.Round(punkte * Lesehilfe.Faktor * Anzeige.Value);
         }
 
