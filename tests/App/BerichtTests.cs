@@ -162,10 +162,7 @@ namespace WelraNo.Tests.App
             using (var l = new TresorLauf(fuellen: t => Anmeldung(t, "Leck", "a", "hallo123", "https://leck.example")))
             {
                 // Nothing listens on this port.
-                var frei = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                frei.Start();
-                string tot = "http://127.0.0.1:" + ((System.Net.IPEndPoint)frei.LocalEndpoint).Port + "/";
-                frei.Stop();
+                string tot = SchnellServer.FreieAdresse();
                 DatenleckLauf.HandlerFabrik = () => { anfragen++; return new Umleitung(tot); };
                 l.Entsperrt();
                 l.Waehle("Leck");

@@ -252,10 +252,7 @@ namespace WelraNo.Tests.App
         [Fact]
         public void J48NeueVersionAusDerVersionsdateiOeffnetNurDieEigeneSeite()
         {
-            var frei = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            frei.Start();
-            string adresse = "http://127.0.0.1:" + ((IPEndPoint)frei.LocalEndpoint).Port + "/";
-            frei.Stop();
+            string adresse = SchnellServer.FreieAdresse();
             string seite = null;
             var server = new HttpListener();
             server.Prefixes.Add(adresse);

@@ -96,10 +96,7 @@ namespace WelraNo.Tests.App
         /// <summary>Runs was while the server cannot be reached.</summary>
         internal static T Offline<T>(Func<T> was)
         {
-            var frei = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            frei.Start();
-            string weg = "http://127.0.0.1:" + ((System.Net.IPEndPoint)frei.LocalEndpoint).Port + "/";
-            frei.Stop();
+            string weg = SchnellServer.FreieAdresse();
             var vorher = HauptFenster.Verbindung;
             HauptFenster.Verbindung = a => new ServerVerbindung(weg);
             try { return was(); }

@@ -118,12 +118,8 @@ namespace WelraNo.Tests.App
 
         public SchnellServer()
         {
-            var frei = new TcpListener(IPAddress.Loopback, 0);
-            frei.Start();
-            int port = ((IPEndPoint)frei.LocalEndpoint).Port;
-            frei.Stop();
-            Adresse = "http://127.0.0.1:" + port + "/";
-            _prozess = Starten("Abgleichserver.exe", "--port " + port);
+            Adresse = FreieAdresse();
+            _prozess = Starten("Abgleichserver.exe", "--port " + new Uri(Adresse).Port);
             var bereit = new ManualResetEventSlim();
             _prozess.OutputDataReceived += (s, e) =>
             {
@@ -134,6 +130,16 @@ namespace WelraNo.Tests.App
             };
             _prozess.BeginOutputReadLine();
             if (!bereit.Wait(TimeSpan.FromSeconds(30))) throw new TimeoutException("Server");
+        }
+
+        /// <summary>An address on 127.0.0.1 where nothing listens now.</summary>
+        internal static string FreieAdresse()
+        {
+            var frei = new TcpListener(IPAddress.Loopback, 0);
+            frei.Start();
+            string adresse = "http://127.0.0.1:" + ((IPEndPoint)frei.LocalEndpoint).Port + "/";
+            frei.Stop();
+            return adresse;
         }
 
         private static string StubsOrdner()
