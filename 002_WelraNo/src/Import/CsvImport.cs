@@ -19,7 +19,7 @@ namespace WelraNo.Import
         /// Arguments alternate column name, target. An odd count throws, a repeated name keeps its
         /// last target, and lookups ignore case.
         /// </summary>
-        private static Dictionary<string, ImportZiel> Tabelle(params object[] paare)
+        internal static Dictionary<string, ImportZiel> Tabelle(params object[] paare)
         {
             var z = new Dictionary<string, ImportZiel>(StringComparer.OrdinalIgnoreCase);
             for (var i = 0; i < paare.Length; i += 2)
@@ -64,7 +64,7 @@ namespace WelraNo.Import
             }
         }
 
-        private static string Rein(string s)
+        internal static string Rein(string s)
         {
             // Strips a leading byte-order mark so the first header cell of a file saved with one
             // still matches its name.

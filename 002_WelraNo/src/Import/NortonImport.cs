@@ -34,7 +34,7 @@ namespace WelraNo.Import
             };
 
         /// <summary>Columns every kind shares.</summary>
-        private static readonly Dictionary<string, ImportZiel> Gemeinsam = Tabelle(
+        private static readonly Dictionary<string, ImportZiel> Gemeinsam = CsvImport.Tabelle(
             "Name", ImportZiel.Titel, "Titel", ImportZiel.Titel, "Title", ImportZiel.Titel,
             "Notizen", ImportZiel.Notizen, "Notiz", ImportZiel.Notizen, "Notes", ImportZiel.Notizen,
             "Ordner", ImportZiel.Gruppe, "Gruppe", ImportZiel.Gruppe, "Folder", ImportZiel.Gruppe,
@@ -43,13 +43,13 @@ namespace WelraNo.Import
             "Geändert", ImportZiel.Geaendert, "Geändert am", ImportZiel.Geaendert,
             "Zuletzt verwendet", ImportZiel.Verwendet);
 
-        private static readonly Dictionary<string, ImportZiel> Anmeldung = Tabelle(
+        private static readonly Dictionary<string, ImportZiel> Anmeldung = CsvImport.Tabelle(
             "URL", ImportZiel.Webseite, "Webseite", ImportZiel.Webseite, "Website", ImportZiel.Webseite,
             "Benutzername", ImportZiel.Benutzer, "Benutzer", ImportZiel.Benutzer, "Username", ImportZiel.Benutzer,
             "Passwort", ImportZiel.Passwort, "Kennwort", ImportZiel.Passwort, "Password", ImportZiel.Passwort,
             "TOTP", ImportZiel.Totp, "Einmalcode", ImportZiel.Totp);
 
-        private static readonly Dictionary<string, ImportZiel> Karte = Tabelle(
+        private static readonly Dictionary<string, ImportZiel> Karte = CsvImport.Tabelle(
             "Karteninhaber", ImportZiel.Karteninhaber, "Name auf der Karte", ImportZiel.Karteninhaber,
             "Kartennummer", ImportZiel.Kartennummer, "Ablaufmonat", ImportZiel.AblaufMonat,
             "Ablaufjahr", ImportZiel.AblaufJahr, "Prüfnummer", ImportZiel.Pruefnummer,
@@ -60,17 +60,9 @@ namespace WelraNo.Import
         private static readonly string[] Geheim =
             { "passw", "kennw", "kartennummer", "card number", "prüfnummer", "sicherheitscode", "cvv", "cvc", "totp", "geheim", "secret" };
 
-        private static Dictionary<string, ImportZiel> Tabelle(params object[] paare)
-        {
-            var z = new Dictionary<string, ImportZiel>(StringComparer.OrdinalIgnoreCase);
-            for (var i = 0; i < paare.Length; i += 2)
-                z[(string) paare[i]] = (ImportZiel) paare[i + 1];
-            return z;
-        }
-
         private static string Rein(string s)
         {
-            return (s ?? string.Empty).Trim().TrimStart('\uFEFF').Trim();
+            return CsvImport.Rein(s).Trim();
         }
 
         /// <summary>
@@ -225,11 +217,11 @@ namespace WelraNo.Import
                         continue;
                     }
 
-                    var gruppe = pfad.Length == 0 ? null : CsvImport.GruppeFuer(tresor, abschnitt.Format, Wert(werte, ImportZiel.Gruppe));
+                    var gruppe = CsvImport.GruppeFuer(tresor, abschnitt.Format, Wert(werte, ImportZiel.Gruppe));
                     var eintrag = tresor.NeuerEintrag(art, gruppe);
                     foreach (var feld in felder)
                     {
-                        if (Geschuetzt(art, feld.Key))
+                        if (eintrag.IstGeschuetzt(feld.Key))
                         {
                             using (var g = GeschuetzterWert.AusText(feld.Value)) eintrag.SetzeGeschuetzt(feld.Key, g);
                         }
@@ -293,11 +285,6 @@ namespace WelraNo.Import
                     felder["Notes"] = felder.TryGetValue("Notes", out notizen) ? notizen + "\n" + zeile : zeile;
             }
             return felder;
-        }
-
-        private static bool Geschuetzt(EintragsArt art, string schluessel)
-        {
-            return EintragsFelder.Fuer(art).Any(f => f.Schluessel == schluessel && f.Geschuetzt);
         }
 
         /// <summary>Ob der Eintrag in jedem dieser Felder denselben Wert hat.</summary>

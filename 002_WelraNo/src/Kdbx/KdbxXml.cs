@@ -41,12 +41,13 @@ namespace WelraNo.Kdbx
         }
 
         /// <summary>
-        /// Das Value-Element von Meta/CustomData/Item mit diesem Key; mit anlegen wird es bei Bedarf
-        /// erzeugt, sonst ist es null, wenn es fehlt.
+        /// Das Value-Element von CustomData/Item mit diesem Key unter Meta oder einem Eintrag; mit
+        /// anlegen wird es bei Bedarf erzeugt, sonst ist es null, wenn es fehlt. Ein neues
+        /// CustomData steht vor History, wie es das Format vorsieht.
         /// </summary>
-        internal static XElement CustomDataWert(XElement meta, string schluessel, bool anlegen)
+        internal static XElement CustomDataWert(XElement eltern, string schluessel, bool anlegen)
         {
-            var daten = meta.Element("CustomData");
+            var daten = eltern.Element("CustomData");
             var item = daten?.Elements("Item").FirstOrDefault(i => (string)i.Element("Key") == schluessel);
             if (item?.Element("Value") != null || !anlegen)
             {
@@ -56,7 +57,15 @@ namespace WelraNo.Kdbx
             if (daten == null)
             {
                 daten = new XElement("CustomData");
-                meta.Add(daten);
+                var verlauf = eltern.Element("History");
+                if (verlauf != null)
+                {
+                    verlauf.AddBeforeSelf(daten);
+                }
+                else
+                {
+                    eltern.Add(daten);
+                }
             }
 
             if (item == null)
@@ -73,39 +82,13 @@ namespace WelraNo.Kdbx
         /// <summary>Der Wert eines Eintrags unter CustomData; null, wenn er fehlt.</summary>
         internal static string LiesCustomData(XElement eintrag, string schluessel)
         {
-            return (string)eintrag.Element("CustomData")?.Elements("Item")
-                .FirstOrDefault(i => (string)i.Element("Key") == schluessel)?.Element("Value");
+            return (string)CustomDataWert(eintrag, schluessel, false);
         }
 
-        /// <summary>
-        /// Setzt einen Wert unter CustomData des Eintrags. Ein neues CustomData steht vor History,
-        /// wie es das Format vorsieht.
-        /// </summary>
+        /// <summary>Setzt einen Wert unter CustomData des Eintrags.</summary>
         internal static void SetzeCustomData(XElement eintrag, string schluessel, string wert)
         {
-            var daten = eintrag.Element("CustomData");
-            if (daten == null)
-            {
-                daten = new XElement("CustomData");
-                var verlauf = eintrag.Element("History");
-                if (verlauf != null)
-                {
-                    verlauf.AddBeforeSelf(daten);
-                }
-                else
-                {
-                    eintrag.Add(daten);
-                }
-            }
-
-            var item = daten.Elements("Item").FirstOrDefault(i => (string)i.Element("Key") == schluessel);
-            if (item == null)
-            {
-                item = new XElement("Item", new XElement("Key", schluessel));
-                daten.Add(item);
-            }
-
-            SetzeKind(item, "Value", wert);
+            CustomDataWert(eintrag, schluessel, true).Value = wert ?? string.Empty;
         }
 
         /// <summary>

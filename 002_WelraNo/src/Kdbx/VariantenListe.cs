@@ -21,7 +21,7 @@ namespace WelraNo.Kdbx
 
         private const ushort Version = 0x0100;
 
-        // Insertion order is kept, so a list is written back in the order it was read.
+        // Insertion order is kept, so ZuBytes writes the values in the order they were set.
         private readonly List<KeyValuePair<string, Tuple<byte, byte[]>>> _werte =
             new List<KeyValuePair<string, Tuple<byte, byte[]>>>();
 
