@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using WelraNo.Abgleich;
 
@@ -24,12 +23,9 @@ namespace WelraNo.App
         /// <summary>An das angemeldete Windows-Konto gebunden.</summary>
         private static byte[] Entropie()
         {
-            using (WindowsIdentity wer = WindowsIdentity.GetCurrent())
-            {
-                // Changing this prefix makes files written earlier unreadable. They then load as
-                // null, as if no history existed.
-                return Encoding.UTF8.GetBytes("WelraNo.Anmeldeverlauf.v1|" + Kontokennung.Aktuell());
-            }
+            // Changing this prefix makes files written earlier unreadable. They then load as
+            // null, as if no history existed.
+            return Encoding.UTF8.GetBytes("WelraNo.Anmeldeverlauf.v1|" + Kontokennung.Aktuell());
         }
 
         protected override byte[] RohLesen()

@@ -25,7 +25,7 @@ namespace WelraNo.App
         /// A run that has not ended after this long counts as expired; the phone approval itself
         /// gives up after 120 s.
         /// </summary>
-        internal static readonly TimeSpan Hoechstdauer = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan Hoechstdauer = TimeSpan.FromMinutes(5);
 
         private readonly object _sperre = new object();
         private VorgangStand _stand = VorgangStand.Keiner;

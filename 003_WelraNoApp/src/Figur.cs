@@ -24,13 +24,9 @@ namespace WelraNo.App
             BackColor = System.Drawing.Color.Transparent;
         }
 
-        /// <summary>Die zuletzt gezeigte Haltung.</summary>
-        internal Figurpose Pose { get; private set; }
-
         /// <summary>Zeigt den Helfer in der Haltung.</summary>
         internal void Zeigen(Figurpose pose)
         {
-            Pose = pose;
             Visible = true;
             Invalidate();
         }

@@ -87,10 +87,9 @@ namespace WelraNo.App
         {
             get
             {
-                // "Local\" limits the name to the current session. The user SID keeps different
-                // users apart within one.
-                using (WindowsIdentity identität = WindowsIdentity.GetCurrent())
-                    return "Local\\WelraNo.Zeigen." + Kontokennung.Aktuell();
+                // "Local\" limits the name to the current session. The account's SID (its name where
+                // the platform gives none) keeps different users apart within one.
+                return "Local\\WelraNo.Zeigen." + Kontokennung.Aktuell();
             }
         }
 
