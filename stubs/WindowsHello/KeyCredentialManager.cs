@@ -16,26 +16,20 @@ namespace Windows.Security.Credentials
     public enum KeyCredentialStatus
     {
         Success = 0,
-        UnknownError = 1,
         NotFound = 2,
         UserCanceled = 3,
         UserPrefersPassword = 4,
-        CredentialAlreadyExists = 5,
         SecurityDeviceLocked = 6,
     }
 
     public enum KeyCredentialCreationOption
     {
         ReplaceExisting = 0,
-        FailIfExists = 1,
     }
 
     public enum KeyCredentialAttestationStatus
     {
-        Success = 0,
-        UnknownError = 1,
         NotSupported = 2,
-        TemporaryFailure = 3,
     }
 
     public sealed class KeyCredentialRetrievalResult
@@ -123,8 +117,6 @@ namespace Windows.Security.Credentials
             string datei = Datei(name);
             return new Vorgang<KeyCredentialRetrievalResult>(Task.Run(() =>
             {
-                if (option == KeyCredentialCreationOption.FailIfExists && File.Exists(datei))
-                    return new KeyCredentialRetrievalResult(KeyCredentialStatus.CredentialAlreadyExists, null);
                 using (RSA rsa = new RSACryptoServiceProvider(2048))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(datei));
