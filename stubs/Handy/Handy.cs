@@ -1,17 +1,16 @@
 // Stand-in for the phone app that approves an unlock ("Freigabe per Handy"); no phone app is in this
 // repository. It logs in to the server as the account holder with the project's own core classes,
 // lists the open approval requests, checks each pairing's MAC against the vault's composite key z,
-// shows the comparison code and answers with the sealed packet of shared/DESIGN.md ("Phone
-// approval format"), or refuses with --ablehnen.
+// shows the comparison code and answers with the sealed packet that FreigabeKrypto.Oeffnen reads,
+// or refuses with --ablehnen.
 using System;
 using System.Globalization;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Sodium;
 using WelraNo.Abgleich;
 using WelraNo.Freigabe;
+using WelraNo.Kdbx;
 using WelraNo.Sicherheit;
 
 namespace Handy
@@ -111,7 +110,7 @@ namespace Handy
                 f.GueltigBisUtc.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " UTC), Code: " + abgleich);
             // The PC's key must be bound to this vault's z and this e-mail; a pairing made with another
             // master password (or not by the owner) gets no answer.
-            if (!MacPasst(z, f.Salz, f.Oeffentlich, email, f.Mac))
+            if (!KdfParameter.Gleich(FreigabeKrypto.Mac(z, f.Salz, f.Oeffentlich, email), f.Mac))
             {
                 Console.WriteLine("Die Kopplung dieses PCs passt nicht zu diesem Hauptpasswort: abgelehnt.");
                 await freigabe.Ablehnen(f.Anfrage).ConfigureAwait(false);
@@ -135,21 +134,6 @@ namespace Handy
             await freigabe.Antworten(f.Anfrage, paket).ConfigureAwait(false);
             Console.WriteLine("Freigegeben.");
             return 0;
-        }
-
-        // HMAC-SHA256 with key HKDF(z, salt, "WelraNo Freigabe v1") over public key ‖ UTF-8(e-mail).
-        private static bool MacPasst(byte[] z, byte[] salz, byte[] oeffentlich, string email, byte[] mac)
-        {
-            byte[] schluessel = Hkdf.Ableiten(z, salz, Encoding.ASCII.GetBytes("WelraNo Freigabe v1"), 32);
-            byte[] daten = oeffentlich.Concat(Encoding.UTF8.GetBytes(email)).ToArray();
-            byte[] erwartet;
-            using (var hmac = new HMACSHA256(schluessel))
-                erwartet = hmac.ComputeHash(daten);
-            Array.Clear(schluessel, 0, schluessel.Length);
-            int d = erwartet.Length ^ mac.Length;
-            for (int i = 0; i < Math.Min(erwartet.Length, mac.Length); i++)
-                d |= erwartet[i] ^ mac[i];
-            return d == 0;
         }
     }
 }

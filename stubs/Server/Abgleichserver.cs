@@ -1,6 +1,6 @@
 // Stand-in for the sync server, which is not part of this repository. It speaks the API that
 // WelraNo.Abgleich.ServerVerbindung and WelraNo.Freigabe.FreigabeVerbindung call
-// (index.php?route=v1/..., see shared/gaps/sync.md section 2) and answers the breach-check range
+// (index.php?route=v1/...) and answers the breach-check range
 // request GET /range/<5 hex> from datenlecks.txt. It listens on 127.0.0.1 only, keeps its state in
 // memory or in the file named by --daten, and prints the e-mail confirmation code instead of
 // mailing it. The operator lock is set with the standard-input commands "sperren <email>" /
@@ -16,6 +16,7 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using WelraNo.Sicherheit;
 
 namespace Abgleichserver
 {
@@ -361,13 +362,12 @@ namespace Abgleichserver
                 throw new Fehler(409, "email_vergeben", "Für diese E-Mail-Adresse gibt es schon ein Konto.");
             if (k == null)
             {
-                k = new Konto { Email = email, Angelegt = Jetzt() };
+                k = new Konto { Email = email };
                 _z.Konten.Add(k);
             }
             // Registering again before the confirmation sends a new code; the old one is void.
             k.Salz = Convert.ToBase64String(salz);
             k.Pruefwert = Pruefwert(schluessel);
-            k.Fassung = DatenschutzFassung;
             k.MailCode = Zahl(1000000).ToString("D6", CultureInfo.InvariantCulture);
             Console.WriteLine("Bestätigungscode an " + email + ": " + k.MailCode);
             return Leer();
@@ -380,7 +380,7 @@ namespace Abgleichserver
             SchluesselPruefen(k, Bytes(j, "anmeldeschluessel", 32));
             if (!k.Bestaetigt)
             {
-                if (k.MailCode == null || !Gleich(Encoding.UTF8.GetBytes((Text(j, "code", false) ?? string.Empty).Trim()), Encoding.UTF8.GetBytes(k.MailCode)))
+                if (!Gleich((Text(j, "code", false) ?? string.Empty).Trim(), k.MailCode))
                     throw new Fehler(400, "code_falsch", "Der Code aus der E-Mail stimmt nicht.");
                 k.Bestaetigt = true;
                 k.MailCode = null;
@@ -420,9 +420,7 @@ namespace Abgleichserver
                 Id = _z.NaechsteSitzung++,
                 Token = Hex(Zufall(32)),
                 Name = name.Length > 0 ? name : "Unbenanntes Gerät",
-                Angelegt = Jetzt(),
                 Zuletzt = Jetzt(),
-                Ip = a.Ip,
             };
             k.Sitzungen.Add(s);
             Ereignis(k, true, null, name, a.Ip);
@@ -559,7 +557,7 @@ namespace Abgleichserver
                 throw new Fehler(409, "totp_aktiv", "Der zweite Faktor ist schon eingeschaltet.");
             byte[] geheim = Zufall(20);
             k.TotpGeheim = Convert.ToBase64String(geheim);
-            string text = Base32(geheim);
+            string text = Totp.Base32Kodieren(geheim);
             string uri = "otpauth://totp/Abgleich:" + Uri.EscapeDataString(k.Email) + "?secret=" + text
                 + "&issuer=Abgleich&algorithm=SHA1&digits=6&period=30";
             return Mit(new JObject { ["geheim"] = text, ["uri"] = uri });
@@ -576,16 +574,8 @@ namespace Abgleichserver
                     throw new Fehler(409, "totp_aktiv", "Der zweite Faktor ist schon eingeschaltet.");
                 if (k.TotpGeheim == null)
                     throw new Fehler(409, "totp_nicht_eingerichtet", "Richte den zweiten Faktor zuerst ein.");
+                CodeGilt(k, code);
                 k.TotpAktiv = true;
-                try
-                {
-                    CodePruefen(k, code);
-                }
-                catch (Fehler)
-                {
-                    k.TotpAktiv = false;
-                    throw;
-                }
             }
             else if (k.TotpAktiv)
             {
@@ -842,7 +832,7 @@ namespace Abgleichserver
         {
             foreach (Konto k in _z.Konten)
             {
-                Sitzung s = a.Token == null ? null : k.Sitzungen.FirstOrDefault(x => Gleich(Encoding.ASCII.GetBytes(x.Token), Encoding.ASCII.GetBytes(a.Token)));
+                Sitzung s = a.Token == null ? null : k.Sitzungen.FirstOrDefault(x => Gleich(x.Token, a.Token));
                 if (s == null)
                     continue;
                 if (sperreZaehlt && k.Gesperrt)
@@ -869,56 +859,27 @@ namespace Abgleichserver
         // and never a step already used.
         private static void CodePruefen(Konto k, string code)
         {
-            if (!k.TotpAktiv)
-                return;
+            if (k.TotpAktiv)
+                CodeGilt(k, code);
+        }
+
+        private static void CodeGilt(Konto k, string code)
+        {
             code = (code ?? string.Empty).Trim();
             if (code.Length == 0)
                 throw new Fehler(401, "totp_noetig", "Gib den Code aus deiner Authenticator-App ein.");
-            byte[] geheim = Convert.FromBase64String(k.TotpGeheim);
-            long jetzt = (long)Math.Floor((Jetzt() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds) / 30;
+            var totp = new Totp(Convert.FromBase64String(k.TotpGeheim));
+            DateTime epoche = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            long jetzt = (long)Math.Floor((Jetzt() - epoche).TotalSeconds) / 30;
             for (long schritt = jetzt - 1; schritt <= jetzt + 1; schritt++)
             {
-                if (schritt > k.TotpSchritt && Gleich(Encoding.ASCII.GetBytes(TotpCode(geheim, schritt)), Encoding.ASCII.GetBytes(code)))
+                if (schritt > k.TotpSchritt && Gleich(totp.Code(epoche.AddSeconds(schritt * 30)), code))
                 {
                     k.TotpSchritt = schritt;
                     return;
                 }
             }
             throw new Fehler(401, "totp_falsch", "Der Code stimmt nicht.");
-        }
-
-        // RFC 6238 with SHA-1, 6 digits.
-        private static string TotpCode(byte[] geheim, long schritt)
-        {
-            byte[] zaehler = BitConverter.GetBytes(schritt);
-            if (BitConverter.IsLittleEndian)
-                Array.Reverse(zaehler);
-            byte[] h;
-            using (var hmac = new HMACSHA1(geheim))
-                h = hmac.ComputeHash(zaehler);
-            int o = h[h.Length - 1] & 0x0F;
-            int wert = ((h[o] & 0x7F) << 24) | (h[o + 1] << 16) | (h[o + 2] << 8) | h[o + 3];
-            return (wert % 1000000).ToString("D6", CultureInfo.InvariantCulture);
-        }
-
-        private static string Base32(byte[] daten)
-        {
-            const string zeichen = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
-            var a = new StringBuilder();
-            int puffer = 0, bits = 0;
-            foreach (byte b in daten)
-            {
-                puffer = (puffer << 8) | b;
-                bits += 8;
-                while (bits >= 5)
-                {
-                    a.Append(zeichen[(puffer >> (bits - 5)) & 31]);
-                    bits -= 5;
-                }
-            }
-            if (bits > 0)
-                a.Append(zeichen[(puffer << (5 - bits)) & 31]);
-            return a.ToString();
         }
 
         private void Ereignis(Konto k, bool erfolg, string grund, string name, string ip)
@@ -1092,8 +1053,6 @@ namespace Abgleichserver
         public string Pruefwert;
         public bool Bestaetigt;
         public string MailCode;
-        public string Fassung;
-        public DateTime Angelegt;
         public bool Gesperrt;
         public string TotpGeheim;
         public bool TotpAktiv;
@@ -1122,9 +1081,7 @@ namespace Abgleichserver
         public int Id;
         public string Token;
         public string Name;
-        public DateTime Angelegt;
         public DateTime Zuletzt;
-        public string Ip;
         public string Push;
     }
 

@@ -47,7 +47,7 @@ namespace WelraNo.Freigabe
         /// <summary>
         /// HMAC-SHA256 under HKDF(Z, salt, "WelraNo Freigabe v1") over public key ‖ UTF-8 e-mail.
         /// </summary>
-        private static byte[] Mac(byte[] z, byte[] salz, byte[] oeffentlich, string email)
+        public static byte[] Mac(byte[] z, byte[] salz, byte[] oeffentlich, string email)
         {
             var schluessel = Hkdf.Ableiten(z, salz, Zweck, 32);
             var adresse = Encoding.UTF8.GetBytes(email ?? string.Empty);
