@@ -32,24 +32,15 @@ namespace WelraNo.Tests.App
             }
         }
 
-        /// <summary>The code the server "mailed" last, once it differs from vorher.</summary>
-        private string Mailcode(string vorher)
-        {
-            string code = null;
-            for (int i = 0; i < 100 && (code = SchnellFenster.Privat<string>(_server, "_mailcode")) == vorher; i++)
-                System.Threading.Thread.Sleep(50);
-            return code;
-        }
-
         /// <summary>J27: create the account in the dialog and confirm the mailed code.</summary>
         internal string KontoAnlegen(SchnellFenster f, string email)
         {
-            string vorher = SchnellFenster.Privat<string>(_server, "_mailcode");
+            string vorher = _server._mailcode;
             return f.Auf(() => Konto(f.Fenster, async d =>
             {
                 await d.Registrieren(_server.Adresse, email, "probe", SchnellFenster.Passwort, true);
                 Assert.Equal(KontoSeite.Code, d.Seite);
-                await d.Bestaetigen(Mailcode(vorher));
+                await d.Bestaetigen(_server.Mailcode(vorher));
                 Assert.Equal(KontoSeite.Verbunden, d.Seite);
                 return d.MeldungText;
             }));
@@ -226,14 +217,14 @@ namespace WelraNo.Tests.App
             using (var f = new SchnellFenster())
             {
                 f.MitPasswort();
-                string erster = SchnellFenster.Privat<string>(_server, "_mailcode");
+                string erster = _server._mailcode;
                 f.Auf(() => Konto(f.Fenster, async d =>
                 {
                     TresorLauf.Knopf(d, "Konto anlegen …").PerformClick();
                     await d.Registrieren(_server.Adresse, NeueEmail(), "probe", SchnellFenster.Passwort, true);
-                    erster = Mailcode(erster);
+                    erster = _server.Mailcode(erster);
                     await d.CodeNeuKlick();
-                    string zweiter = Mailcode(erster);
+                    string zweiter = _server.Mailcode(erster);
                     await d.Bestaetigen(erster);
                     Assert.Equal("Der Code aus der E-Mail stimmt nicht.", d.MeldungText);
                     await d.Bestaetigen(zweiter);

@@ -114,7 +114,7 @@ namespace WelraNo.Tests.App
         internal readonly string Adresse;
         internal static readonly string Stubs = StubsOrdner();
         private readonly Process _prozess;
-        private string _mailcode;
+        internal volatile string _mailcode;
 
         public SchnellServer()
         {
@@ -172,12 +172,19 @@ namespace WelraNo.Tests.App
                 schluessel = Anmeldeschluessel.Ableiten(pw, salz, Anmeldeschluessel.Iterationen, Anmeldeschluessel.Speicher);
             using (var v = new ServerVerbindung(Adresse))
             {
+                string vorher = _mailcode;
                 await v.Registrieren(Email, salz, schluessel, "probe", "1");
-                for (int i = 0; _mailcode == null && i < 50; i++) await Task.Delay(100);
-                await v.Bestaetigen(Email, _mailcode, schluessel);
+                await v.Bestaetigen(Email, Mailcode(vorher), schluessel);
                 string token = await v.Anmelden(Email, schluessel, "Test-PC", null);
                 KontoSpeicher.Speichern(new KontoDaten { Server = Adresse, Email = Email, Token = token, Salz = Convert.ToBase64String(salz), TresorPfad = tresor });
             }
+        }
+
+        /// <summary>The code the server "mailed" last, once it differs from vorher (at most 5 s).</summary>
+        internal string Mailcode(string vorher)
+        {
+            SpinWait.SpinUntil(() => _mailcode != vorher, 5000);
+            return _mailcode;
         }
 
         /// <summary>The phone stand-in: answers (or refuses) the open request.</summary>
