@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using WelraNo.App;
 using WelraNo.Sicherheit;
@@ -153,12 +152,7 @@ namespace WelraNo.Tests.App
             Assert.Contains("hello", F("{'art':'zustand'}")["wege"].Select(w => (string)w));
             Assert.Equal("hello", (string)F("{'art':'entsperren','weg':'hello'}")["vorgang"]);
             JObject stand = null;
-            for (int i = 0; i < 100; i++)
-            {
-                stand = F("{'art':'vorgang'}");
-                if ((string)stand["stand"] != "laeuft") break;
-                Thread.Sleep(100);
-            }
+            TresorLauf.Warten(() => (string)(stand = F("{'art':'vorgang'}"))["stand"] != "laeuft", 10000);
             Assert.Equal("fertig", (string)stand["stand"]);
             Assert.True((bool)F("{'art':'zustand'}")["entsperrt"]);
             Assert.True((bool)F("{'art':'vorgang_abbrechen'}")["ok"]);

@@ -5,7 +5,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.CSharp;
 using Microsoft.Win32;
@@ -30,7 +29,7 @@ namespace WelraNo.Tests.App
         /// <summary>Waits until the program's opener was handed the n-th target; gives it.</summary>
         private string Geoeffnet(int n)
         {
-            Assert.True(SpinWait.SpinUntil(() => { lock (_geoeffnet) return _geoeffnet.Count >= n; }, 30000));
+            TresorLauf.Warten(() => { lock (_geoeffnet) return _geoeffnet.Count >= n; });
             lock (_geoeffnet) return _geoeffnet[n - 1];
         }
 
@@ -137,7 +136,7 @@ namespace WelraNo.Tests.App
                 });
                 l.Waehle("Web");
                 l.Menue("Bearbeiten", "Webseite öffnen");
-                Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(ordner, "geoeffnet.txt")), 30000));
+                TresorLauf.Warten(() => File.Exists(Path.Combine(ordner, "geoeffnet.txt")));
                 l.Menue("Extras", "Sicherheitsbericht …");
                 var bericht = l.Offen<SicherheitsberichtFenster>();
                 Assert.Equal(new[] { "Bald LaeuftBald", "Web Alt" }, l.Auf(() => bericht.Befunde.Select(b => b.Eintrag.Titel + " " + b.Art).ToArray()));

@@ -547,7 +547,7 @@ namespace WelraNo.Tests.App
                     });
                     return f.Fenster.EntsperrenMitHauptpasswort(GeschuetzterWert.AusText(SchnellFenster.Passwort), EntsperrWeg.Hauptpasswort);
                 }));
-                for (int i = 0; i < 200 && KontoSpeicher.Laden() != null; i++) System.Threading.Thread.Sleep(50);
+                TresorLauf.Warten(() => KontoSpeicher.Laden() == null, 10000);
                 Assert.Null(KontoSpeicher.Laden());
                 Assert.Equal(EntsperrErgebnis.Offen, f.MitPasswort());
             });
@@ -647,7 +647,7 @@ namespace WelraNo.Tests.App
                     return await f.Fenster.EntsperrenMitHauptpasswort(GeschuetzterWert.AusText(NeuesPasswort), EntsperrWeg.Hauptpasswort);
                 });
                 // The question comes after the sync after the unlock has ended.
-                for (int i = 0; i < 200 && !Status(f).StartsWith("Stand"); i++) System.Threading.Thread.Sleep(50);
+                TresorLauf.Warten(() => Status(f).StartsWith("Stand"), 10000);
                 Assert.Equal("Stand vom Server übernommen. Dein neues Hauptpasswort bleibt.", Status(f));
                 Assert.Contains("Abgeglichen um", Abgleichen(f));
                 Assert.Equal(new[] { "B" }, f.Auf(() => Titel(f.Fenster)));

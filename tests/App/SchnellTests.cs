@@ -28,7 +28,7 @@ namespace WelraNo.Tests.App
                 Assert.Equal(WegZustand.NichtEingerichtet, Schnellentsperren.Zustand(EntsperrWeg.Hello, out _));
                 f.Sperren();
                 Assert.Equal(HelloErgebnis.NichtEingerichtet, f.Auf(() => f.Fenster.EntsperrenMitHello(IntPtr.Zero)));
-                for (int i = 0; i < 50 && Directory.GetFiles(schluessel).Length > 0; i++) System.Threading.Thread.Sleep(100);
+                TresorLauf.Warten(() => Directory.GetFiles(schluessel).Length == 0, 5000);
                 Assert.Empty(Directory.GetFiles(schluessel));
             }
         }

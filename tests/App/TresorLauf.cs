@@ -97,11 +97,11 @@ namespace WelraNo.Tests.App
         /// <summary>Waits until the main window is shown (or hidden in the tray, when started so).</summary>
         internal void FensterDa()
         {
-            Assert.True(SpinWait.SpinUntil(() =>
+            Warten(() =>
             {
                 HauptFenster f = Fenster;
                 return f != null && f.IsHandleCreated && (f.Visible || f.VerborgenGestartet);
-            }, 30000));
+            });
         }
 
         /// <summary>Starts and unlocks with the master password through the lock screen.</summary>
@@ -130,7 +130,7 @@ namespace WelraNo.Tests.App
         {
             HauptFenster h = Fenster;
             Auf(() => h.Beenden());
-            Assert.True(SpinWait.SpinUntil(() => Program.Fenster == null, 30000));
+            Warten(() => Program.Fenster == null);
         }
 
         /// <summary>Waits until the program has ended.</summary>
@@ -257,9 +257,12 @@ namespace WelraNo.Tests.App
         }
 
         /// <summary>Waits until the UI thread sees the condition.</summary>
-        internal void Bis(Func<bool> bedingung)
+        internal void Bis(Func<bool> bedingung) { Warten(() => Auf(bedingung)); }
+
+        /// <summary>Waits until the condition holds, at most ms.</summary>
+        internal static void Warten(Func<bool> bedingung, int ms = 30000)
         {
-            Assert.True(SpinWait.SpinUntil(() => Auf(bedingung), 30000), "Zeit überschritten");
+            Assert.True(SpinWait.SpinUntil(bedingung, ms), "Zeit überschritten");
         }
 
         /// <summary>Waits for a visible window of type T and acts on it on its thread.</summary>
@@ -287,7 +290,7 @@ namespace WelraNo.Tests.App
                 lock (Meldungen) text = Meldungen[Meldungen.Count - 2];
                 Knopf(f, knopf).PerformClick();
             });
-            Assert.True(SpinWait.SpinUntil(() => m.IsDisposed || !m.Visible, 30000));
+            Warten(() => m.IsDisposed || !m.Visible);
             return text;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using WelraNo.App;
 using WelraNo.Kdbx;
@@ -57,8 +56,8 @@ namespace WelraNo.Tests.App
                     Privat<TextBox>(felder, "_wiederholung").Text = Privat<TextBox>(felder, "_neu").Text;
                     Privat<Button>(w, "_weiter").PerformClick();
                 });
-                Assert.True(SpinWait.SpinUntil(() => TresorLauf.Auf(a, () =>
-                    Privat<object>(a, "_aktuell").ToString() == "Notfallblatt" && Privat<Button>(a, "_weiter").Enabled), 60000));
+                TresorLauf.Warten(() => TresorLauf.Auf(a, () =>
+                    Privat<object>(a, "_aktuell").ToString() == "Notfallblatt" && Privat<Button>(a, "_weiter").Enabled), 60000);
                 string woerter = null;
                 TresorLauf.Auf(a, () =>
                 {
