@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using WelraNo.Abgleich;
 using WelraNo.App;
 using WelraNo.Sicherheit;
-using WelraNo.Tresore;
 
 namespace WelraNo.Tests.App
 {
@@ -62,7 +61,7 @@ namespace WelraNo.Tests.App
 
         internal static GeschuetzterWert Schluessel(string passwort = Passwort)
         {
-            using (var pw = GeschuetzterWert.AusText(passwort)) return GeschuetzterWert.AusBytes(ZusammengesetzterSchluessel.AusHauptpasswort(pw));
+            return GeschuetzterWert.AusBytes(WelraNo.Tests.Kern.Hilfen.Schluessel(passwort));
         }
 
         /// <summary>The setup dialog of the options, with the master password typed in.</summary>

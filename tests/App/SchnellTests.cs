@@ -134,8 +134,7 @@ namespace WelraNo.Tests.App
         {
             MitCode((f, totp) =>
             {
-                using (var k = SchnellFenster.Schluessel())
-                using (var t = WelraNo.Tresore.TresorDatei.Oeffnen(f.Pfad, k.KlarBytes()))
+                using (var t = WelraNo.Tresore.TresorDatei.Oeffnen(f.Pfad, WelraNo.Tests.Kern.Hilfen.Schluessel(SchnellFenster.Passwort)))
                 using (var neu = GeschuetzterWert.AusText("Anders-Ufer-3"))
                     WelraNo.Tresore.TresorVerwaltung.HauptpasswortAendern(f.Pfad, t, neu);
                 CodeSchloss.Uhr = () => Anfang.AddSeconds(60);

@@ -312,8 +312,7 @@ namespace WelraNo.Tests.App
         /// <summary>The vault file as saved, opened with the master password.</summary>
         internal Tresor Gespeichert(string passwort = Passwort)
         {
-            using (var pw = GeschuetzterWert.AusText(passwort))
-                return TresorDatei.Oeffnen(Pfad, ZusammengesetzterSchluessel.AusHauptpasswort(pw));
+            return TresorDatei.Oeffnen(Pfad, WelraNo.Tests.Kern.Hilfen.Schluessel(passwort));
         }
 
         /// <summary>Waits until the vault file, as saved, shows what is asked.</summary>
