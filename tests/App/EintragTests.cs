@@ -19,12 +19,8 @@ namespace WelraNo.Tests.App
 
         private static Eintrag Anmeldung(Tresor t, string titel, string benutzer, string webseite = "", string notizen = "")
         {
-            Eintrag e = t.NeuerEintrag(EintragsArt.Anmeldung);
-            e.SetzeFeld("Title", titel);
-            e.SetzeFeld("UserName", benutzer);
-            e.SetzeFeld("URL", webseite);
+            Eintrag e = WelraNo.Tests.Kern.Hilfen.Anmeldung(t, titel, benutzer, "Geheim-" + titel, webseite);
             e.SetzeFeld("Notes", notizen);
-            using (var pw = GeschuetzterWert.AusText("Geheim-" + titel)) e.SetzeGeschuetzt("Password", pw);
             return e;
         }
 
