@@ -188,16 +188,9 @@ namespace PribeNexBeispiel
         static void Mail()
         {
             // mconfig.bin beside the program, written the way SmtpMail reads it, with its own encryption.
-            string konfig = Path.Combine(Anwendung.GetAssemblyDirectoryName(), "mconfig.bin");
             using (var server = new MiniSmtp())
             {
-                byte[] schluessel = AesVerschluesselung.GenerateKey(), iv = AesVerschluesselung.GenerateIV();
-                byte[] kennwort = new AesVerschluesselung(schluessel, iv).Verschluesseln("Geheim-123");
-                using (var w = new BinaryWriter(File.Create(konfig)))
-                {
-                    w.Write("127.0.0.1"); w.Write(server.Port); w.Write(false); w.Write("versand@example.org");
-                    w.Write(kennwort.Length); w.Write(kennwort); w.Write(schluessel.Length); w.Write(schluessel); w.Write(iv.Length); w.Write(iv);
-                }
+                string konfig = Musterdateien.SmtpKonfig(server.Port, "Geheim-123");
                 try
                 {
                     bool geladen = SmtpMail.VersucheLadenDerSmtpKonfiguration(out SmtpMail mail, out string info);

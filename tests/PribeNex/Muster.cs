@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using PribeNex;
 
 namespace WelraNo.Tests.PribeNex
 {
@@ -196,6 +197,24 @@ namespace WelraNo.Tests.PribeNex
             satz(0xFD, teil(b => { b.Write(zelle(0, 0, 0)); b.Write(1); }));
             satz(0x0A, new byte[0]);
             return Verbunddatei(Strom("Workbook", ms.ToArray()));
+        }
+
+        /// <summary>
+        /// mconfig.bin beside the program, written the way SmtpMail reads it, the password encrypted
+        /// with the library's own AesVerschluesselung; schluessel, if given, is stored as the key. Gives its path.
+        /// </summary>
+        internal static string SmtpKonfig(int port, string kennwort, byte[] schluessel = null)
+        {
+            string konfig = Path.Combine(Anwendung.GetAssemblyDirectoryName(), "mconfig.bin");
+            byte[] eigener = AesVerschluesselung.GenerateKey(), iv = AesVerschluesselung.GenerateIV();
+            byte[] geheim = new AesVerschluesselung(eigener, iv).Verschluesseln(kennwort);
+            using (BinaryWriter w = new BinaryWriter(File.Create(konfig)))
+            {
+                w.Write("127.0.0.1"); w.Write(port); w.Write(false); w.Write("versand@example.org");
+                w.Write(geheim.Length); w.Write(geheim);
+                w.Write((schluessel ?? eigener).Length); w.Write(schluessel ?? eigener); w.Write(iv.Length); w.Write(iv);
+            }
+            return konfig;
         }
     }
 

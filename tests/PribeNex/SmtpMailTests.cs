@@ -6,34 +6,19 @@ using Xunit;
 namespace WelraNo.Tests.PribeNex
 {
     /// <summary>
-    /// SmtpMail with its config file beside the program (here the test folder), written the way
-    /// SmtpMail reads it and encrypted with the library's own AesVerschluesselung, sending to a
-    /// minimal SMTP server on 127.0.0.1.
+    /// SmtpMail with its config file beside the program (here the test folder), written by
+    /// Musterdateien.SmtpKonfig, sending to a minimal SMTP server on 127.0.0.1.
     /// </summary>
     public class SmtpMailTests : IDisposable
     {
-        readonly string konfig = Path.Combine(Anwendung.GetAssemblyDirectoryName(), "mconfig.bin");
-
-        void Schreibe(int port, string kennwort, byte[] schluessel = null)
-        {
-            byte[] eigener = AesVerschluesselung.GenerateKey(), iv = AesVerschluesselung.GenerateIV();
-            byte[] geheim = new AesVerschluesselung(eigener, iv).Verschluesseln(kennwort);
-            using (BinaryWriter w = new BinaryWriter(File.Create(konfig)))
-            {
-                w.Write("127.0.0.1"); w.Write(port); w.Write(false); w.Write("versand@example.org");
-                w.Write(geheim.Length); w.Write(geheim);
-                w.Write((schluessel ?? eigener).Length); w.Write(schluessel ?? eigener); w.Write(iv.Length); w.Write(iv);
-            }
-        }
-
-        public void Dispose() { File.Delete(konfig); }
+        public void Dispose() { File.Delete(Path.Combine(Anwendung.GetAssemblyDirectoryName(), "mconfig.bin")); }
 
         [Fact]
         public void MailGehtMitDenAngabenDerKonfigurationsdateiAnDenServer()
         {
             using (MiniSmtp server = new MiniSmtp())
             {
-                Schreibe(server.Port, "Geheim-äß-123");
+                Musterdateien.SmtpKonfig(server.Port, "Geheim-äß-123");
                 SmtpMail mail = SmtpMail.LadeAusKonfigDatei();
                 Assert.True(mail.Send("versand@example.org", "anna@example.org;bob@example.org", "Bericht März", "Der Bericht liegt bei.", out string fehler), fehler);
                 Assert.True(server.Lauf.Wait(5000));
@@ -49,12 +34,12 @@ namespace WelraNo.Tests.PribeNex
         {
             Assert.False(SmtpMail.VersucheLadenDerSmtpKonfiguration(out SmtpMail mail, out string info));
             Assert.Contains("nicht gefunden", info);
-            Schreibe(25, "x", new byte[7]);
+            Musterdateien.SmtpKonfig(25, "x", new byte[7]);
             Assert.False(SmtpMail.VersucheLadenDerSmtpKonfiguration(out mail, out info));
             Assert.Contains("Fehler beim Laden", info);
             using (MiniSmtp server = new MiniSmtp())
             {
-                Schreibe(server.Port, "x");
+                Musterdateien.SmtpKonfig(server.Port, "x");
                 Assert.True(SmtpMail.VersucheLadenDerSmtpKonfiguration(out mail, out info));
                 Assert.False(mail.SendHtml("versand@example.org", "abgelehnt@example.org", "Test", "<p>x</p>", out string fehler));
                 Assert.Contains("MailboxUnavailable", fehler);
