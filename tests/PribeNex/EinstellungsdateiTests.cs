@@ -7,36 +7,34 @@ namespace WelraNo.Tests.PribeNex
 {
     public class EinstellungsdateiTests : IDisposable
     {
-        private readonly string ordner = Path.Combine(Path.GetTempPath(), "pn-" + Guid.NewGuid().ToString("N"));
+        readonly Kern.Ordner ordner = new Kern.Ordner();
 
-        public EinstellungsdateiTests() { Directory.CreateDirectory(ordner); }
-
-        public void Dispose() { Directory.Delete(ordner, true); }
+        public void Dispose() { ordner.Dispose(); }
 
         [Fact]
         public void FehlendeDateiOderFehlenderOrdnerGibtNull()
         {
-            Assert.Null(Einstellungsdatei.Lies(Path.Combine(ordner, "einstellungen.json")));
-            Assert.Null(Einstellungsdatei.Lies(Path.Combine(ordner, "fehlt", "einstellungen.json")));
+            Assert.Null(Einstellungsdatei.Lies(ordner.Datei("einstellungen.json")));
+            Assert.Null(Einstellungsdatei.Lies(Path.Combine(ordner.Pfad, "fehlt", "einstellungen.json")));
         }
 
         [Fact]
         public void SchreibenErsetztDieDateiOhneMarkeUndOhneNebendatei()
         {
-            string pfad = Path.Combine(ordner, "einstellungen.json");
+            string pfad = ordner.Datei("einstellungen.json");
             Einstellungsdatei.Schreibe(pfad, "{\"Dunkel\":false}", Einstellungsdatei.Utf8OhneMarke);
             Einstellungsdatei.Schreibe(pfad, "{\"Dunkel\":true}", Einstellungsdatei.Utf8OhneMarke);
 
             Assert.Equal("{\"Dunkel\":true}", Einstellungsdatei.Lies(pfad));
             Assert.Equal((byte)'{', File.ReadAllBytes(pfad)[0]);
-            Assert.Single(Directory.GetFiles(ordner));
+            Assert.Single(Directory.GetFiles(ordner.Pfad));
             Assert.False(Einstellungsdatei.IstUnvollstaendig(Einstellungsdatei.Lies(pfad) + "\r\n"));
         }
 
         [Fact]
         public void AbgebrochenesSchreibenWirdErkanntUndDieDateiBeiseitegelegt()
         {
-            string pfad = Path.Combine(ordner, "einstellungen.json");
+            string pfad = ordner.Datei("einstellungen.json");
             File.WriteAllText(pfad, "{\"Dunkel\": true,");
 
             Assert.True(Einstellungsdatei.IstUnvollstaendig(Einstellungsdatei.Lies(pfad)));
@@ -45,7 +43,7 @@ namespace WelraNo.Tests.PribeNex
 
             Einstellungsdatei.Beiseitelegen(pfad);
             Assert.Null(Einstellungsdatei.Lies(pfad));
-            Assert.Equal("{\"Dunkel\": true,", File.ReadAllText(Assert.Single(Directory.GetFiles(ordner, "*.defekt"))));
+            Assert.Equal("{\"Dunkel\": true,", File.ReadAllText(Assert.Single(Directory.GetFiles(ordner.Pfad, "*.defekt"))));
         }
     }
 }

@@ -12,15 +12,13 @@ namespace WelraNo.Tests.PribeNex
     /// <summary>Tabellenleser, Textauszug with Word97Leser, Textkodierung and Csv on files they make.</summary>
     public class LeserTests : IDisposable
     {
-        readonly string ordner = Path.Combine(Path.GetTempPath(), "pn-" + Guid.NewGuid().ToString("N"));
+        readonly Kern.Ordner ordner = new Kern.Ordner();
 
-        public LeserTests() { Directory.CreateDirectory(ordner); }
-
-        public void Dispose() { Directory.Delete(ordner, true); }
+        public void Dispose() { ordner.Dispose(); }
 
         string Datei(string name, byte[] inhalt)
         {
-            string pfad = Path.Combine(ordner, name);
+            string pfad = ordner.Datei(name);
             File.WriteAllBytes(pfad, inhalt);
             return pfad;
         }
@@ -39,7 +37,7 @@ namespace WelraNo.Tests.PribeNex
             string html = "<html><head><meta charset=\"windows-1252\"></head><table><tr><th>Konto</th><th colspan=2>Stand</th></tr>"
                 + "<tr><td>Giro &amp;<br>Spar</td><td>1.234,50</td><td>€</td></tr><tr></tr></table></html>";
             Assert.Equal("html", Tabellenleser.Art(Datei("k.htm", Encoding.GetEncoding(1252).GetBytes(html))));
-            Assert.Equal("Konto|Stand| / Giro & Spar|1.234,50|€", Tabelle(Tabellenleser.Lies(Path.Combine(ordner, "k.htm"))));
+            Assert.Equal("Konto|Stand| / Giro & Spar|1.234,50|€", Tabelle(Tabellenleser.Lies(ordner.Datei("k.htm"))));
         }
 
         [Fact]
@@ -63,7 +61,7 @@ namespace WelraNo.Tests.PribeNex
                 Textauszug.Lies(Datei("brief.doc", Musterdateien.Word97("Sehr geehrte Frau Müller,\rSeite \u0013 PAGE \u00141\u0015\r", "Zahlbar in € — danke.\r"))));
             Assert.Equal("Titel | Benutzer\nBank, privat | anna", Textauszug.Lies(Datei("liste.csv", Encoding.UTF8.GetBytes("Titel;Benutzer\r\n\"Bank, privat\" ; anna\r\n"))));
             Assert.Equal("Name\tGrüße\n-12.5\t1993-07-14\n4.07\t-3\tKöln\nSumme", Textauszug.Lies(Datei("k.xls", Musterdateien.Xls())));
-            Assert.False(Textauszug.Kann(Path.Combine(ordner, "bild.png")));
+            Assert.False(Textauszug.Kann(ordner.Datei("bild.png")));
             Assert.Throws<NotSupportedException>(() => Textauszug.Lies(Datei("bild.png", new byte[] { 1 })));
             Assert.Contains(".doc", Textauszug.Endungen);
         }
@@ -97,7 +95,7 @@ namespace WelraNo.Tests.PribeNex
             kaputt[Enumerable.Range(0, kaputt.Length).First(i => kaputt[i] == 0xEC && kaputt[i + 1] == 0xA5) + 154 + 33 * 8 + 5] = 0x10;
             Assert.Contains("beschädigt", grund(kaputt));
             Assert.Contains("fehlt der Text", grund(Musterdateien.Verbunddatei(new KeyValuePair<string, byte[]>("Daten", new byte[1]))));
-            Assert.Throws<NotSupportedException>(() => new Word97Leser().Lies(Path.Combine(ordner, "d.doc"), CancellationToken.None));
+            Assert.Throws<NotSupportedException>(() => new Word97Leser().Lies(ordner.Datei("d.doc"), CancellationToken.None));
         }
 
         [Fact]

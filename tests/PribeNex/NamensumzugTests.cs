@@ -11,17 +11,15 @@ namespace WelraNo.Tests.PribeNex
 {
     public class NamensumzugTests : IDisposable
     {
-        readonly string ordner = Path.Combine(Path.GetTempPath(), "pn-" + Guid.NewGuid().ToString("N"));
+        readonly Kern.Ordner ordner = new Kern.Ordner();
 
-        public NamensumzugTests() { Directory.CreateDirectory(ordner); }
-
-        public void Dispose() { Directory.Delete(ordner, true); }
+        public void Dispose() { ordner.Dispose(); }
 
         [Fact]
         public void OrdnerUndDateiWerdenEinmalKopiertUndDasAlteBleibt()
         {
             List<string> protokoll = new List<string>();
-            string alt = Path.Combine(ordner, "Alt"), neu = Path.Combine(ordner, "Neu");
+            string alt = ordner.Datei("Alt"), neu = ordner.Datei("Neu");
             Directory.CreateDirectory(Path.Combine(alt, "leer"));
             Directory.CreateDirectory(Path.Combine(alt, "Sicherungen", "2024"));
             File.WriteAllText(Path.Combine(alt, "Sicherungen", "2024", "a.kdbx"), "a");
@@ -31,12 +29,12 @@ namespace WelraNo.Tests.PribeNex
             Assert.Equal("a", File.ReadAllText(Path.Combine(neu, "Sicherungen", "2024", "a.kdbx")));
             Assert.True(Directory.Exists(Path.Combine(neu, "leer")) && File.Exists(Path.Combine(alt, "einstellungen.json")));
             Assert.False(Namensumzug.Ordner(alt, neu, protokoll.Add));
-            Assert.False(Namensumzug.Ordner(Path.Combine(ordner, "fehlt"), Path.Combine(ordner, "x"), protokoll.Add));
+            Assert.False(Namensumzug.Ordner(ordner.Datei("fehlt"), ordner.Datei("x"), protokoll.Add));
             Assert.False(Namensumzug.Ordner(alt, "Neu\0", protokoll.Add));
 
             string datei = Path.Combine(alt, "einstellungen.json");
-            Assert.True(Namensumzug.Datei(datei, Path.Combine(ordner, "neu.json"), protokoll.Add));
-            Assert.False(Namensumzug.Datei(datei, Path.Combine(ordner, "neu.json"), protokoll.Add));
+            Assert.True(Namensumzug.Datei(datei, ordner.Datei("neu.json"), protokoll.Add));
+            Assert.False(Namensumzug.Datei(datei, ordner.Datei("neu.json"), protokoll.Add));
             Assert.Equal(3, protokoll.Count);
             Assert.StartsWith("Namensumzug: Ordner " + alt + " nicht kopiert: ", protokoll[1]);
         }
@@ -56,15 +54,15 @@ class K { static void Main() {
   using (var k = Registry.CurrentUser.OpenSubKey(Lauf)) Console.WriteLine(k.GetValue(""Neu"") + "" "" + (k.GetValue(""Alt"") ?? ""weg""));
 }}";
             string bibliothek = typeof(Namensumzug).Assembly.Location;
-            File.Copy(bibliothek, Path.Combine(ordner, Path.GetFileName(bibliothek)));
-            CompilerParameters angaben = new CompilerParameters(new[] { bibliothek }, Path.Combine(ordner, "umzug.exe")) { GenerateExecutable = true };
+            File.Copy(bibliothek, ordner.Datei(Path.GetFileName(bibliothek)));
+            CompilerParameters angaben = new CompilerParameters(new[] { bibliothek }, ordner.Datei("umzug.exe")) { GenerateExecutable = true };
             using (CSharpCodeProvider uebersetzer = new CSharpCodeProvider())
                 Assert.Empty(uebersetzer.CompileAssemblyFromSource(angaben, Programm).Errors);
             ProcessStartInfo start = new ProcessStartInfo("mono", "umzug.exe")
             {
-                WorkingDirectory = ordner, UseShellExecute = false, RedirectStandardOutput = true
+                WorkingDirectory = ordner.Pfad, UseShellExecute = false, RedirectStandardOutput = true
             };
-            start.EnvironmentVariables["HOME"] = Path.Combine(ordner, "home");
+            start.EnvironmentVariables["HOME"] = ordner.Datei("home");
             using (Process lauf = Process.Start(start))
             {
                 string ausgabe = lauf.StandardOutput.ReadToEnd();

@@ -17,11 +17,9 @@ namespace WelraNo.Tests.PribeNex
     /// </summary>
     public class WindowsTeileTests : IDisposable
     {
-        readonly string ordner = Path.Combine(Path.GetTempPath(), "pn-" + Guid.NewGuid().ToString("N"));
+        readonly Kern.Ordner ordner = new Kern.Ordner();
 
-        public WindowsTeileTests() { Directory.CreateDirectory(ordner); }
-
-        public void Dispose() { Directory.Delete(ordner, true); }
+        public void Dispose() { ordner.Dispose(); }
 
         [Fact]
         public void DatenbanksperrePrueftIhreAngabenUndGibtDenVerbindungsfehlerWeiter()
@@ -41,11 +39,11 @@ namespace WelraNo.Tests.PribeNex
         [Fact]
         public void PapierkorbPrueftJedeDateiVorherUndVerschiebtSonstNichts()
         {
-            string fehlt = Path.Combine(ordner, "fehlt.txt"), da = Path.Combine(ordner, "da.txt");
+            string fehlt = ordner.Datei("fehlt.txt"), da = ordner.Datei("da.txt");
             File.WriteAllText(da, "x");
             Assert.False(Papierkorb.Moeglich(fehlt, out string grund));
             Assert.Equal("Die Datei gibt es nicht mehr.", grund);
-            Assert.False(Papierkorb.Moeglich(ordner, out grund));
+            Assert.False(Papierkorb.Moeglich(ordner.Pfad, out grund));
             Assert.Throws<ArgumentNullException>(() => Papierkorb.Verschieben((IEnumerable<string>)null));
             Papierkorb.Verschieben(new[] { "", " " });
             // The missing file stops the whole batch before anything is moved (the move itself needs Windows).
@@ -59,9 +57,9 @@ namespace WelraNo.Tests.PribeNex
         [Fact]
         public void PfadpruefungMisstDenVollenPfad()
         {
-            string lang = Path.Combine(ordner, new string('a', 250));
+            string lang = ordner.Datei(new string('a', 250));
             Assert.True(Pfadpruefung.ZuLang(lang));
-            Assert.False(Pfadpruefung.ZuLang(Path.Combine(ordner, "kurz.txt")));
+            Assert.False(Pfadpruefung.ZuLang(ordner.Datei("kurz.txt")));
             Assert.False(Pfadpruefung.ZuLang(""));
             string text = Pfadpruefung.ZuLangText(lang);
             Assert.Contains("hätte " + Path.GetFullPath(lang).Length + " Zeichen", text);
