@@ -259,10 +259,15 @@ namespace WelraNo.Tests.App
         /// <summary>Waits until the UI thread sees the condition.</summary>
         internal void Bis(Func<bool> bedingung) { Warten(() => Auf(bedingung)); }
 
-        /// <summary>Waits until the condition holds, at most ms.</summary>
+        /// <summary>Waits until the condition holds, at most ms; asks every 20 ms, not in a busy loop.</summary>
         internal static void Warten(Func<bool> bedingung, int ms = 30000)
         {
-            Assert.True(SpinWait.SpinUntil(bedingung, ms), "Zeit überschritten");
+            DateTime ende = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!bedingung())
+            {
+                Assert.True(DateTime.UtcNow < ende, "Zeit überschritten");
+                Thread.Sleep(20);
+            }
         }
 
         /// <summary>Waits for a visible window of type T and acts on it on its thread.</summary>
