@@ -18,10 +18,8 @@ namespace WelraNo.Tests.Bruecke
 
         private static byte[] Rahmen(string text)
         {
-            var inhalt = Encoding.UTF8.GetBytes(text);
             var aus = new MemoryStream();
-            aus.Write(new[] { (byte)inhalt.Length, (byte)(inhalt.Length >> 8), (byte)(inhalt.Length >> 16), (byte)(inhalt.Length >> 24) }, 0, 4);
-            aus.Write(inhalt, 0, inhalt.Length);
+            Nachrichtenrahmen.Schreiben(aus, Encoding.UTF8.GetBytes(text));
             return aus.ToArray();
         }
 
