@@ -128,25 +128,8 @@ namespace WelraNo.App
             {
                 Leeren(klar);
             }
-            string pfad = Pfad();
-            Directory.CreateDirectory(Path.GetDirectoryName(pfad));
-            string neu = pfad + ".neu";
-            try
-            {
-                // Written to a side file and flushed before it replaces the old state.
-                using (var strom = new FileStream(neu, FileMode.Create, FileAccess.Write, FileShare.None))
-                {
-                    strom.Write(geschuetzt, 0, geschuetzt.Length);
-                    strom.Flush(true);
-                }
-                if (File.Exists(pfad)) File.Replace(neu, pfad, null, true);
-                else File.Move(neu, pfad);
-            }
-            catch
-            {
-                try { File.Delete(neu); } catch (Exception) { }
-                throw;
-            }
+            // Written to a side file and flushed before it replaces the old state.
+            TresorDatei.BytesAtomarSchreiben(Pfad(), geschuetzt);
         }
 
         /// <summary>
