@@ -25,12 +25,12 @@ namespace WelraNo.Bruecke
         private const int FehlerDateiFehlt = 2;
 
         /// <summary>
-        /// Every Windows account gets its own pipe name, because it ends in the user's SID.
+        /// Every Windows account gets its own pipe name, because it ends in the account's id (the
+        /// user's SID; where the platform has none, the account name).
         /// </summary>
         internal static string PipeName()
         {
-            // Die Kennung des Windows-Benutzers, nicht der Anmeldename.
-            return "WelraNo.Browser." + WindowsIdentity.GetCurrent().User.Value;
+            return BrowserVerbindung.PipePraefix + Kontokennung.Aktuell();
         }
 
         // Chrome übergibt die Herkunft der Erweiterung als erstes Argument, Firefox die
@@ -345,9 +345,9 @@ namespace WelraNo.Bruecke
                 }
                 using (var identitaet = new WindowsIdentity(token))
                 {
-                    // The comparison uses the account SIDs, so two sessions of the same user
+                    // The comparison uses the account ids, so two sessions of the same user
                     // match.
-                    return identitaet.User != null && identitaet.User.Equals(WindowsIdentity.GetCurrent().User);
+                    return Kontokennung.Von(identitaet) is string kennung && kennung == Kontokennung.Aktuell();
                 }
             }
             catch (Exception ausnahme) when (

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using WelraNo.Abgleich;
+using WelraNo.Browser;
 
 namespace WelraNo.App
 {

@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using Sodium;
 using Windows.Security.Credentials;
 using WelraNo.Abgleich;
+using WelraNo.Browser;
 using WelraNo.Sicherheit;
 using WelraNo.Tresore;
 

@@ -5,6 +5,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Diagnostics;
 using System.ComponentModel;
+using WelraNo.Browser;
 
 namespace WelraNo.App
 {

@@ -1,7 +1,8 @@
 /*
- * Stand-in for the Windows user32 entry points that WelraNo.exe calls through DllImport and
- * that Mono does not provide (there is no user32 on Linux). WelraNo.exe.config maps each entry
- * here with <dllmap>; .NET on Windows ignores that file and calls the real user32.
+ * Stand-in for the Windows user32, kernel32 and advapi32 entry points that WelraNo.exe and
+ * WelraNo-Bruecke.exe call through DllImport and that Mono does not provide (there is no user32 on
+ * Linux). WelraNo.exe.config and WelraNo-Bruecke.exe.config map each entry here with <dllmap>;
+ * .NET on Windows ignores those files and calls the real libraries.
  *
  *   SetWindowDisplayAffinity / GetWindowDisplayAffinity  remember and return the value per window
  *                                                        (nothing can keep a window out of a
@@ -12,12 +13,28 @@
  *   SendMessageW        reaches no Mono control (their windows are not native): handles nothing
  *                       and returns 0
  *
- * Built with gcc by the program's project file: gcc -shared -fPIC -o libwelrano-win32.so win32.c -ldl -lpthread
+ * The bridge's relay (Mono's named pipe is a Unix socket <temp folder>/CoreFxPipe_<name>, and the
+ * pipe handle holds the socket's descriptor):
+ *   WaitNamedPipeW      whether that socket exists; else fails with ERROR_FILE_NOT_FOUND (2)
+ *   GetNamedPipeServerProcessId   the peer's pid (SO_PEERCRED)
+ *   OpenProcess         the pid itself is the handle; fails when the process does not exist
+ *   OpenProcessToken    the uid that owns the process, which is what Mono's WindowsIdentity(IntPtr)
+ *                       reads as a token on Unix
+ *   CloseHandle         nothing is held: reports success
+ *   CreateProcessW      refuses, so the caller falls back to Process.Start
+ *
+ * Built with gcc by the projects' Win32.targets: gcc -shared -fPIC -o libwelrano-win32.so win32.c -ldl -lpthread
  */
+#define _GNU_SOURCE
 #include <dlfcn.h>
+#include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
+#include <sys/socket.h>
+#include <sys/stat.h>
 #include <time.h>
 
 typedef int32_t BOOL;
@@ -107,5 +124,94 @@ BOOL AllowSetForegroundWindow(DWORD prozess)
 intptr_t SendMessageW(void *fenster, int nachricht, intptr_t w, const void *l)
 {
     (void)fenster; (void)nachricht; (void)w; (void)l;
+    return 0;
+}
+
+/* --- the bridge's relay --- */
+
+/* The socket path of the pipe \\.\pipe\<name> (UTF-16): in Mono's temp folder. */
+static int Leitungspfad(const uint16_t *name, char *pfad, size_t groesse)
+{
+    static const char vorne[] = "\\\\.\\pipe\\";
+    const char *temp = getenv("TMPDIR");
+    if (temp == NULL) temp = getenv("TMP");
+    if (temp == NULL) temp = getenv("TEMP");
+    if (temp == NULL) temp = "/tmp";
+    for (size_t i = 0; i < sizeof vorne - 1; i++, name++)
+        if (*name != (uint16_t)vorne[i]) return 0;
+    size_t n = (size_t)snprintf(pfad, groesse, "%s/CoreFxPipe_", temp);
+    if (n + 5 >= groesse) return 0;
+    /* UTF-16 to UTF-8. */
+    for (; *name && n + 5 < groesse; name++) {
+        uint32_t z = *name;
+        if (z >= 0xD800 && z < 0xDC00 && name[1] >= 0xDC00 && name[1] < 0xE000)
+            z = 0x10000 + ((z - 0xD800) << 10) + (*++name - 0xDC00);
+        if (z < 0x80) pfad[n++] = (char)z;
+        else if (z < 0x800) { pfad[n++] = (char)(0xC0 | z >> 6); pfad[n++] = (char)(0x80 | (z & 0x3F)); }
+        else if (z < 0x10000) { pfad[n++] = (char)(0xE0 | z >> 12); pfad[n++] = (char)(0x80 | (z >> 6 & 0x3F)); pfad[n++] = (char)(0x80 | (z & 0x3F)); }
+        else { pfad[n++] = (char)(0xF0 | z >> 18); pfad[n++] = (char)(0x80 | (z >> 12 & 0x3F)); pfad[n++] = (char)(0x80 | (z >> 6 & 0x3F)); pfad[n++] = (char)(0x80 | (z & 0x3F)); }
+    }
+    pfad[n] = 0;
+    return *name == 0;
+}
+
+BOOL WaitNamedPipeW(const uint16_t *name, DWORD wartezeit)
+{
+    (void)wartezeit;
+    char pfad[4096];
+    struct stat st;
+    if (Leitungspfad(name, pfad, sizeof pfad) && stat(pfad, &st) == 0 && S_ISSOCK(st.st_mode)) return 1;
+    errno = 2; /* ERROR_FILE_NOT_FOUND; Mono hands errno to Marshal.GetLastWin32Error */
+    return 0;
+}
+
+BOOL GetNamedPipeServerProcessId(void *pipe, DWORD *prozess)
+{
+    struct ucred wer;
+    socklen_t laenge = sizeof wer;
+    if (getsockopt((int)(intptr_t)pipe, SOL_SOCKET, SO_PEERCRED, &wer, &laenge) != 0) return 0;
+    *prozess = (DWORD)wer.pid;
+    return 1;
+}
+
+/* The owner of /proc/<pid>: the process's uid. */
+static int Besitzer(DWORD prozess, uid_t *uid)
+{
+    char pfad[32];
+    struct stat st;
+    snprintf(pfad, sizeof pfad, "/proc/%u", prozess);
+    if (prozess == 0 || stat(pfad, &st) != 0) return 0;
+    *uid = st.st_uid;
+    return 1;
+}
+
+void *OpenProcess(DWORD zugriff, BOOL erben, DWORD prozess)
+{
+    (void)zugriff; (void)erben;
+    uid_t uid;
+    return Besitzer(prozess, &uid) ? (void *)(intptr_t)prozess : NULL;
+}
+
+BOOL OpenProcessToken(void *prozess, DWORD zugriff, void **token)
+{
+    (void)zugriff;
+    uid_t uid;
+    if (!Besitzer((DWORD)(intptr_t)prozess, &uid)) return 0;
+    *token = (void *)(intptr_t)uid;
+    return 1;
+}
+
+BOOL CloseHandle(void *handle)
+{
+    (void)handle;
+    return 1;
+}
+
+BOOL CreateProcessW(const uint16_t *anwendung, uint16_t *befehlszeile, void *prozessAttribute, void *threadAttribute,
+    BOOL erben, DWORD flags, void *umgebung, const uint16_t *ordner, void *start, void *info)
+{
+    (void)anwendung; (void)befehlszeile; (void)prozessAttribute; (void)threadAttribute; (void)erben;
+    (void)flags; (void)umgebung; (void)ordner; (void)start; (void)info;
+    errno = 38; /* ENOSYS */
     return 0;
 }

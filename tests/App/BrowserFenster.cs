@@ -17,7 +17,7 @@ namespace WelraNo.Tests.App
     /// <summary>
     /// The running program as the bridge meets it: a main window started hidden in the tray
     /// (as with --infobereich) by <see cref="TresorLauf"/>, locked, over a vault with one login, with
-    /// a fresh settings folder, its channel on a name of its own. Frage does what the bridge does.
+    /// a fresh settings folder, its channel on the bridge's name. Frage does what the bridge does.
     /// </summary>
     public sealed class BrowserFenster : IDisposable
     {
@@ -34,8 +34,10 @@ namespace WelraNo.Tests.App
         public BrowserFenster()
         {
             HauptFenster.BrowserUhr = () => DateTime.UtcNow + Versatz;
-            _lauf = new TresorLauf(fuellen: t => Kennung = WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Bank", "anna", "geheim!", "https://bank.example").Kennung)
-                .Starten("--infobereich");
+            _lauf = new TresorLauf(fuellen: t => Kennung = WelraNo.Tests.Kern.Hilfen.Anmeldung(t, "Bank", "anna", "geheim!", "https://bank.example").Kennung);
+            // The bridge's own name for this account, so that the bridge process reaches the channel too.
+            HauptFenster.KanalName = WelraNo.Bruecke.Weiterleitung.PipeName();
+            _lauf.Starten("--infobereich");
         }
 
         /// <summary>One request as the bridge relays it: the origin stamped, one frame each way.</summary>

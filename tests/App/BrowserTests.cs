@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using WelraNo.App;
+using WelraNo.Browser;
 using WelraNo.Sicherheit;
 using WelraNo.Tresore;
 using Xunit;
@@ -32,6 +34,27 @@ namespace WelraNo.Tests.App
             Assert.False((bool)_p.Fenster.Invoke(new Func<bool>(() => _p.Fenster.Visible)));
             Assert.True((bool)F("{'art':'oeffnen'}")["ok"]);
             Assert.True((bool)_p.Fenster.Invoke(new Func<bool>(() => _p.Fenster.Visible)));
+        }
+
+        /// <summary>J42: the bridge process, called as a browser calls it, relays one frame to the channel and back.</summary>
+        [Fact]
+        public void BrueckeLeitetWeiter()
+        {
+            JObject Bruecke(string herkunft, string json)
+            {
+                var aus = new MemoryStream();
+                var ein = new MemoryStream();
+                Nachrichtenrahmen.Schreiben(ein, Encoding.UTF8.GetBytes(json));
+                Assert.Equal(0, WelraNo.Tests.Bruecke.RegistrierungTests.Starten(AppDomain.CurrentDomain.BaseDirectory,
+                    Environment.GetEnvironmentVariable("HOME"), herkunft, ein.ToArray(), aus));
+                aus.Position = 0;
+                return JObject.Parse(Encoding.UTF8.GetString(Nachrichtenrahmen.Lesen(aus, Nachrichtenrahmen.AntwortHoechstLaenge)));
+            }
+
+            _p.Sperren();
+            // The origin from the command line is stamped over a forged one in the body.
+            Assert.Equal(F("{'art':'zustand'}").ToString(), Bruecke(BrowserFenster.Erweiterung, "{\"art\":\"zustand\",\"herkunft\":\"x\"}").ToString());
+            Assert.Equal("herkunft", (string)Bruecke("chrome-extension://fremd/", "{\"art\":\"zustand\",\"herkunft\":\"" + BrowserFenster.Erweiterung + "\"}")["fehler"]);
         }
 
         [Fact]

@@ -14,16 +14,19 @@ namespace WelraNo.Tests.Bruecke
     /// </summary>
     public class RegistrierungTests
     {
-        private static int Starten(string ordner, string home, string argumente)
+        /// <summary>The bridge in <paramref name="ordner"/>; <paramref name="eingabe"/> on its standard input, its output into <paramref name="ausgabe"/>.</summary>
+        internal static int Starten(string ordner, string home, string argumente, byte[] eingabe = null, Stream ausgabe = null)
         {
             var exe = Path.Combine(ordner, "WelraNo-Bruecke.exe");
             var mono = Type.GetType("Mono.Runtime") != null;
             var start = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + argumente)
-                { UseShellExecute = false, RedirectStandardOutput = true };
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
             start.EnvironmentVariables["HOME"] = home;
             using (var p = Process.Start(start))
             {
-                p.StandardOutput.ReadToEnd();
+                p.StandardInput.BaseStream.Write(eingabe ?? new byte[0], 0, eingabe?.Length ?? 0);
+                p.StandardInput.Close();
+                p.StandardOutput.BaseStream.CopyTo(ausgabe ?? Stream.Null);
                 p.WaitForExit();
                 return p.ExitCode;
             }

@@ -8,9 +8,8 @@ using Xunit;
 namespace WelraNo.Tests.Bruecke
 {
     /// <summary>
-    /// The relay's parts that run here. The same-account check on the program behind the pipe
-    /// needs Windows (under Mono the pipe server's token has no SID), so the relay runs end to end
-    /// only there.
+    /// The relay's parts before the pipe. The bridge process against the program's channel:
+    /// App.BrowserTests.BrueckeLeitetWeiter.
     /// </summary>
     public class RelaisTests
     {
