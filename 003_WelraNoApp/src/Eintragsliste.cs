@@ -72,7 +72,15 @@ namespace WelraNo.App
 
         protected override void OnDrawColumnHeader(DrawListViewColumnHeaderEventArgs e)
         {
-            e.DrawBackground();
+            // The system's header is light; in the dark scheme it would carry the list's light text.
+            if (Farbschema.Dunkel)
+            {
+                using (SolidBrush grund = new SolidBrush(Farbschema.Farbe(SystemColors.Control)))
+                    e.Graphics.FillRectangle(grund, e.Bounds);
+                using (Pen rand = new Pen(Farbschema.Farbe(SystemColors.ControlDark)))
+                    e.Graphics.DrawRectangle(rand, e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1);
+            }
+            else e.DrawBackground();
             Rectangle flaeche = Rectangle.Inflate(e.Bounds, -4, 0);
             if (e.ColumnIndex == _sortSpalte)
             {
@@ -83,7 +91,7 @@ namespace WelraNo.App
                 Point[] pfeil = _absteigend
                     ? new[] { new Point(mitteX - halb, mitteY - halb / 2), new Point(mitteX + halb, mitteY - halb / 2), new Point(mitteX, mitteY + halb / 2) }
                     : new[] { new Point(mitteX - halb, mitteY + halb / 2), new Point(mitteX + halb, mitteY + halb / 2), new Point(mitteX, mitteY - halb / 2) };
-                using (SolidBrush pinsel = new SolidBrush(SystemColors.GrayText))
+                using (SolidBrush pinsel = new SolidBrush(Farbschema.Farbe(SystemColors.GrayText)))
                     e.Graphics.FillPolygon(pinsel, pfeil);
                 flaeche.Width -= 2 * halb + 6;
             }
