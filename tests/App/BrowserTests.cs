@@ -43,10 +43,8 @@ namespace WelraNo.Tests.App
             JObject Bruecke(string herkunft, string json)
             {
                 var aus = new MemoryStream();
-                var ein = new MemoryStream();
-                Nachrichtenrahmen.Schreiben(ein, Encoding.UTF8.GetBytes(json));
                 Assert.Equal(0, WelraNo.Tests.Bruecke.RegistrierungTests.Starten(AppDomain.CurrentDomain.BaseDirectory,
-                    Environment.GetEnvironmentVariable("HOME"), herkunft, ein.ToArray(), aus));
+                    Environment.GetEnvironmentVariable("HOME"), herkunft, WelraNo.Tests.Bruecke.RelaisTests.Rahmen(json), aus));
                 aus.Position = 0;
                 return JObject.Parse(Encoding.UTF8.GetString(Nachrichtenrahmen.Lesen(aus, Nachrichtenrahmen.AntwortHoechstLaenge)));
             }

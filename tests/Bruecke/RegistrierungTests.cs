@@ -24,7 +24,7 @@ namespace WelraNo.Tests.Bruecke
             start.EnvironmentVariables["HOME"] = home;
             using (var p = Process.Start(start))
             {
-                p.StandardInput.BaseStream.Write(eingabe ?? new byte[0], 0, eingabe?.Length ?? 0);
+                if (eingabe != null) p.StandardInput.BaseStream.Write(eingabe, 0, eingabe.Length);
                 p.StandardInput.Close();
                 p.StandardOutput.BaseStream.CopyTo(ausgabe ?? Stream.Null);
                 p.WaitForExit();

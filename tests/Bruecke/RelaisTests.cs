@@ -15,7 +15,7 @@ namespace WelraNo.Tests.Bruecke
     {
         private const string Chrome = "chrome-extension://" + BrowserVerbindung.EntwicklungKennung + "/";
 
-        private static byte[] Rahmen(string text)
+        internal static byte[] Rahmen(string text)
         {
             var aus = new MemoryStream();
             Nachrichtenrahmen.Schreiben(aus, Encoding.UTF8.GetBytes(text));
