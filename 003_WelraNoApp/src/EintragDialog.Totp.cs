@@ -329,12 +329,13 @@ namespace WelraNo.App
         /// <summary>Kopiert den aktuellen Einmalcode in die Zwischenablage.</summary>
         internal void TotpKopieren()
         {
-            // Without a stored key or without a clipboard nothing is copied and no message is
+            // Without an active key or without a clipboard nothing is copied and no message is
             // shown.
-            if (_totp == null || Ablage == null) { return; }
+            Totp aktiv = _totpEntfernt ? null : (_totpNeu ?? _totp);
+            if (aktiv == null || Ablage == null) { return; }
 
             // The code goes through a GeschuetzterWert that is disposed right after copying.
-            using (GeschuetzterWert code = GeschuetzterWert.AusText(_totp.Code(DateTime.UtcNow)))
+            using (GeschuetzterWert code = GeschuetzterWert.AusText(aktiv.Code(DateTime.UtcNow)))
             {
                 try
                 {

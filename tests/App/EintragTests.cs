@@ -327,6 +327,9 @@ namespace WelraNo.Tests.App
                 });
                 Totp.TryParse("otpauth://totp/Neu?secret=GEZDGNBVGY3TQOJQ", out Totp neu);
                 Assert.Contains(TresorLauf.Auf(d, () => d.TotpCodeText).Substring(0, 7).Replace(" ", ""), codes(neu));
+                // The copy button copies the typed key's code, not the stored one's.
+                TresorLauf.Auf(d, () => { Privat<Button>(d, "_totpKopieren").PerformClick(); return 0; });
+                Assert.Contains(Ablage(l), codes(neu));
                 TresorLauf.Auf(d, () => { d.AcceptButton.PerformClick(); return 0; });
                 l.BisGespeichert(t => t.Eintraege().Single().LiesTotp().GeheimnisBase32 == "GEZDGNBVGY3TQOJQ");
 
