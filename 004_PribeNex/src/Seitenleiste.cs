@@ -653,7 +653,7 @@ namespace PribeNex
             base.OnMouseWheel(e);
             // One wheel notch (Delta 120) scrolls one row height. Turning the wheel forward gives
             // a positive Delta and so lowers the offset.
-            Rolle(-e.Delta / 120 * Zeile);
+            Rolle(-e.Delta * Zeile / 120);
         }
 
         protected override void OnResize(EventArgs e)
