@@ -134,7 +134,8 @@ namespace PribeNex
                 {
                     foreach (string path in files.Split(';'))
                     {
-                        mail.Attachments.Add(new Attachment(path));
+                        if (!string.IsNullOrWhiteSpace(path))
+                            mail.Attachments.Add(new Attachment(path.Trim()));
                     }
                 }
             }

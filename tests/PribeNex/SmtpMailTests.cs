@@ -27,6 +27,10 @@ namespace WelraNo.Tests.PribeNex
                 Assert.Equal(new[] { "<anna@example.org>", "<bob@example.org>" }, server.Empfaenger);
                 Assert.Contains("Der Bericht liegt bei.", server.Daten);
             }
+            // Attachments listed as documented, with a space after the semicolon and one at the end.
+            string anhang = Path.Combine(Anwendung.GetAssemblyDirectoryName(), "mconfig.bin");
+            using (var nachricht = SmtpMail.CreateMailMessage("versand@example.org", "anna@example.org", "", "", "Bericht", "x", false, anhang + "; " + anhang + ";"))
+                Assert.Equal(2, nachricht.Attachments.Count);
         }
 
         [Fact]
