@@ -22,11 +22,14 @@ namespace PribeNex
         {
             byte[] k = Anfang(pfad, 2048);
             // The ZIP signature "PK" is checked before the OLE2 compound-file signature. Anything
-            // else is decoded as UTF-8 and searched for HTML tags.
+            // else is decoded as UTF-16 after its byte-order mark, or else as UTF-8, and searched
+            // for HTML tags.
             if (k.Length >= 2 && k[0] == 0x50 && k[1] == 0x4B) return "xlsx";
             if (k.Length >= 8 && k[0] == 0xD0 && k[1] == 0xCF && k[2] == 0x11 && k[3] == 0xE0)
                 return "xls";
-            string text = Encoding.UTF8.GetString(k).ToLowerInvariant();
+            string text = (k.Length >= 2 && k[0] == 0xFF && k[1] == 0xFE
+                ? Encoding.Unicode.GetString(k, 2, k.Length - 2)
+                : Encoding.UTF8.GetString(k)).ToLowerInvariant();
             if (text.Contains("<table") || text.Contains("<html")) return "html";
             return "";
         }
@@ -499,12 +502,18 @@ namespace PribeNex
                             if (!lesen) break;
                             int formelZeile = BitConverter.ToUInt16(b, daten), formelSpalte = BitConverter.ToUInt16(b, daten + 2);
                             // 0xFFFF in the top bytes of the 8-byte result marks a non-number
-                            // result. The cell is then filled from the next STRING record.
+                            // result. For a text result the cell is then filled from the next
+                            // STRING record.
                             if (BitConverter.ToUInt16(b, daten + 12) == 0xFFFF)
                             {
-                                // Textergebnis folgt in einem STRING-Satz
-                                ausstehendeZeile = formelZeile;
-                                ausstehendeSpalte = formelSpalte;
+                                if (b[daten + 6] == 0)
+                                {
+                                    // Textergebnis folgt in einem STRING-Satz
+                                    ausstehendeZeile = formelZeile;
+                                    ausstehendeSpalte = formelSpalte;
+                                }
+                                else
+                                    Setze(tabelle, formelZeile, formelSpalte, b[daten + 6] == 1 ? (b[daten + 8] != 0 ? "WAHR" : "FALSCH") : string.Empty);
                             }
                             else
                             {

@@ -31,13 +31,16 @@ namespace WelraNo.Tests.PribeNex
             // Named .xls, but the content decides.
             Assert.Equal("Name|Geburtstag|Notiz / Müller|1993-07-14|WAHR / 0.3||Stammkunde",
                 Tabelle(Tabellenleser.Lies(Datei("kunden.xls", Musterdateien.Xlsx()))));
-            // SST continued as UTF-16, RK/MULRK, a negative "date", a formula's text; the second sheet is left out.
-            Assert.Equal("Name|Grüße| / -12.5|1993-07-14| / 4.07|-3|Köln / Summe||",
+            // SST continued as UTF-16, RK/MULRK, a negative "date", a formula's text and one's boolean; the second sheet is left out.
+            Assert.Equal("Name|Grüße| / -12.5|1993-07-14| / 4.07|-3|Köln / Summe|WAHR|",
                 Tabelle(Tabellenleser.Lies(Datei("kunden.bin", Musterdateien.Xls()))));
             string html = "<html><head><meta charset=\"windows-1252\"></head><table><tr><th>Konto</th><th colspan=2>Stand</th></tr>"
                 + "<tr><td>Giro &amp;<br>Spar</td><td>1.234,50</td><td>€</td></tr><tr></tr></table></html>";
             Assert.Equal("html", Tabellenleser.Art(Datei("k.htm", Encoding.GetEncoding(1252).GetBytes(html))));
             Assert.Equal("Konto|Stand| / Giro & Spar|1.234,50|€", Tabelle(Tabellenleser.Lies(ordner.Datei("k.htm"))));
+            // Saved as UTF-16 with its byte-order mark.
+            Assert.Equal("Konto|Stand| / Giro & Spar|1.234,50|€",
+                Tabelle(Tabellenleser.Lies(Datei("k16.htm", Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(html)).ToArray()))));
         }
 
         [Fact]
@@ -60,7 +63,7 @@ namespace WelraNo.Tests.PribeNex
             Assert.Equal("Sehr geehrte Frau Müller,\nSeite 1\nZahlbar in € — danke.",
                 Textauszug.Lies(Datei("brief.doc", Musterdateien.Word97("Sehr geehrte Frau Müller,\rSeite \u0013 PAGE \u00141\u0015\r", "Zahlbar in € — danke.\r"))));
             Assert.Equal("Titel | Benutzer\nBank, privat | anna", Textauszug.Lies(Datei("liste.csv", Encoding.UTF8.GetBytes("Titel;Benutzer\r\n\"Bank, privat\" ; anna\r\n"))));
-            Assert.Equal("Name\tGrüße\n-12.5\t1993-07-14\n4.07\t-3\tKöln\nSumme", Textauszug.Lies(Datei("k.xls", Musterdateien.Xls())));
+            Assert.Equal("Name\tGrüße\n-12.5\t1993-07-14\n4.07\t-3\tKöln\nSumme\tWAHR", Textauszug.Lies(Datei("k.xls", Musterdateien.Xls())));
             Assert.False(Textauszug.Kann(ordner.Datei("bild.png")));
             Assert.Throws<NotSupportedException>(() => Textauszug.Lies(Datei("bild.png", new byte[] { 1 })));
             Assert.Contains(".doc", Textauszug.Endungen);

@@ -157,7 +157,7 @@ namespace WelraNo.Tests.PribeNex
         /// <summary>
         /// An .xls (BIFF8) workbook: a date format and three XFs, a shared string table continued in a
         /// CONTINUE record that switches to UTF-16 mid-string, and one sheet with LABELSST, NUMBER, RK,
-        /// MULRK, LABEL and a FORMULA with a text result; a second sheet is not read.
+        /// MULRK, LABEL and FORMULAs with a text and a boolean result; a second sheet is not read.
         /// </summary>
         internal static byte[] Xls()
         {
@@ -192,6 +192,7 @@ namespace WelraNo.Tests.PribeNex
             satz(0x204, teil(b => { b.Write(zelle(2, 2, 0)); b.Write(text("Köln")); }));
             satz(0x06, teil(b => { b.Write(zelle(3, 0, 0)); b.Write(new byte[] { 0, 0, 0, 0, 0, 0, 0xFF, 0xFF }); b.Write(new byte[6]); }));
             satz(0x207, text("Summe"));
+            satz(0x06, teil(b => { b.Write(zelle(3, 1, 0)); b.Write(new byte[] { 1, 0, 1, 0, 0, 0, 0xFF, 0xFF }); b.Write(new byte[6]); }));
             satz(0x0A, new byte[0]);
             satz(0x809, bof(0x10));
             satz(0xFD, teil(b => { b.Write(zelle(0, 0, 0)); b.Write(1); }));
