@@ -85,7 +85,9 @@ namespace PribeNex
             // fest. Das Zeitlimit wirkt auf die Verbindung bis zur Antwort und den Lesevorgang
             // danach.
             anfrage.Timeout = anfrage.ReadWriteTimeout = (int)Zeitlimit.TotalMilliseconds;
-            anfrage.UseDefaultCredentials = true; // Intranetseiten mit Windows-Anmeldung sind häufig
+            // Intranetseiten mit Windows-Anmeldung sind häufig; die Windows-Anmeldedaten gehen
+            // aber nur an den angefragten Server, nicht an einen, zu dem weitergeleitet wird.
+            anfrage.Credentials = new NurAnServer(anfrage.RequestUri);
             anfrage.AllowAutoRedirect = true;
 
             byte[] daten;
@@ -303,6 +305,20 @@ namespace PribeNex
                 if (z.Length > 0 && (zeilen.Count == 0 || zeilen[zeilen.Count - 1] != z)) zeilen.Add(z);
             }
             return string.Join("\n", zeilen);
+        }
+
+        /// <summary>Die Windows-Anmeldedaten, nur für Adressen auf dem einen Server.</summary>
+        private sealed class NurAnServer : ICredentials
+        {
+            private readonly Uri server;
+
+            public NurAnServer(Uri server) { this.server = server; }
+
+            public NetworkCredential GetCredential(Uri uri, string authType)
+            {
+                return Uri.Compare(uri, server, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0
+                    ? CredentialCache.DefaultNetworkCredentials : null;
+            }
         }
     }
 }
