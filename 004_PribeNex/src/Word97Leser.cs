@@ -113,7 +113,7 @@ namespace PribeNex
 
             int pos = (int)offsetAbsatze, stapelEnde = (int)(offsetAbsatze + byteAbsatze);
             while (pos + 3 <= stapelEnde && tab[pos] == 1)   // 0x01 := Formatierungsblock, überspringen
-                pos += 3 + BitConverter.ToInt16(tab, pos + 1);
+                pos += 3 + BitConverter.ToUInt16(tab, pos + 1);
             if (pos + 5 > stapelEnde || tab[pos] != 2) { grund = Beschaedigt; return string.Empty; }   // 0x02 := Text Piece Table
 
             int groesse = BitConverter.ToInt32(tab, pos + 1);
