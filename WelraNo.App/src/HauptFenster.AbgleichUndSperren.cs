@@ -38,7 +38,7 @@ namespace WelraNo.App
     /// steht der Anlass in der Sperrmeldung.
     /// </summary>
     /// <returns>Ob der Vorgang durchgegangen ist. Eine Sperre durch den Betreiber zählt nicht als Erfolg
-    /// (WP-48), sondern als eigener Ausgang.</returns>
+    /// sondern als eigener Ausgang.</returns>
     private async Task<EntsperrErgebnis> EntsperrenMitSchluesselOhneVerlauf(byte[] schluessel, EntsperrWeg weg)
     {
       if (schluessel == null) throw new ArgumentNullException(nameof(schluessel));
@@ -180,9 +180,9 @@ namespace WelraNo.App
     }
 
     /// <summary>
-    /// Die drei Wege des Geräteabgleichs im Ablauf (WP-23): hinaufladen, was hier fehlt (Nutzung, nächster PC,
+    /// Die drei Wege des Geräteabgleichs im Ablauf: hinaufladen, was hier fehlt (Nutzung, nächster PC,
     /// Geräteeintrag), die Server-Datei holen, was vom anderen Gerät kam, zusammenführen statt überschreiben.
-    /// Solange dieses Gerät einen Hauptpasswort-Wechsel schuldet, wird erst er getan (S.4 K17).
+    /// Solange dieses Gerät einen Hauptpasswort-Wechsel schuldet, wird erst er getan.
     /// </summary>
     internal async Task Abgleichen(bool vomNutzer = false)
     {
@@ -205,7 +205,7 @@ namespace WelraNo.App
 
       if (_speichert || FensterOffen)
       {
-        // WP-45: Ein eingebettetes Nebenfenster (Inhalt bearbeiten, Abrufen) trennt die Datei vorerst
+        // Ein eingebettetes Nebenfenster (Inhalt bearbeiten, Abrufen) trennt die Datei vorerst
         // nicht; warten, statt den Abgleich lautlos zu verwerfen
         AbgleichSpaeter();
         return;
@@ -281,7 +281,7 @@ namespace WelraNo.App
           return;
         }
 
-        // S.4 K15: Stand vom anderen Gerät, das bisherige Notfallblatt passt nicht mehr
+        // Stand vom anderen Gerät, das bisherige Notfallblatt passt nicht mehr
         if (ergebnis.WoerterNeu)
           _status.Text =
             "Vom anderen PC kamen neue Notfallwörter. Ab jetzt gilt das Notfallblatt vom anderen PC, "
@@ -301,7 +301,7 @@ namespace WelraNo.App
           // The callee clears fern.Daten in its own finally block.
           ergebnis.Fremd = null; // der finally soll die weitergereichten Daten nicht löschen
           if (ergebnis.EigenerWechsel)
-            await BisherigenStandUebernehmen(t, angenommen); // S.4 K17: der Stand ist noch mit dem alten verschlüsselt
+            await BisherigenStandUebernehmen(t, angenommen); // der Stand ist noch mit dem alten verschlüsselt
           else
             await NeuesHauptpasswortUebernehmen(t, angenommen);
         }
@@ -331,7 +331,7 @@ namespace WelraNo.App
       _abgleichStatus.Visible = sichtbar;
     }
 
-    /// <summary>S.4 K16: der Betreiber hat den Zugang gesperrt. Der Tresor zu, das Fenster weg.</summary>
+    /// <summary>Der Betreiber hat den Zugang gesperrt. Der Tresor zu, das Fenster weg.</summary>
     internal void ZugangGesperrt()
     {
       Protokoll.Ereignis("Zugang vom Betreiber gesperrt: Tresor gesperrt");
@@ -415,7 +415,7 @@ namespace WelraNo.App
     }
 
     /// <summary>
-    /// S.4 K17, die Gegenrichtung: ein anderes Gerät hat sein Hauptpasswort geändert. Der Stand vom Server wird
+    /// Die Gegenrichtung: ein anderes Gerät hat sein Hauptpasswort geändert. Der Stand vom Server wird
     /// zusammengeführt, der Tresor bekommt das neue Hauptpasswort, die eigenen Inhaltsänderungen
     /// bleiben. Kommen auch neue Notfallwörter vom anderen Gerät, gilt ab jetzt dessen Blatt.
     /// </summary>
@@ -546,7 +546,7 @@ namespace WelraNo.App
     }
 
     /// <summary>
-    /// S.4 K17/K18 (WP-28): der Stand auf dem Server ist noch mit dem bisherigen Hauptpasswort verschlüsselt.
+    /// Der Stand auf dem Server ist noch mit dem bisherigen Hauptpasswort verschlüsselt.
     /// Das bisherige Hauptpasswort wird erfragt und der Stand zusammengeführt.
     /// </summary>
     internal async Task BisherigenStandUebernehmen(Tresor t, ServerDatei fern)
@@ -871,7 +871,7 @@ namespace WelraNo.App
     }
 
     /// <summary>
-    /// Öffnet den Tresor mit dem Notfallblatt statt mit dem Hauptpasswort (S.4 K7–K9).
+    /// Öffnet den Tresor mit dem Notfallblatt statt mit dem Hauptpasswort.
     /// </summary>
     internal void MitNotfallblattOeffnen()
     {

@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 namespace WelraNo.Abgleich
 {
     /// <summary>
-    /// Art einer Anmeldung (DM-25)
+    /// Art einer Anmeldung
     /// </summary>
     public enum AnmeldeArt
     {
@@ -44,7 +44,7 @@ namespace WelraNo.Abgleich
     }
 
     /// <summary>
-    /// Der Anmeldeverlauf (DM-25).
+    /// Der Anmeldeverlauf.
     /// </summary>
     public static class Anmeldeverlauf
     {

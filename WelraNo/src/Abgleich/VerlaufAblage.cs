@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 namespace WelraNo.Abgleich
 {
     /// <summary>
-    /// Der Anmeldeverlauf am Gerät (DM-25).
+    /// Der Anmeldeverlauf am Gerät.
     /// </summary>
     public interface IVerlaufAblage
     {

@@ -44,8 +44,8 @@ namespace WelraNo.Abgleich
 
             // Löschungen beider Seiten vereinen; je Kennung gilt die jüngste Löschzeit.
             Dictionary<string, DateTime> lokalGeloescht = Geloeschte(lWurzel);
-            // A copy, so that lokalGeloescht keeps the unmerged local list for the change check at
-            // 251.
+            // A copy, so that lokalGeloescht keeps the unmerged local list for the change check
+            // below.
             Dictionary<string, DateTime> geloescht = new Dictionary<string, DateTime>(lokalGeloescht);
 
             foreach (KeyValuePair<string, DateTime> g in Geloeschte(fWurzel))
@@ -189,7 +189,7 @@ namespace WelraNo.Abgleich
                 DateTime lokaleAenderung = Zeit(aeintrag, "LastModificationTime");
                 DateTime lokaleVerschiebung = Zeit(aeintrag, "LocationChanged");
                 DateTime fremdeVerschiebung = Zeit(e, "LocationChanged");
-                // Read before the entry can be replaced at 187, because the location decision
+                // Read before the entry can be replaced below, because the location decision
                 // below needs the local version's original times.
                 string lokalerOrtText = LcText(aeintrag);
                 string fremderOrtText = LcText(e);
