@@ -50,17 +50,17 @@ namespace WelraNo.App
             var erklaerung = Bau.Text(
                 "Dein Zugang zum Passwortmanager-Server ist gesperrt. Wende dich an den Betreiber.", 560);
             var tresor = Bau.Text("Deine Tresordatei bleibt erhalten: " + _pfad, 560);
-            var kp = Bau.Text("Du kannst sie mit KeePassXC öffnen (Hilfe → Notausgang).", 560);
+            var notausgangHinweis = Bau.Text("Du kannst sie mit KeePassXC öffnen (Hilfe → Notausgang).", 560);
             _rueckmeldung = Bau.Meldung();
             _rueckmeldung.Visible = false;
-            inhalt.Controls.AddRange(new Control[] { ueberschrift, erklaerung, tresor, kp, _rueckmeldung });
+            inhalt.Controls.AddRange(new Control[] { ueberschrift, erklaerung, tresor, notausgangHinweis, _rueckmeldung });
             Hinweise.SetToolTip(ueberschrift,
                 "Der Betreiber des Servers hat dein Konto gesperrt oder deinen Einladungscode abgeschaltet.");
             Hinweise.SetToolTip(erklaerung,
                 "Solange gesperrt ist, öffnet WelraNo deinen Tresor nicht, auch ohne Internet. Ob die Sperre aufgehoben ist, prüft „Erneut prüfen“.");
             Hinweise.SetToolTip(tresor,
                 "Diese Datei verändert das Programm bei einer Sperre nie. Sie enthält alle deine Einträge.");
-            Hinweise.SetToolTip(kp,
+            Hinweise.SetToolTip(notausgangHinweis,
                 "KeePassXC (Windows, macOS, Linux) oder KeePassDX (Android) öffnen die Datei mit deinem Hauptpasswort.");
             Hinweise.SetToolTip(_rueckmeldung,
                 "Antwort auf die letzte Aktion in diesem Fenster.");

@@ -512,14 +512,14 @@ internal sealed partial class HauptFenster : Form
         // Hintergrundprüfung gewartet - aber nur, wo Hello eingerichtet ist.
         if (!Schnellentsperren.HelloBekannt && GeraeteEinstellungen.Laden().BrowserHello)
         {
-            bool ValKelch;
+            bool helloEingerichtet;
             using (SchnellentsperrStand s = Schnellentsperren.Laden())
             {
-                // ValKelch is true only when Hello is set up and quick unlock is not restricted to
-                // the master password.
-                ValKelch = s.Hello != null && !s.NurHauptpasswort;
+                // helloEingerichtet is true only when Hello is set up and quick unlock is not
+                // restricted to the master password.
+                helloEingerichtet = s.Hello != null && !s.NurHauptpasswort;
             }
-            if (ValKelch)
+            if (helloEingerichtet)
             {
                 await System.Threading.Tasks.Task.WhenAny(Schnellentsperren.HelloVerfuegbarkeitAbwarten(),
                     System.Threading.Tasks.Task.Delay(HauptFenster.HelloPruefungWarten));
@@ -661,10 +661,10 @@ internal sealed partial class HauptFenster : Form
     {
         // This is async void, so every exception must be caught here. One left unhandled would be
         // raised on the UI synchronization context.
-        HandyErgebnis ergebang;
+        HandyErgebnis ergebnis;
         try
         {
-            ergebang = await EntsperrenMitHandy(abbruch, aufnahme =>
+            ergebnis = await EntsperrenMitHandy(abbruch, aufnahme =>
             {
                 // The phone code is passed to the browser only while the run is not cancelled.
                 if (!abbruch.IsCancellationRequested)
@@ -676,20 +676,20 @@ internal sealed partial class HauptFenster : Form
         catch (Exception ex)
         {
             Protokoll.Fehler("Freigabe per Handy aus dem Browser", ex);
-            ergebang = HandyErgebnis.Fehler;
+            ergebnis = HandyErgebnis.Fehler;
         }
-        Protokoll.Ereignis("Browser: entsperren (handy) → " + ergebang);
+        Protokoll.Ereignis("Browser: entsperren (handy) → " + ergebnis);
         // After cancellation nothing more is written into the Vorgang.
         if (abbruch.IsCancellationRequested)
         {
             return;
         }
         // Ist der Tresor trotz Abbruch offen, zählt das Ergebnis als Erfolg.
-        if (ergebang == HandyErgebnis.Offen || ergebang == HandyErgebnis.Abgebrochen && Offen)
+        if (ergebnis == HandyErgebnis.Offen || ergebnis == HandyErgebnis.Abgebrochen && Offen)
         {
-            ergebang = HandyErgebnis.Offen;
+            ergebnis = HandyErgebnis.Offen;
         }
-        switch (ergebang)
+        switch (ergebnis)
         {
         case HandyErgebnis.Offen:
             _browserVorgang.Beenden(VorgangStand.Fertig, null);
@@ -783,24 +783,24 @@ internal sealed partial class HauptFenster : Form
     // und legt sein Ergebnis im Vorgang ab (siehe BrowserVorgang).
     private async void HelloVorgangAusfuehren(System.Threading.CancellationToken abbruch)
     {
-        HelloErgebnis ergebang;
+        HelloErgebnis ergebnis;
         try
         {
             // The form is used as owner window only when it is visible and has a handle; otherwise
             // no owner is passed.
-            ergebang = await EntsperrenMitHello(Visible && IsHandleCreated ? Handle : IntPtr.Zero, abbruch);
+            ergebnis = await EntsperrenMitHello(Visible && IsHandleCreated ? Handle : IntPtr.Zero, abbruch);
         }
         catch (Exception ex)
         {
             Protokoll.Fehler("Windows Hello aus dem Browser", ex);
-            ergebang = HelloErgebnis.Fehler;
+            ergebnis = HelloErgebnis.Fehler;
         }
-        Protokoll.Ereignis("Browser: entsperren (hello) → " + ergebang);
+        Protokoll.Ereignis("Browser: entsperren (hello) → " + ergebnis);
         if (abbruch.IsCancellationRequested)
         {
             return;
         }
-        switch (ergebang)
+        switch (ergebnis)
         {
         case HelloErgebnis.Offen:
             _browserVorgang.Beenden(VorgangStand.Fertig, null);

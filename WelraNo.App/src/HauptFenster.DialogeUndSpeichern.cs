@@ -555,13 +555,13 @@ namespace WelraNo.App
                 _status.Text = "Gespeichert um " + DateTime.Now.ToString("HH:mm") + ".";
                 Protokoll.Ereignis(ereignis);
             }
-            catch (Exception fehlerTry)
+            catch (Exception ausnahme)
             {
-                Protokoll.Fehler(ereignis, fehlerTry);
+                Protokoll.Fehler(ereignis, ausnahme);
                 // Only KdbxFehler messages are shown as they are. Everything else gets a generic
                 // write message.
-                fehler = fehlerTry is KdbxFehler
-                    ? fehlerTry.Message
+                fehler = ausnahme is KdbxFehler
+                    ? ausnahme.Message
                     : "Die Datei ließ sich nicht schreiben. Ist der Ordner noch erreichbar und darfst du dort schreiben?";
                 _status.Text = "Nicht gespeichert. " + fehler;
             }

@@ -246,16 +246,16 @@ namespace WelraNo.App
         {
             var offen = Offen;
 
-            foreach (var ding in _nurOffen) ding.Enabled = offen;
+            foreach (var punkt in _nurOffen) punkt.Enabled = offen;
 
             var gewaehlt      = offen && Gewaehlt != null;
             var papierkorb    = offen && _ansicht == Ansicht.Papierkorb;
-            foreach (var ding in _nurEintrag) ding.Enabled = gewaehlt && !papierkorb;
+            foreach (var punkt in _nurEintrag) punkt.Enabled = gewaehlt && !papierkorb;
 
             var eintrag       = gewaehlt && !papierkorb ? Gewaehlt : null;
-            foreach (var ding in _kontextPunkte) ding.Visible = gewaehlt && !papierkorb;
-            foreach (var ding in _binEintragPunkte) ding.Visible = gewaehlt && papierkorb;
-            foreach (var ding in _binLeerenPunkte) ding.Visible = papierkorb;
+            foreach (var punkt in _kontextPunkte) punkt.Visible = gewaehlt && !papierkorb;
+            foreach (var punkt in _binEintragPunkte) punkt.Visible = gewaehlt && papierkorb;
+            foreach (var punkt in _binLeerenPunkte) punkt.Visible = papierkorb;
 
             foreach (var punkt in _favoritPunkte)
             {

@@ -306,9 +306,9 @@ namespace WelraNo.App
             oeffnenMit.DropDownItems.Add(new ToolStripMenuItem("…")
                 { ToolTipText = "Die Browser werden beim Öffnen des Menüs geladen." });
             oeffnenMit.DropDownOpening += delegate { BrowserMenueFuellen(oeffnenMit); };
-            ToolStripMenuItem teCopo = Punkt("TOTP-Code kopieren", TotpKopieren,
+            ToolStripMenuItem kopTotp = Punkt("TOTP-Code kopieren", TotpKopieren,
                 "Kopiert den aktuellen Einmalcode (TOTP) des Eintrags. Die Zwischenablage wird nach der eingestellten Zeit geleert.");
-            teCopo.ShortcutKeyDisplayString = "Strg+T";
+            kopTotp.ShortcutKeyDisplayString = "Strg+T";
             ToolStripMenuItem verlauf = Punkt("Verlauf …", VerlaufOeffnen,
                 "Zeigt frühere Fassungen des Eintrags. Eine davon lässt sich als aktuelle wiederherstellen.");
             ToolStripMenuItem leck = Punkt("Auf Datenlecks prüfen", DatenleckEinmaligStart,
@@ -341,7 +341,7 @@ namespace WelraNo.App
 
             List<ToolStripItem> eintragsPunkte = new List<ToolStripItem>
             {
-                kopBenutzer, kopPasswort, feld, webseite, oeffnenMit, teCopo, new ToolStripSeparator(),
+                kopBenutzer, kopPasswort, feld, webseite, oeffnenMit, kopTotp, new ToolStripSeparator(),
                 favorit, verlauf, leck, duplizieren, aendern, loeschen,
             };
             List<ToolStripItem> binPunkte = new List<ToolStripItem> { wiederherstellen, endgueltig, leeren };
@@ -361,7 +361,7 @@ namespace WelraNo.App
             eintragsPunkte.AddRange(binPunkte);
             if (kontext)
             {
-                _kontextTotp = teCopo;
+                _kontextTotp = kopTotp;
                 _kontextLeck = leck;
                 _kontextWebseite = webseite;
                 _kontextOeffnenMit = oeffnenMit;
@@ -369,7 +369,7 @@ namespace WelraNo.App
             }
             else
             {
-                _menueTotp = teCopo;
+                _menueTotp = kopTotp;
                 _menueOeffnenMit = oeffnenMit;
             }
             return eintragsPunkte;

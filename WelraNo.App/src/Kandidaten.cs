@@ -120,10 +120,10 @@ namespace WelraNo.App
                 };
                 if (offenOderNull != null)
                 {
-                    bool glei;
-                    Eintrag z = Ziel(offenOderNull, k.Seite, k.Benutzer, k.Passwort, k.Alt, out glei);
+                    bool gleich;
+                    Eintrag z = Ziel(offenOderNull, k.Seite, k.Benutzer, k.Passwort, k.Alt, out gleich);
                     // A candidate whose password is already stored is dropped and not offered.
-                    if (glei) { Entfernen(k); continue; }
+                    if (gleich) { Entfernen(k); continue; }
                     // Without an open vault, Art stays unset and the entry fields stay empty.
                     info.Art = z == null ? "neu" : "aendern";
                     if (z != null)
@@ -179,16 +179,16 @@ namespace WelraNo.App
                 // Null comes from the short overload and skips this check.
                 if (bestaetigt != null)
                 {
-                    string jetzo = ziel == null ? "neu" : "aendern";
+                    string art = ziel == null ? "neu" : "aendern";
                     // The vault may have changed since the caller saw the offer. If "neu" now
                     // finds an entry, or "aendern" now points at a different entry, nothing is
                     // written and the caller is asked again.
-                    if (jetzo != bestaetigt ||
-                        (jetzo == "aendern" && !string.IsNullOrEmpty(eintragKennung) &&
+                    if (art != bestaetigt ||
+                        (art == "aendern" && !string.IsNullOrEmpty(eintragKennung) &&
                                                ziel.Kennung != eintragKennung))
                     {
                         rueckfrage = true;
-                        return new Uebernahme { Fehler = "neu_fragen", Art = jetzo, Eintrag = ziel };
+                        return new Uebernahme { Fehler = "neu_fragen", Art = art, Eintrag = ziel };
                     }
                 }
                 if (ziel == null)

@@ -666,9 +666,9 @@ namespace WelraNo.App
         /// </summary>
         internal static async Task<byte[]> AnmeldeschluesselHolen(ServerVerbindung v, string email, string passwort)
         {
-            var v0 = await v.Vorab(email);
+            var vorab = await v.Vorab(email);
             // Derivation runs off the UI thread; the password copy is disposed afterwards.
-            return await Task.Run(() => Ableiten(passwort, v0.Salz, v0.Iterationen, v0.Speicher));
+            return await Task.Run(() => Ableiten(passwort, vorab.Salz, vorab.Iterationen, vorab.Speicher));
         }
 
         private static byte[] Ableiten(string passwort, byte[] salz, long iterationen, int speicher)

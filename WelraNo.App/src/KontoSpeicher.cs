@@ -101,10 +101,10 @@ namespace WelraNo.App
         private static void SpeichernOhneVerlauf(KontoDaten d)
         {
             byte[] klar = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(d));
-            byte[] bloneau;
+            byte[] geschuetzt;
             try
             {
-                bloneau = ProtectedData.Protect(klar, Zusatz, DataProtectionScope.CurrentUser);
+                geschuetzt = ProtectedData.Protect(klar, Zusatz, DataProtectionScope.CurrentUser);
             }
             finally
             {
@@ -124,7 +124,7 @@ namespace WelraNo.App
                     using (FileStream fs = new FileStream(tausch,
                         FileMode.Create, FileAccess.Write, FileShare.None))
                     {
-                        fs.Write(bloneau, 0, bloneau.Length);
+                        fs.Write(geschuetzt, 0, geschuetzt.Length);
                         fs.Flush(true);
                     }
                     // File.Replace needs an existing target. The first save moves the file

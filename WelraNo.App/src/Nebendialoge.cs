@@ -420,7 +420,7 @@ namespace WelraNo.App
             try
             {
                 // The generated value is disposed once its text has been copied into the preview.
-                using (Sicherheit.GeschuetzterWert werk = passwort
+                using (Sicherheit.GeschuetzterWert vorschlag = passwort
                     ? Sicherheit.PasswortGenerator.Erzeugen(new Sicherheit.PasswortOptionen
                         {
                             Laenge = (int)_laenge.Value, Grossbuchstaben = _gross.Checked,
@@ -429,8 +429,8 @@ namespace WelraNo.App
                         })
                     : Sicherheit.PassphraseGenerator.Erzeugen((int)_anzahl.Value, '-'))
                 {
-                    _vorschau.Text = werk.AlsText();
-                    Sicherheit.StaerkeErgebnis pruefung = Sicherheit.StaerkePruefung.Bewerten(werk);
+                    _vorschau.Text = vorschlag.AlsText();
+                    Sicherheit.StaerkeErgebnis pruefung = Sicherheit.StaerkePruefung.Bewerten(vorschlag);
                     _staerke.Text = "Stärke: " + HauptpasswortFelder.Bezeichnung(pruefung.Stufe);
                 }
             }

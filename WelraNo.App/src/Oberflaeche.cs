@@ -280,7 +280,7 @@ namespace WelraNo.App
 		/// </summary>
 		internal static Action<string> Starter = ziel =>
 		{
-			using Process? wer = Process.Start(new ProcessStartInfo(ziel) { UseShellExecute = true });
+			using Process? prozess = Process.Start(new ProcessStartInfo(ziel) { UseShellExecute = true });
 		};
 	}
 }

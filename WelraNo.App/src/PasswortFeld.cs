@@ -167,11 +167,11 @@ namespace WelraNo.App
 		{
 			// The floor of 8 keeps a minimum size before the field has a height; with a
 			// PreferredHeight of 23 the eye is 29 × 23.
-			int per_schablone = Math.Max(_feld.PreferredHeight, 8);
-			Size ersatz = new Size(per_schablone + 6, per_schablone);
-			if (_auge.Size != ersatz)
+			int hoehe = Math.Max(_feld.PreferredHeight, 8);
+			Size groesse = new Size(hoehe + 6, hoehe);
+			if (_auge.Size != groesse)
 			{
-				_auge.Size = ersatz;
+				_auge.Size = groesse;
 			}
 			// The same top and bottom margins as the field keep both aligned in the row.
 			_auge.Margin = new Padding(0, _feld.Margin.Top, 8, _feld.Margin.Bottom);

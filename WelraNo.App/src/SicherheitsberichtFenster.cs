@@ -390,11 +390,11 @@ namespace WelraNo.App
         /// <summary>Der Abdruck des hinterlegten Passworts, fuer den Abgleich ohne neuen Aufruf.</summary>
         private string Abdruck(Eintrag e)
         {
-            using (var secure = e.LiesGeschuetzt("Password"))
+            using (var pw = e.LiesGeschuetzt("Password"))
             {
                 // Empty passwords get no fingerprint, so they never keep a leak finding.
-                if (secure.IstLeer) return null;
-                var wert = secure.KlarBytes();
+                if (pw.IstLeer) return null;
+                var wert = pw.KlarBytes();
                 try
                 {
                     using (var hmac = new HMACSHA256(_abdruckSchluessel))
