@@ -60,7 +60,7 @@ namespace WelraNo.App
         // Notfallblatt: die 24 Wörter
         private readonly TableLayoutPanel _woerterRaster = new TableLayoutPanel { ColumnCount = 4, RowCount = 6, AutoSize = true,
             Margin = new Padding(0, 4, 0, 8) };
-        private readonly Label[] _wortFelder = new Label[24];
+        private readonly Label[] _wortFelder = new Label[Wiederherstellungsschluessel.Woerter];
         private readonly Font _wortSchrift = new Font(FontFamily.GenericMonospace, 13f, FontStyle.Bold);
         private readonly CheckBox _verwahrt = new CheckBox { Text = "Ich habe das Notfallblatt ausgedruckt oder abgeschrieben und sicher verwahrt.",
             AutoSize = true, MaximumSize = new Size(580, 0), Margin = new Padding(0, 8, 0, 0) };
@@ -114,7 +114,7 @@ namespace WelraNo.App
         };
 
         /// <summary>
-        /// TotP: Der Code-Block nebst zugehöriger Beschriftung wird erst
+        /// TOTP: Der Code-Block nebst zugehöriger Beschriftung wird erst
         /// sichtbar, sobald der Server ihn verlangt.
         /// </summary>
         private readonly TextBox _kServer = Bau.Feld(440);

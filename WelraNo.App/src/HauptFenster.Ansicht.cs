@@ -47,7 +47,7 @@ namespace WelraNo.App
             _liste.MouseDoubleClick += (s, e) => DoppelklickAuf(e.Location);
             _liste.SelectedIndexChanged += (s, e) => MenueAnpassen();
 
-            _liste.LinkSpalte = 2;
+            _liste.LinkSpalte = SpalteWebseite;
 
             _aktionen = new Aktionsleiste(_hinweise);
             _aktionen.Rueckfokus = _liste;
@@ -367,10 +367,10 @@ namespace WelraNo.App
             // column does not change width as entries come and go.
             int art = SpaltenBreite(
                 Enum.GetValues(typeof(EintragsArt)).Cast<EintragsArt>().Select(EintragsFelder.Anzeigename),
-                _liste.Columns[3].Text, pfeil);
+                _liste.Columns[SpalteArt].Text, pfeil);
             // One fixed ten-character sample is measured for every date, so this width does not
             // depend on the entries.
-            int geaendert = SpaltenBreite(new[] { "00.00.0000" }, _liste.Columns[4].Text, pfeil);
+            int geaendert = SpaltenBreite(new[] { "00.00.0000" }, _liste.Columns[SpalteGeaendert].Text, pfeil);
 
             // Content columns get at least 180 pixels even when the kind and date columns take the
             // rest, so the list then scrolls sideways. Example: frei 900, art 150, geaendert 110

@@ -16,14 +16,14 @@ namespace WelraNo.App
         {
             var einst = Oberflaeche.Einstellungen;
             // Clicking the active column flips the direction. A new column starts descending for
-            // GeaendertAm and for 5, and ascending for all others.
+            // GeaendertAm and for SortierZuletzt, and ascending for all others.
             if (einst.SortierSpalte == spalte)
                 einst.SortierAbsteigend = !einst.SortierAbsteigend;
             else
             {
                 einst.SortierSpalte = spalte;
                 einst.SortierAbsteigend = spalte == Eintragsliste.Spalte.GeaendertAm
-                                        || spalte == 5;
+                                        || spalte == Einstellungen.SortierZuletzt;
             }
             // Settings are saved before the header arrow and the rows are redrawn from them.
             Oberflaeche.EinstellungenSpeichern();

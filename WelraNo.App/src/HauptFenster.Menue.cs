@@ -142,8 +142,8 @@ namespace WelraNo.App
                 int spalte = id;
                 ToolStripMenuItem punkt = Punkt(spalten[id], () => NachSpalteSortieren(spalte),
                     "Sortiert die Liste nach „" + spalten[id] + "“"
-                    + (id == 4 || id == 5 ? ", das neueste zuerst." : ", von A bis Z.")
-                    + (id == 5 ? "\nVerwendet heißt: Passwort oder Feld kopiert." : string.Empty)
+                    + (id == SpalteGeaendert || id == Einstellungen.SortierZuletzt ? ", das neueste zuerst." : ", von A bis Z.")
+                    + (id == Einstellungen.SortierZuletzt ? "\nVerwendet heißt: Passwort oder Feld kopiert." : string.Empty)
                     + "\nIst sie schon danach sortiert, dreht ein Klick die Reihenfolge um.");
                 _ansichtSortierung.Add(punkt);
                 sortiert.DropDownItems.Add(punkt);
@@ -354,7 +354,7 @@ namespace WelraNo.App
                 // Separators are left out, so _nurEintrag holds only clickable items. The bin
                 // items are added after this point, so they reach neither this list nor
                 // _kontextPunkte.
-                _nurEintrag.AddRange(((IEnumerable<ToolStripItem>)eintragsPunkte)
+                _nurEintrag.AddRange(eintragsPunkte
                     .Where(delegate (ToolStripItem p) { return !(p is ToolStripSeparator); }));
             }
             // The bin items are tracked only through _binEintragPunkte and _binLeerenPunkte.

@@ -474,7 +474,7 @@ namespace WelraNo.App
             // While a password change is pending on the Verbunden page, Enter goes to finish, or
             // to discard when finishing is impossible.
             AcceptButton = ziel == KontoSeite.Verbunden && _wechselZeile.Visible
-                ? (_wechselOhneAlt ? (Button)_wechselVerwerfen : _wechselKnopf)
+                ? (_wechselOhneAlt ? _wechselVerwerfen : _wechselKnopf)
                 : _haupt[ziel];
             // Each visit to the code page clears the typed code and hides the invitation fields.
             // The resend button only shows when an invitation state exists.
@@ -950,9 +950,7 @@ namespace WelraNo.App
         private void EinladungFelderZeigen(bool sichtbar)
         {
             EinladungFelderSichtbar = sichtbar;
-            var bezeichnung = _codeEinladungBeschriftung;
-            var feld = _codeEinladung;
-            _codeDatenschutz.Visible = feld.Visible = bezeichnung.Visible =
+            _codeDatenschutz.Visible = _codeEinladung.Visible = _codeEinladungBeschriftung.Visible =
                 _codeDatenschutzLink.Visible = sichtbar;
             // The invitation fields are moved to just after the code field, whatever order they
             // were added in.
@@ -1294,7 +1292,7 @@ namespace WelraNo.App
                 _wechselOhneAlt ? Knopfart.Standard : Knopfart.Normal);
             Bau.Art(_abgleichen, ausstehend ? Knopfart.Normal : Knopfart.Standard);
             AcceptButton = ausstehend
-                ? (_wechselOhneAlt ? (Button)_wechselVerwerfen : _wechselKnopf)
+                ? (_wechselOhneAlt ? _wechselVerwerfen : _wechselKnopf)
                 : _abgleichen;
             // Kontoangaben und der ausstehende Wechsel stehen oben auf der
             // Seite, vor Geräteliste und Abgleich-Knopf.

@@ -94,8 +94,7 @@ namespace WelraNo.App
 				verbunden._auge,
 			};
 			alle.AddRange(weitere);
-			FlowLayoutPanel zeile = Bau.Zeile(alle.ToArray());
-			return zeile;
+			return Bau.Zeile(alle.ToArray());
 		}
 
 		/// <summary>

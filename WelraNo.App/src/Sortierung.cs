@@ -17,10 +17,10 @@ namespace WelraNo.App
             IOrderedEnumerable<Eintrag> folge;
             switch (spalte)
             {
-                case 1: folge = Nach(eintraege, e => e.Benutzer, absteigend, text); break;
-                case 2: folge = Nach(eintraege, e => e.Webseite, absteigend, text); break;
-                case 3: folge = Nach(eintraege, e => EintragsFelder.Anzeigename(e.Art), absteigend, text); break;
-                case 4: folge = Nach(eintraege, e => e.GeaendertAm, absteigend, Comparer<DateTime>.Default); break;
+                case HauptFenster.SpalteBenutzer: folge = Nach(eintraege, e => e.Benutzer, absteigend, text); break;
+                case HauptFenster.SpalteWebseite: folge = Nach(eintraege, e => e.Webseite, absteigend, text); break;
+                case HauptFenster.SpalteArt: folge = Nach(eintraege, e => EintragsFelder.Anzeigename(e.Art), absteigend, text); break;
+                case HauptFenster.SpalteGeaendert: folge = Nach(eintraege, e => e.GeaendertAm, absteigend, Comparer<DateTime>.Default); break;
                 case Einstellungen.SortierZuletzt:
                     folge = Nach(eintraege, e => e.ZuletztVerwendetAm, absteigend, Comparer<DateTime>.Default); break;
                 default: return Nach(eintraege, e => e.Titel, absteigend, text);

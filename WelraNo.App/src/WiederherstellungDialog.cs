@@ -151,7 +151,7 @@ namespace WelraNo.App
             // Stops a second start, for example via Enter, while the first run is still awaiting.
             if (_arbeitet) return;
             var woerter = Woerter(_eingabe.Text);
-            if (woerter.Length != 24)
+            if (woerter.Length != Wiederherstellungsschluessel.Woerter)
             {
                 _meldung.Text = "Es sind " + woerter.Length + " von 24 Wörtern. Tippe alle Wörter vom Notfallblatt ein.";
                 _eingabe.Focus();
