@@ -39,13 +39,13 @@ namespace WelraNo.Bruecke
             var firefoxDatei = Path.Combine(ordner, FirefoxDatei);
 
             // Keine Byte-Order-Marke.
-            var utf8OhneOrderkennung = new System.Text.UTF8Encoding(false);
+            var utf8OhneBom = new System.Text.UTF8Encoding(false);
             // The manifest files are written before the keys, so a newly written key never points
             // at a file that does not exist yet.
-            File.WriteAllText(chromiumDatei, ChromiumManifest(exe).ToString(Formatting.Indented), utf8OhneOrderkennung);
+            File.WriteAllText(chromiumDatei, ChromiumManifest(exe).ToString(Formatting.Indented), utf8OhneBom);
             if (firefox)
             {
-                File.WriteAllText(firefoxDatei, FirefoxManifest(exe).ToString(Formatting.Indented), utf8OhneOrderkennung);
+                File.WriteAllText(firefoxDatei, FirefoxManifest(exe).ToString(Formatting.Indented), utf8OhneBom);
             }
 
             foreach (var pfad in ChromiumPfade)

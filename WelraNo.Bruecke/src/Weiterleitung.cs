@@ -54,14 +54,14 @@ namespace WelraNo.Bruecke
         {
             // At most 65536 bytes are read from the browser, and a null frame ends the call
             // without any reply.
-            var rahmen = Nachrichtenrahmen.Lesen(ein, 65536);
+            var rahmen = Nachrichtenrahmen.Lesen(ein, Nachrichtenrahmen.AnfrageHoechstLaenge);
             if (rahmen == null) { return; }
 
-            JObject antwort;
+            JObject anfrage;
             try
             {
                 // Invalid UTF-8 sequences are replaced during decoding and do not throw.
-                antwort = JObject.Parse(Encoding.UTF8.GetString(rahmen));
+                anfrage = JObject.Parse(Encoding.UTF8.GetString(rahmen));
             }
             catch (JsonReaderException)
             {
@@ -75,7 +75,7 @@ namespace WelraNo.Bruecke
             }
 
             // "art" must be a JSON string, so a number, null or missing value gives "unbekannt".
-            var art = antwort["art"]?.Type == JTokenType.String ? (string)antwort["art"] : null;
+            var art = anfrage["art"]?.Type == JTokenType.String ? (string)anfrage["art"] : null;
             if (art == null)
             {
                 Antworten(aus, Fehler("unbekannt"));
@@ -84,7 +84,7 @@ namespace WelraNo.Bruecke
 
             // This overwrites any "herkunft" in the message, so the program only sees the origin
             // taken from the command line.
-            antwort["herkunft"] = herkunft;
+            anfrage["herkunft"] = herkunft;
 
             var leitung = Verbinden(pipeName);
             if (leitung == null)
@@ -96,7 +96,7 @@ namespace WelraNo.Bruecke
                     return;
                 }
 
-                if (!DarfStarten(antwort, art, herkunft))
+                if (!DarfStarten(anfrage, art, herkunft))
                 {
                     Antworten(aus, Fehler("nicht_gestartet"));
                     return;
@@ -147,7 +147,7 @@ namespace WelraNo.Bruecke
                     AllowSetForegroundWindow(serverPid);
                 }
 
-                var ausgang = Encoding.UTF8.GetBytes(antwort.ToString(Formatting.None));
+                var ausgang = Encoding.UTF8.GetBytes(anfrage.ToString(Formatting.None));
                 try
                 {
                     Nachrichtenrahmen.Schreiben(leitung, ausgang);
@@ -159,19 +159,19 @@ namespace WelraNo.Bruecke
 
                 // The program's reply may be up to 1048576 bytes. It is passed to the browser
                 // unparsed and unchanged.
-                var annahme = Nachrichtenrahmen.Lesen(leitung, 1048576);
-                if (annahme == null)
+                var antwort = Nachrichtenrahmen.Lesen(leitung, Nachrichtenrahmen.AntwortHoechstLaenge);
+                if (antwort == null)
                 {
                     Antworten(aus, Fehler("nicht_gestartet"));
                     return;
                 }
                 try
                 {
-                    Nachrichtenrahmen.Schreiben(aus, annahme);
+                    Nachrichtenrahmen.Schreiben(aus, antwort);
                 }
                 finally
                 {
-                    Array.Clear(annahme, 0, annahme.Length);
+                    Array.Clear(antwort, 0, antwort.Length);
                 }
             }
         }

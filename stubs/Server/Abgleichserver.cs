@@ -130,13 +130,13 @@ namespace Abgleichserver
         private readonly string _datei;
         private readonly List<string> _einladungen;
         private readonly Dictionary<string, List<string>> _lecks = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-        private readonly Zustand _z;
+        private readonly Zustand _zustand;
 
         public Server(string datei, List<string> einladungen, string lecks)
         {
             _datei = datei;
             _einladungen = einladungen;
-            _z = datei != null && File.Exists(datei)
+            _zustand = datei != null && File.Exists(datei)
                 ? JsonConvert.DeserializeObject<Zustand>(File.ReadAllText(datei, Encoding.UTF8))
                 : new Zustand { Geheimnis = Convert.ToBase64String(Zufall(32)) };
             if (lecks != null && File.Exists(lecks))
@@ -338,7 +338,7 @@ namespace Abgleichserver
             else
             {
                 // An unknown address gets a stable made-up salt, so the answer does not tell whether an account exists.
-                using (var h = new HMACSHA256(Convert.FromBase64String(_z.Geheimnis)))
+                using (var h = new HMACSHA256(Convert.FromBase64String(_zustand.Geheimnis)))
                     salz = h.ComputeHash(Encoding.UTF8.GetBytes(email)).Take(16).ToArray();
             }
             return Mit(new JObject { ["salz"] = Convert.ToBase64String(salz), ["iterationen"] = Iterationen, ["speicher"] = Speicher });
@@ -363,7 +363,7 @@ namespace Abgleichserver
             if (k == null)
             {
                 k = new Konto { Email = email };
-                _z.Konten.Add(k);
+                _zustand.Konten.Add(k);
             }
             // Registering again before the confirmation sends a new code; the old one is void.
             k.Salz = Convert.ToBase64String(salz);
@@ -417,7 +417,7 @@ namespace Abgleichserver
             }
             var s = new Sitzung
             {
-                Id = _z.NaechsteSitzung++,
+                Id = _zustand.NaechsteSitzung++,
                 Token = Hex(Zufall(32)),
                 Name = name.Length > 0 ? name : "Unbenanntes Gerät",
                 Zuletzt = Jetzt(),
@@ -467,7 +467,7 @@ namespace Abgleichserver
             JObject j = Json(a);
             SchluesselPruefen(k, Bytes(j, "anmeldeschluessel", 32));
             CodePruefen(k, Text(j, "code", false));
-            _z.Konten.Remove(k);
+            _zustand.Konten.Remove(k);
             Console.WriteLine("Konto gelöscht: " + k.Email);
             return Leer();
         }
@@ -651,7 +651,7 @@ namespace Abgleichserver
             };
             if (k.Kopplungen.Count >= HoechstKopplungen)
                 throw new Fehler(409, "zu_viele", "Mit diesem Konto sind schon " + HoechstKopplungen + " PCs gekoppelt.");
-            p.Id = _z.NaechsteKopplung++;
+            p.Id = _zustand.NaechsteKopplung++;
             k.Kopplungen.Add(p);
             return Mit(new JObject { ["id"] = p.Id });
         }
@@ -688,7 +688,7 @@ namespace Abgleichserver
                 throw new Fehler(404, "nicht_gefunden", "Dieser PC ist nicht gekoppelt.");
             var f = new Freigabe
             {
-                Id = _z.NaechsteAnfrage++,
+                Id = _zustand.NaechsteAnfrage++,
                 Geraet = (int)(long)g,
                 Nonce = Convert.ToBase64String(nonce),
                 Angelegt = Jetzt(),
@@ -800,7 +800,7 @@ namespace Abgleichserver
                             Console.WriteLine("Kein solches Konto.");
                         break;
                     case "konten":
-                        foreach (Konto k in _z.Konten)
+                        foreach (Konto k in _zustand.Konten)
                             Console.WriteLine(k.Email + (k.Bestaetigt ? "" : " (unbestätigt)") + (k.Gesperrt ? " (gesperrt)" : "")
                                 + (k.TotpAktiv ? " (2FA)" : "") + " Version " + k.Version + ", " + k.Sitzungen.Count + " Sitzung(en), "
                                 + k.Kopplungen.Count + " Kopplung(en)");
@@ -830,7 +830,7 @@ namespace Abgleichserver
 
         private Sitzung SitzungPruefen(Anfrage a, bool sperreZaehlt, out Konto konto)
         {
-            foreach (Konto k in _z.Konten)
+            foreach (Konto k in _zustand.Konten)
             {
                 Sitzung s = a.Token == null ? null : k.Sitzungen.FirstOrDefault(x => Gleich(x.Token, a.Token));
                 if (s == null)
@@ -902,7 +902,7 @@ namespace Abgleichserver
             if (_datei == null)
                 return;
             string neu = _datei + ".neu";
-            File.WriteAllText(neu, JsonConvert.SerializeObject(_z), new UTF8Encoding(false));
+            File.WriteAllText(neu, JsonConvert.SerializeObject(_zustand), new UTF8Encoding(false));
             if (File.Exists(_datei))
                 File.Delete(_datei);
             File.Move(neu, _datei);
@@ -910,7 +910,7 @@ namespace Abgleichserver
 
         private Konto Suchen(string email)
         {
-            return _z.Konten.FirstOrDefault(k => k.Email == email);
+            return _zustand.Konten.FirstOrDefault(k => k.Email == email);
         }
 
         private static string Email(string text)

@@ -135,9 +135,9 @@ namespace WelraNo.Abgleich
                 verlauf.Kuerzen(_uhr());
                 var offen = verlauf.Ausstehend();
                 // Batches of 500: 1203 pending events go up as 500, 500 and 203.
-                for (int i = 0; i < offen.Count; i += 500)
+                for (int i = 0; i < offen.Count; i += Anmeldeverlauf.Block)
                 {
-                    var block = offen.Skip(i).Take(500).ToList();
+                    var block = offen.Skip(i).Take(Anmeldeverlauf.Block).ToList();
                     await server.VerlaufHochladen(block);
                     // Each batch is marked only after the server confirmed it, so a failure midway
                     // leaves just the unconfirmed batches pending.

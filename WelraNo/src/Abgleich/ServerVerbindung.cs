@@ -290,8 +290,8 @@ namespace WelraNo.Abgleich
             if (ereignisse == null)
                 throw new ArgumentNullException(nameof(ereignisse));
             // Checked before any request is built, so an oversized batch never reaches the server.
-            if (ereignisse.Count > 500)
-                throw new ArgumentException("Höchstens " + 500 + " Ereignisse je Aufruf.", nameof(ereignisse));
+            if (ereignisse.Count > Anmeldeverlauf.Block)
+                throw new ArgumentException("Höchstens " + Anmeldeverlauf.Block + " Ereignisse je Aufruf.", nameof(ereignisse));
             var feld = new JArray(ereignisse.Select(Anmeldeverlauf.AlsJson));
             JObject a = await Json(HttpMethod.Post, "v1/anmeldeverlauf", new JObject { ["ereignisse"] = feld }, true).ConfigureAwait(false);
             return Lesen(() => (int)a["angenommen"]);
@@ -464,11 +464,10 @@ namespace WelraNo.Abgleich
             }
             if (r.Ok && koerper != null)
                 return koerper;
-            JObject body = koerper;
-            string code = (body != null ? Zeichen(body["fehler"]) : null) ?? "server";
-            string mitteilung = body == null
+            string code = (koerper != null ? Zeichen(koerper["fehler"]) : null) ?? "server";
+            string mitteilung = koerper == null
                 ? "Der Server hat unerwartet geantwortet."
-                : Bereinigen(Zeichen(body["text"]) ?? "Der Server hat einen Fehler gemeldet.");
+                : Bereinigen(Zeichen(koerper["text"]) ?? "Der Server hat einen Fehler gemeldet.");
             // A code that fails the pattern, such as "Gesperrt" or "403", is replaced so that
             // unchecked server text never acts as a code.
             if (!KennungGueltig(code))
@@ -479,14 +478,14 @@ namespace WelraNo.Abgleich
             ServerFehler fehler = new ServerFehler(r.Status, code, mitteilung);
             // Only a JSON integer that parses as a non-negative int is carried over; -1 or 2^40
             // leave Version unset.
-            if (body != null && body["version"] != null && body["version"].Type == JTokenType.Integer &&
-                int.TryParse(body["version"].ToString(), NumberStyles.None, CultureInfo.InvariantCulture, out int version))
+            if (koerper != null && koerper["version"] != null && koerper["version"].Type == JTokenType.Integer &&
+                int.TryParse(koerper["version"].ToString(), NumberStyles.None, CultureInfo.InvariantCulture, out int version))
                 fehler.Version = version;
             // Bei fehlender Datenschutz-Zustimmung gehen Fassung und Bezugsstelle mit; die Bezugsstelle nur über https.
-            if (code == "datenschutz" && body != null)
+            if (code == "datenschutz" && koerper != null)
             {
-                string fassung = Zeichen(body["fassung"]);
-                string url = Zeichen(body["url"]);
+                string fassung = Zeichen(koerper["fassung"]);
+                string url = Zeichen(koerper["url"]);
                 if (fassung != null)
                     fehler.Fassung = Bereinigen(fassung);
                 if (url != null && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))

@@ -90,7 +90,7 @@ namespace WelraNo.Abgleich
             Func<string, XElement> anOrt = delegate (string k)
             {
                 XElement g;
-                return k != null && gruppen.TryGetValue(k, out g) ? g : (XElement)null;
+                return k != null && gruppen.TryGetValue(k, out g) ? g : null;
             };
 
             // Gruppen: fehlende anlegen, jüngere Angaben übernehmen, jüngere Verschiebungen nachziehen.
@@ -160,7 +160,7 @@ namespace WelraNo.Abgleich
 
             int grenze = lokal.VerlaufHoechstzahl;
             // Empty source list, so only one side contributes versions to the history.
-            XElement[] glatt = new XElement[0];
+            XElement[] leer = new XElement[0];
 
             foreach (XElement e in Eintraege(fGruppe))
             {
@@ -174,9 +174,9 @@ namespace WelraNo.Abgleich
                 // Local counterpart of the remote parent group, or the local root if there is
                 // none.
                 XElement fernOrt = anOrt(abgebildet(Kennung(e.Parent))) ?? lGruppe;
-                XElement aeintrag;
+                XElement lokalerEintrag;
 
-                if (!lokalEintraege.TryGetValue(kennung, out aeintrag))
+                if (!lokalEintraege.TryGetValue(kennung, out lokalerEintrag))
                 {
                     XElement neu = TresorKopie.Kopieren(e, anhangBild.Bild);
                     fernOrt.Add(neu);
@@ -185,13 +185,13 @@ namespace WelraNo.Abgleich
                     continue;
                 }
 
-                XElement lokalOrt = aeintrag.Parent;
-                DateTime lokaleAenderung = Zeit(aeintrag, "LastModificationTime");
-                DateTime lokaleVerschiebung = Zeit(aeintrag, "LocationChanged");
+                XElement lokalOrt = lokalerEintrag.Parent;
+                DateTime lokaleAenderung = Zeit(lokalerEintrag, "LastModificationTime");
+                DateTime lokaleVerschiebung = Zeit(lokalerEintrag, "LocationChanged");
                 DateTime fremdeVerschiebung = Zeit(e, "LocationChanged");
                 // Read before the entry can be replaced below, because the location decision
                 // below needs the local version's original times.
-                string lokalerOrtText = LcText(aeintrag);
+                string lokalerOrtText = LcText(lokalerEintrag);
                 string fremderOrtText = LcText(e);
 
                 // Equal change times are settled by comparing content fingerprints ordinally.
@@ -200,7 +200,7 @@ namespace WelraNo.Abgleich
                 int vergleich = aenderung.CompareTo(lokaleAenderung);
                 if (vergleich == 0)
                 {
-                    vergleich = string.CompareOrdinal(Fingerabdruck(e, fern), Fingerabdruck(aeintrag, lokal));
+                    vergleich = string.CompareOrdinal(Fingerabdruck(e, fern), Fingerabdruck(lokalerEintrag, lokal));
                 }
 
                 if (vergleich > 0)
@@ -210,14 +210,14 @@ namespace WelraNo.Abgleich
                     // The remote copy already carries its own history; the displaced local version
                     // and its history are added to it. Local sources get no attachment mapping
                     // because their references already point into the local pool.
-                    VerlaufVereinen(neu, new[] { aeintrag }, glatt, grenze, lokal, fern, anhangBild.Bild);
-                    aeintrag.ReplaceWith(neu);
-                    TresorKopie.Freigeben(aeintrag);
-                    aeintrag = neu;
+                    VerlaufVereinen(neu, new[] { lokalerEintrag }, leer, grenze, lokal, fern, anhangBild.Bild);
+                    lokalerEintrag.ReplaceWith(neu);
+                    TresorKopie.Freigeben(lokalerEintrag);
+                    lokalerEintrag = neu;
                     lokalEintraege[kennung] = neu;
                     erg.Aktualisiert++;
                 }
-                else if (VerlaufVereinen(aeintrag, glatt, new[] { e }, grenze, lokal, fern, anhangBild.Bild))
+                else if (VerlaufVereinen(lokalerEintrag, leer, new[] { e }, grenze, lokal, fern, anhangBild.Bild))
                 {
                     erg.Aktualisiert++;
                 }
@@ -244,15 +244,15 @@ namespace WelraNo.Abgleich
                     }
                 }
 
-                if (!Object.ReferenceEquals(aeintrag.Parent, zielOrt))
+                if (!Object.ReferenceEquals(lokalerEintrag.Parent, zielOrt))
                 {
-                    aeintrag.Remove();
-                    zielOrt.Add(aeintrag);
+                    lokalerEintrag.Remove();
+                    zielOrt.Add(lokalerEintrag);
                     erg.Verschoben++;
                 }
-                if (ortText != null && aeintrag.Element("Times") != null)
+                if (ortText != null && lokalerEintrag.Element("Times") != null)
                 {
-                    KdbxXml.SetzeKind(aeintrag.Element("Times"), "LocationChanged", ortText);
+                    KdbxXml.SetzeKind(lokalerEintrag.Element("Times"), "LocationChanged", ortText);
                 }
             }
 
@@ -369,17 +369,17 @@ namespace WelraNo.Abgleich
         {
             XElement lokalMeta = lokal.Dokument.Root.Element("Meta");
             XElement fernMeta = fern.Dokument.Root.Element("Meta");
-            string lokal_ = (string)lokalMeta.Element("RecycleBinUUID");
-            string fern_ = (string)fernMeta.Element("RecycleBinUUID");
+            string lokalerKorb = (string)lokalMeta.Element("RecycleBinUUID");
+            string fernerKorb = (string)fernMeta.Element("RecycleBinUUID");
 
             Dictionary<string, XElement> gruppen = Gruppen(lWurzel);
 
             // A local bin that points to an existing group is always kept.
-            if (!string.IsNullOrEmpty(lokal_) && LeereUuid != lokal_ && gruppen.ContainsKey(lokal_)) return false;
+            if (!string.IsNullOrEmpty(lokalerKorb) && LeereUuid != lokalerKorb && gruppen.ContainsKey(lokalerKorb)) return false;
 
-            if (string.IsNullOrEmpty(fern_) || fern_ == LeereUuid || !gruppen.ContainsKey(fern_)) return false;
+            if (string.IsNullOrEmpty(fernerKorb) || fernerKorb == LeereUuid || !gruppen.ContainsKey(fernerKorb)) return false;
 
-            KdbxXml.SetzeKind(lokalMeta, "RecycleBinUUID", fern_);
+            KdbxXml.SetzeKind(lokalMeta, "RecycleBinUUID", fernerKorb);
             KdbxXml.SetzeKind(lokalMeta, "RecycleBinEnabled", "True");
             string fernAenderung = (string)fernMeta.Element("RecycleBinChanged");
             KdbxXml.SetzeKind(lokalMeta, "RecycleBinChanged",
@@ -527,7 +527,7 @@ namespace WelraNo.Abgleich
 
             // Sorted keys before the change, compared with those kept after trimming. If every new
             // version is trimmed away, the result is false.
-            string ausgang = string.Join(";", verlauf.Select(delegate(XElement h) { return schluesselVon[h]; }).OrderBy(delegate(string s) { return s; }, StringComparer.Ordinal));
+            string vorher = string.Join(";", verlauf.Select(delegate(XElement h) { return schluesselVon[h]; }).OrderBy(delegate(string s) { return s; }, StringComparer.Ordinal));
             XElement verlaufElement = ziel.Element("History");
             if (verlaufElement == null)
             {
@@ -545,8 +545,8 @@ namespace WelraNo.Abgleich
             foreach (XElement h in aufbewahrt) verlaufElement.Add(h);
             foreach (XElement h in aelter.Take(System.Math.Max(0, aelter.Count - grenze))) TresorKopie.Freigeben(h);
 
-            string ausgang2 = string.Join(";", aufbewahrt.Select(delegate (XElement h) { return schluesselVon[h]; }).OrderBy(delegate (string s) { return s; }, StringComparer.Ordinal));
-            return ausgang != ausgang2;
+            string nachher = string.Join(";", aufbewahrt.Select(delegate (XElement h) { return schluesselVon[h]; }).OrderBy(delegate (string s) { return s; }, StringComparer.Ordinal));
+            return vorher != nachher;
         }
 
         // ---- Fingerabdruck -------------------------------------------------------------------------

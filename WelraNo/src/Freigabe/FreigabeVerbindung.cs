@@ -234,9 +234,9 @@ namespace WelraNo.Freigabe
         /// Returns null for a missing value, invalid Base64 or the wrong length, and never lets
         /// FormatException escape.
         /// </summary>
-        private static byte[] Bytes(JToken zeile, int laenge)
+        private static byte[] Bytes(JToken wert, int laenge)
         {
-            string text = ServerVerbindung.Zeichen(zeile);
+            string text = ServerVerbindung.Zeichen(wert);
             if (text == null) return null;
             try
             {

@@ -30,17 +30,17 @@ namespace WelraNo.Kdbx
             using (var aus = new MemoryStream())
             {
                 ulong index = 0;
-                var rest = 0;
+                var geschrieben = 0;
                 // Example: 2.5 MiB of data gives blocks 0 and 1 of 1 MiB, block 2 of 0.5 MiB, then
                 // the empty block 3.
-                while (rest < daten.Length)
+                while (geschrieben < daten.Length)
                 {
-                    var laenge = Math.Min(BlockGroesse, daten.Length - rest);
+                    var laenge = Math.Min(BlockGroesse, daten.Length - geschrieben);
                     var block = new byte[laenge];
-                    Buffer.BlockCopy(daten, rest, block, 0, laenge);
+                    Buffer.BlockCopy(daten, geschrieben, block, 0, laenge);
                     BlockSchreiben(aus, index++, block, hmacSchluessel64);
                     Array.Clear(block, 0, block.Length);
-                    rest += laenge;
+                    geschrieben += laenge;
                 }
 
                 // The empty end block is authenticated too, so a stream cut at a block boundary

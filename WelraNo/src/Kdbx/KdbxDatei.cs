@@ -169,17 +169,17 @@ namespace WelraNo.Kdbx
         private static Tresor LesenIntern(byte[] datei, byte[] zusammengesetzterSchluessel)
         {
             using (var quelle = new MemoryStream(datei, false))
-            using (var rr = new BinaryReader(quelle))
+            using (var leser = new BinaryReader(quelle))
             {
                 // 12 bytes = two 4-byte signatures and two 2-byte version numbers; the length test
                 // runs first, so these reads cannot hit the end.
-                if (datei.Length < 12 || rr.ReadUInt32() != Signatur1 || rr.ReadUInt32() != Signatur2)
+                if (datei.Length < 12 || leser.ReadUInt32() != Signatur1 || leser.ReadUInt32() != Signatur2)
                 {
                     throw Beschaedigt("Das ist keine KeePass-Datei.");
                 }
 
-                var versionNeben = rr.ReadUInt16();
-                var versionHaupt = rr.ReadUInt16();
+                var versionNeben = leser.ReadUInt16();
+                var versionHaupt = leser.ReadUInt16();
                 if (versionHaupt != VersionHaupt)
                 {
                     throw new KdbxFehler(KdbxFehlerArt.NichtUnterstuetzt, "Die Datei hat das Format KDBX " + versionHaupt + "." + versionNeben + ". WelraNo öffnet nur KDBX 4.");
@@ -194,8 +194,8 @@ namespace WelraNo.Kdbx
 
                 while (true)
                 {
-                    var kennung = rr.ReadByte();
-                    var laenge = rr.ReadInt32();
+                    var kennung = leser.ReadByte();
+                    var laenge = leser.ReadInt32();
                     // The length is checked against the bytes left, so a forged value cannot force
                     // a large allocation.
                     if (laenge < 0 || laenge > quelle.Length - quelle.Position)
@@ -203,7 +203,7 @@ namespace WelraNo.Kdbx
                         throw Beschaedigt("Der Dateikopf ist beschädigt.");
                     }
 
-                    var wert = rr.ReadBytes(laenge);
+                    var wert = leser.ReadBytes(laenge);
                     if (wert.Length != laenge)
                     {
                         throw new EndOfStreamException();
@@ -250,8 +250,8 @@ namespace WelraNo.Kdbx
                 var kopfLaenge = (int)quelle.Position;
                 var kopf = new byte[kopfLaenge];
                 Buffer.BlockCopy(datei, 0, kopf, 0, kopfLaenge);
-                var kopfPruefsumme = rr.ReadBytes(32);
-                var kopfMac = rr.ReadBytes(32);
+                var kopfPruefsumme = leser.ReadBytes(32);
+                var kopfMac = leser.ReadBytes(32);
                 // The SHA-256 check needs no key, so a damaged header is reported before the
                 // costly key derivation. A short read of the HMAC also fails here.
                 if (kopfMac.Length != 32 || !KdfParameter.Gleich(HmacBlockStrom.Sha256(kopf), kopfPruefsumme))
@@ -294,7 +294,7 @@ namespace WelraNo.Kdbx
                     }
 
                     // The HMAC blocks start right after the header HMAC.
-                    var geheim = HmacBlockStrom.Lesen(rr, hmacSchluessel);
+                    var geheim = HmacBlockStrom.Lesen(leser, hmacSchluessel);
                     var klar = AesEntschluesseln(geheim, schluessel, iv);
                     byte[] innen;
                     // The packed plaintext is wiped once unpacked; without packing, klar becomes
@@ -477,10 +477,10 @@ namespace WelraNo.Kdbx
                 };
                 XDocument dokument;
                 // The reader continues right after the inner end field.
-                using (var weltXml = XmlReader.Create(quelle, einstellungen))
+                using (var xmlLeser = XmlReader.Create(quelle, einstellungen))
                 {
                     // PreserveWhitespace keeps the exact text of values.
-                    dokument = XDocument.Load(weltXml, LoadOptions.PreserveWhitespace);
+                    dokument = XDocument.Load(xmlLeser, LoadOptions.PreserveWhitespace);
                 }
 
                 using (var strom = InnererStrom.Erzeugen(stromSchluessel))

@@ -385,9 +385,9 @@ namespace WelraNo.Tresore
                 return;
             }
             // SetzeGeschuetzt keeps its own copy, so the temporary value can be disposed here.
-            using (var eintrag = GeschuetzterWert.AusText(totp.ZuUri()))
+            using (var wert = GeschuetzterWert.AusText(totp.ZuUri()))
             {
-                SetzeGeschuetzt("otp", eintrag);
+                SetzeGeschuetzt("otp", wert);
             }
         }
 

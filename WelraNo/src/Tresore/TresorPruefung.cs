@@ -35,10 +35,10 @@ namespace WelraNo.Tresore
             byte[] aktuell = null;
             try
             {
-                using (var wrk = tresor.Wiederherstellungsschluessel)
+                using (var wiederherstellungsWert = tresor.Wiederherstellungsschluessel)
                 {
-                    if (wrk == null) return Notfallstand.PasstNicht;
-                    wiederherstellung = wrk.KlarBytes();
+                    if (wiederherstellungsWert == null) return Notfallstand.PasstNicht;
+                    wiederherstellung = wiederherstellungsWert.KlarBytes();
                 }
                 darin = Notfallumschlag.Oeffnen(File.ReadAllBytes(notfallPfad), wiederherstellung);
                 aktuell = schluessel.KlarBytes();

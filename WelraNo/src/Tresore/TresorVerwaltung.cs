@@ -144,10 +144,10 @@ namespace WelraNo.Tresore {
             if (schluessel == null) throw new ArgumentNullException(nameof(schluessel));
 
             // Only the null check matters here. The value read is disposed when the block ends.
-            using (var wrk = tresor.Wiederherstellungsschluessel) {
+            using (var wiederherstellungsWert = tresor.Wiederherstellungsschluessel) {
                 // Without a recovery key there is nothing to wrap the key under, so no file is
                 // written and false is returned.
-                if (wrk == null) return false;
+                if (wiederherstellungsWert == null) return false;
             }
 
             UmschlagSchreiben(pfad, tresor, schluessel);
@@ -216,12 +216,12 @@ namespace WelraNo.Tresore {
         }
 
         private static string[] NeuenWiederherstellungsschluesselSetzen(Tresor tresor) {
-            // roh is cleared in the finally, after the words are derived from it. einwand is
+            // roh is cleared in the finally, after the words are derived from it. wert is
             // disposed as soon as the assignment returns.
             var roh = Wiederherstellungsschluessel.Erzeugen();
             try {
-                using (var einwand = GeschuetzterWert.AusBytes(roh))
-                    tresor.Wiederherstellungsschluessel = einwand;
+                using (var wert = GeschuetzterWert.AusBytes(roh))
+                    tresor.Wiederherstellungsschluessel = wert;
                 return Wiederherstellungsschluessel.ZuWoertern(roh);
             } finally {
                 Array.Clear(roh, 0, roh.Length);
@@ -234,9 +234,9 @@ namespace WelraNo.Tresore {
         /// </summary>
         private static void UmschlagSchreiben(string pfad, Tresor tresor,
                                               byte[] schluessel) {
-            using (var wrk = tresor.Wiederherstellungsschluessel) {
-                if (wrk == null) return;
-                byte[] bytes = wrk.KlarBytes();
+            using (var wiederherstellungsWert = tresor.Wiederherstellungsschluessel) {
+                if (wiederherstellungsWert == null) return;
+                byte[] bytes = wiederherstellungsWert.KlarBytes();
                 try {
                     TresorDatei.AtomarSchreiben(
                         Notfallumschlag.PfadZu(pfad),
