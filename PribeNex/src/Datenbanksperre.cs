@@ -98,17 +98,17 @@ public sealed class Datenbanksperre : IDisposable
     public void Dispose()
     {
         // Clearing the field first makes a second Dispose do nothing.
-        SqlConnection satz = verbindung;
+        SqlConnection alteVerbindung = verbindung;
         verbindung = null;
-        if (satz == null)
+        if (alteVerbindung == null)
         {
             return;
         }
         try
         {
-            if (satz.State == ConnectionState.Open)
+            if (alteVerbindung.State == ConnectionState.Open)
             {
-                using (SqlCommand kommando = satz.CreateCommand())
+                using (SqlCommand kommando = alteVerbindung.CreateCommand())
                 {
                     kommando.CommandText = "sp_releaseapplock";
                     kommando.CommandType = CommandType.StoredProcedure;
@@ -129,7 +129,7 @@ public sealed class Datenbanksperre : IDisposable
         }
         finally
         {
-            satz.Dispose();
+            alteVerbindung.Dispose();
         }
     }
 }

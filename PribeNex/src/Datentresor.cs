@@ -107,7 +107,6 @@ public static class Datentresor
             ms.Write(kennung, 0, 8);
             ms.Write(salz, 0, salz.Length);
             ms.Write(iv, 0, iv.Length);
-            byte[] geheimtext;
             using (var aes = Aes.Create())
             {
                 // Separate encryption and MAC keys are derived from the base key through purpose
@@ -130,8 +129,7 @@ public static class Datentresor
                 byte[] pruefsumme = mac.ComputeHash(vorgehend);
                 ms.Write(pruefsumme, 0, pruefsumme.Length);
             }
-            geheimtext = ms.ToArray();
-            return geheimtext;
+            return ms.ToArray();
         }
     }
 

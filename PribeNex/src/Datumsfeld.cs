@@ -238,7 +238,7 @@ public sealed class Datumsfeld : NativeWindow
         // BeginPaint and EndPaint validate the update region. EndPaint sits in finally because
         // otherwise Windows keeps sending WM_PAINT.
         Malbereich malbereich = new Malbereich();
-        IntPtr fenster = BeginPaint(Handle, ref malbereich);
+        IntPtr fensterGeraet = BeginPaint(Handle, ref malbereich);
         try
         {
             using (Bitmap abbild = new Bitmap(feld.ClientSize.Width, feld.ClientSize.Height,
@@ -265,9 +265,9 @@ public sealed class Datumsfeld : NativeWindow
                 // This runs after the Graphics and its HDC are released, so LockBits sees the
                 // finished drawing.
                 Umkehren(abbild);
-                using (Graphics lautlos = Graphics.FromHdc(fenster))
+                using (Graphics grafik = Graphics.FromHdc(fensterGeraet))
                 {
-                    lautlos.DrawImageUnscaled(abbild, 0, 0);
+                    grafik.DrawImageUnscaled(abbild, 0, 0);
                 }
             }
         }
@@ -340,7 +340,7 @@ public sealed class Datumsfeld : NativeWindow
         float q = l < (float)0.5 ? l * (1 + s) : l + s - l * s;
         float p = 2 * l - q;
         float t = h / 360;
-        Func<float, float> eck = (float u) =>
+        Func<float, float> kanal = (float u) =>
         {
             if (u < 0)
             {
@@ -364,10 +364,10 @@ public sealed class Datumsfeld : NativeWindow
             }
             return p;
         };
-        // Red and blue sample the hue a third of a turn either side of green, and eck wraps each
+        // Red and blue sample the hue a third of a turn either side of green, and kanal wraps each
         // argument back into 0..1.
-        return Color.FromArgb((int)Math.Round(eck(t + 0.33333334f) * 255),
-            (int)Math.Round(eck(t) * 255), (int)Math.Round(eck(t - 0.33333334f) * 255));
+        return Color.FromArgb((int)Math.Round(kanal(t + 0.33333334f) * 255),
+            (int)Math.Round(kanal(t) * 255), (int)Math.Round(kanal(t - 0.33333334f) * 255));
     }
 
     /// <summary>
@@ -382,7 +382,7 @@ public sealed class Datumsfeld : NativeWindow
         }
         try
         {
-            using (Graphics farben = Graphics.FromHdc(geraet))
+            using (Graphics grafik = Graphics.FromHdc(geraet))
             {
                 using (Pen hell = new Pen(Dunkelpunkt(
                     Color.FromArgb(226, 230, 235))))
@@ -391,8 +391,8 @@ public sealed class Datumsfeld : NativeWindow
                 {
                     // The outer line lies on the window edge and the inner line one pixel inside
                     // it. Coordinates are window-relative because the DC comes from GetWindowDC.
-                    farben.DrawRectangle(hell, 0, 0, feld.Width - 1, feld.Height - 1);
-                    farben.DrawRectangle(dunkelgrau, 1, 1, feld.Width - 3, feld.Height - 3);
+                    grafik.DrawRectangle(hell, 0, 0, feld.Width - 1, feld.Height - 1);
+                    grafik.DrawRectangle(dunkelgrau, 1, 1, feld.Width - 3, feld.Height - 3);
                 }
             }
         }
@@ -439,12 +439,12 @@ public sealed class Datumsfeld : NativeWindow
         SendMessage(kalender, McmSetColor, (IntPtr)5,
             (IntPtr)ColorTranslator.ToWin32(Dunkelpunkt(
                 Color.FromArgb(150, 150, 150))));
-        Rechteck abbild = new Rechteck();
+        Rechteck mindestflaeche = new Rechteck();
         // A zero return means no size was reported, and the calendar keeps its current size.
-        if (SendMessage(kalender, McmGetMinReqRect, IntPtr.Zero, ref abbild) != IntPtr.Zero)
+        if (SendMessage(kalender, McmGetMinReqRect, IntPtr.Zero, ref mindestflaeche) != IntPtr.Zero)
         {
-            int breite = abbild.Rechts - abbild.Links;
-            int hoehe = abbild.Unten - abbild.Oben;
+            int breite = mindestflaeche.Rechts - mindestflaeche.Links;
+            int hoehe = mindestflaeche.Unten - mindestflaeche.Oben;
             IntPtr eltern = GetParent(kalender);
             // SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE
             SetWindowPos(kalender, IntPtr.Zero, 0, 0, breite, hoehe, 0x0016u);

@@ -28,10 +28,10 @@ namespace PribeNex
             string ganzer = suchbegriff.Trim().Trim('"').Trim();
             // Only spaces and tabs separate words.
             string[] teile = ganzer.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            var teile2 = new List<string>();
+            var suchteile = new List<string>();
             // The whole phrase is searched only for several words. A single word would otherwise
             // be listed twice.
-            if (teile.Length > 1) teile2.Add(ganzer); // zusammenhängender Treffer zuerst
+            if (teile.Length > 1) suchteile.Add(ganzer); // zusammenhängender Treffer zuerst
             var nachUmgehung = new List<string>();
             foreach (string t in teile)
                 if (t.Length >= 2 && (ignoriert == null || !ignoriert(t))) nachUmgehung.Add(t);
@@ -39,8 +39,8 @@ namespace PribeNex
             // every word.
             if (nachUmgehung.Count == 0) // alle Wörter sind Umgehungswörter
                 foreach (string t in teile) if (t.Length >= 2) nachUmgehung.Add(t);
-            teile2.AddRange(nachUmgehung);
-            foreach (string teil in teile2)
+            suchteile.AddRange(nachUmgehung);
+            foreach (string teil in suchteile)
             {
                 int p = 0;
                 // Hits of one word never overlap each other, since the search resumes after each

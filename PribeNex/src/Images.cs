@@ -183,12 +183,12 @@ namespace PribeNex {
              }
             }
 
-            System.Text.StringBuilder erstes = new System.Text.StringBuilder();
+            System.Text.StringBuilder quellen = new System.Text.StringBuilder();
             // The source list must end in a double null. Each path gets its own terminator and one
             // more closes the list, e.g. "C:\a.jpg\0C:\b.jpg\0\0". Without it Windows reads past
             // the last path.
-            foreach (string p in voll) { erstes.Append(p).Append('\0'); }
-            erstes.Append('\0');
+            foreach (string p in voll) { quellen.Append(p).Append('\0'); }
+            quellen.Append('\0');
 
             // FOF_ALLOWUNDO is what sends files to the recycle bin instead of deleting them. The
             // silent flags suppress every dialog. FOF_WANTNUKEWARNING partly overrides
@@ -199,12 +199,12 @@ namespace PribeNex {
             // An 8-byte IntPtr means a 64-bit process, which needs the naturally aligned
             // structure.
             if (IntPtr.Size == 8) {
-                Vorgang64 v = new Vorgang64 { Fenster = besitzer, Art = FO_DELETE, Von = erstes.ToString(), Schalter = schalter };
+                Vorgang64 v = new Vorgang64 { Fenster = besitzer, Art = FO_DELETE, Von = quellen.ToString(), Schalter = schalter };
                 rueckgabe = Ausfuehren64(ref v);
                 // The structure is passed by ref, so this reads the abort flag Windows wrote back.
                 abgebrochen = v.Abgebrochen;
             } else {
-                Vorgang32 v = new Vorgang32 { Fenster = besitzer, Art = FO_DELETE, Von = erstes.ToString(), Schalter = schalter };
+                Vorgang32 v = new Vorgang32 { Fenster = besitzer, Art = FO_DELETE, Von = quellen.ToString(), Schalter = schalter };
                 rueckgabe = Ausfuehren32(ref v);
                 abgebrochen = v.Abgebrochen;
             }
@@ -308,7 +308,7 @@ namespace PribeNex {
             if (string.IsNullOrEmpty(pfad)) return false;
             // Empty input counts as not too long. A path the framework finds too long counts as
             // too long. A malformed path falls back to its raw length.
-            try { return System.IO.Path.GetFullPath(pfad).Length > Hoechstlaenge; } catch (System.IO.PathTooLongException) { return true; } catch (Exception edit) when (edit is ArgumentException || edit is NotSupportedException) { return pfad.Length > Hoechstlaenge; }
+            try { return System.IO.Path.GetFullPath(pfad).Length > Hoechstlaenge; } catch (System.IO.PathTooLongException) { return true; } catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException) { return pfad.Length > Hoechstlaenge; }
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace PribeNex {
         public static string ZuLangText(string pfad) {
             int laenge;
             try { laenge = System.IO.Path.GetFullPath(pfad).Length; }
-            catch (Exception edit) when (edit is ArgumentException || edit is NotSupportedException || edit is System.IO.PathTooLongException) { laenge = pfad == null ? 0 : pfad.Length; }
+            catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is System.IO.PathTooLongException) { laenge = pfad == null ? 0 : pfad.Length; }
             return "Der Pfad „" + Kurz(pfad, 90) + "“ hätte " + laenge + " Zeichen. Windows-Programme wie der Explorer und der Papierkorb verarbeiten höchstens " + Hoechstlaenge + ". Kürzere Ordner- oder Dateinamen helfen.";
         }
 
@@ -329,7 +329,7 @@ namespace PribeNex {
                 // 32768 characters covers the longest extended-length path Windows allows.
                 System.Text.StringBuilder wurzel = new System.Text.StringBuilder(32768);
                 if (GetVolumePathName(voll, wurzel, wurzel.Capacity)) return wurzel.ToString();
-            } catch (Exception edit) when (edit is ArgumentException || edit is NotSupportedException || edit is System.IO.PathTooLongException) { }
+            } catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is System.IO.PathTooLongException) { }
             return null;
         }
 
@@ -338,13 +338,13 @@ namespace PribeNex {
             einhaengeordner = null;
             string wurzel = Laufwerkswurzel(pfad);
             if (wurzel == null) return false;
-            string iniwurzel = wurzel.TrimEnd('\\');
+            string wurzelOhneStrich = wurzel.TrimEnd('\\');
             // The root comes back with a trailing backslash, e.g. "C:\" or "D:\Fotos\Karte\".
             // Trimmed to two characters or fewer it is a plain drive letter. A root starting with
             // \\ is a share or volume name, not a mount folder. So "D:\Fotos\Karte\" yields
             // "D:\Fotos\Karte".
-            if (iniwurzel.Length <= 2 || wurzel.StartsWith(@"\\", StringComparison.Ordinal)) return false;
-            einhaengeordner = iniwurzel;
+            if (wurzelOhneStrich.Length <= 2 || wurzel.StartsWith(@"\\", StringComparison.Ordinal)) return false;
+            einhaengeordner = wurzelOhneStrich;
             return true;
         }
 
@@ -358,7 +358,7 @@ namespace PribeNex {
                 if (voll.Length <= 3) return false;
                 System.Text.StringBuilder name = new System.Text.StringBuilder(64);
                 return GetVolumeNameForVolumeMountPoint(voll, name, name.Capacity);
-            } catch (Exception edit) when (edit is ArgumentException || edit is NotSupportedException || edit is System.IO.PathTooLongException) { return false; }
+            } catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is System.IO.PathTooLongException) { return false; }
         }
 
         public static System.IO.DriveType Laufwerksart(string pfad) {
@@ -375,33 +375,33 @@ namespace PribeNex {
         /// </summary>
         public static string EchterPfad(string pfad) {
             if (string.IsNullOrWhiteSpace(pfad)) return null;
-            string wegzugreifen = pfad;
+            string zugriffspfad = pfad;
             // Paths over the limit get the extended-length prefix so CreateFile accepts them. UNC
             // paths take the \\?\UNC\ form, e.g. "\\srv\share\x" becomes "\\?\UNC\srv\share\x".
             if (pfad.Length > Hoechstlaenge && !pfad.StartsWith(@"\\?\", StringComparison.Ordinal)) {
                 try {
                     string voll = System.IO.Path.GetFullPath(pfad);
-                    wegzugreifen = voll.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + voll.Substring(2) : @"\\?\" + voll;
-                } catch (Exception edit) when (edit is ArgumentException || edit is NotSupportedException || edit is System.IO.PathTooLongException) { return null; }
+                    zugriffspfad = voll.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + voll.Substring(2) : @"\\?\" + voll;
+                } catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is System.IO.PathTooLongException) { return null; }
             }
             // FILE_FLAG_BACKUP_SEMANTICS, damit auch Ordner geöffnet werden.
             uint teilen = 0x1 | 0x2 | 0x4;
             // Zero access only queries the file. Sharing read, write and delete lets files that
             // are open elsewhere still be opened. 3 opens only an existing file.
-            IntPtr handle = CreateFile(wegzugreifen, 0, teilen, IntPtr.Zero, 3, 0x2000000, IntPtr.Zero);
+            IntPtr handle = CreateFile(zugriffspfad, 0, teilen, IntPtr.Zero, 3, 0x2000000, IntPtr.Zero);
             // CreateFile signals failure with a handle value of -1.
             if (handle == new IntPtr(-1)) return null;
             try {
-                System.Text.StringBuilder erste = new System.Text.StringBuilder(1024);
+                System.Text.StringBuilder puffer = new System.Text.StringBuilder(1024);
                 // Erst mit Laufwerksbuchstaben, dann mit dem GUID-Namen des Laufwerks.
                 foreach (uint art in new uint[] { 0x0, 0x1 }) {
-                    uint wie = GetFinalPathNameByHandle(handle, erste, (uint)erste.Capacity, art);
+                    uint laenge = GetFinalPathNameByHandle(handle, puffer, (uint)puffer.Capacity, art);
                     // When the buffer is too small, the call returns the needed size including the
                     // null. The buffer is grown once and the call retried.
-                    if (wie > erste.Capacity) { erste.Capacity = (int)wie + 1; wie = GetFinalPathNameByHandle(handle, erste, (uint)erste.Capacity, art); }
+                    if (laenge > puffer.Capacity) { puffer.Capacity = (int)laenge + 1; laenge = GetFinalPathNameByHandle(handle, puffer, (uint)puffer.Capacity, art); }
                     // Zero means this naming kind failed, so the next kind is tried.
-                    if (wie > 0 && wie < erste.Capacity) {
-                        string echt = erste.ToString(0, (int)wie);
+                    if (laenge > 0 && laenge < puffer.Capacity) {
+                        string echt = puffer.ToString(0, (int)laenge);
                         // The prefix is removed for callers: "\\?\UNC\srv\share\a.jpg" becomes
                         // "\\srv\share\a.jpg". A volume GUID path keeps its prefix because it has
                         // no shorter form.

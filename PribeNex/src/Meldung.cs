@@ -260,8 +260,7 @@ namespace PribeNex
         public static DialogResult Zeige(IWin32Window besitzer, string text, string titel,
             MessageBoxButtons knoepfe, MessageBoxIcon symbol, MessageBoxDefaultButton vorgabe)
         {
-            Meldungsart a = ArtVon(symbol, knoepfe);
-            return Zeige(besitzer, text, titel, a, knoepfe, vorgabe);
+            return Zeige(besitzer, text, titel, ArtVon(symbol, knoepfe), knoepfe, vorgabe);
         }
 
         public static DialogResult Zeige(IWin32Window besitzer, string text, string titel,

@@ -378,14 +378,14 @@ namespace PribeNex
             {
                 // Column 6 holds timing modules, so the remaining strips become 5/4, 3/2 and 1/0.
                 if (rechts == 6) rechts = 5; // die senkrechte Zeitlinie wird übersprungen …
-                for (int beisatz = 0; beisatz < groesse; beisatz++)
+                for (int schritt = 0; schritt < groesse; schritt++)
                     for (int seite = 0; seite < 2; seite++)
                     {
                         int spalte = rechts - seite;
                         // The direction alternates per strip, and also after the shift. Version 1:
                         // strip 20 goes up, 18 down, … 8 up, 5 down, 3 up, 1 down.
                         bool aufwaerts = ((rechts + 1) & 2) == 0; // … die Richtung wechselt bei ihr
-                        int zeile = aufwaerts ? groesse - 1 - beisatz : beisatz;
+                        int zeile = aufwaerts ? groesse - 1 - schritt : schritt;
                         // Cells left after the stream ends keep their value and only receive the
                         // mask.
                         if (!fest[zeile, spalte] && bit < woerter.Length * 8)

@@ -502,9 +502,9 @@ namespace PribeNex
                     g.DrawLine(stift, flaeche.Left + Rand, mitte, flaeche.Right - Rand, mitte);
                 return;
             }
-            System.Drawing.Rectangle schrift = new System.Drawing.Rectangle(flaeche.Left + Rand, flaeche.Top,
+            System.Drawing.Rectangle textFlaeche = new System.Drawing.Rectangle(flaeche.Left + Rand, flaeche.Top,
                 flaeche.Width - 2 * Rand, flaeche.Height - Mass(4));
-            TextRenderer.DrawText(g, eintrag.Text.ToUpperInvariant(), SchriftKlein, schrift, Farben.TextSchwach,
+            TextRenderer.DrawText(g, eintrag.Text.ToUpperInvariant(), SchriftKlein, textFlaeche, Farben.TextSchwach,
                 TextFormatFlags.Bottom | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
 
@@ -575,9 +575,9 @@ namespace PribeNex
                 int links = band.Left + Mass(12) + groesse + Mass(12);
                 // On a locked row the name gives up the lock's width plus a gap, so the ellipsis
                 // ends before the lock.
-                System.Drawing.Rectangle schrift = new System.Drawing.Rectangle(links, band.Top,
+                System.Drawing.Rectangle textFlaeche = new System.Drawing.Rectangle(links, band.Top,
                     band.Right - links - Mass(6) - (gesperrt ? schloss + Mass(6) : 0), band.Height);
-                TextRenderer.DrawText(g, text, istAktiv ? SchriftHalbfett : SchriftNormal, schrift, farbe,
+                TextRenderer.DrawText(g, text, istAktiv ? SchriftHalbfett : SchriftNormal, textFlaeche, farbe,
                     TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
             }
         }
@@ -586,14 +586,14 @@ namespace PribeNex
         private static GraphicsPath Abgerundet(System.Drawing.Rectangle r, int radius)
         {
             GraphicsPath weg = new GraphicsPath();
-            // anker is the arc diameter. It is capped by the shorter side of the rectangle so
+            // durchmesser is the arc diameter. It is capped by the shorter side of the rectangle so
             // opposite corners never overlap, and kept at least 1. Radius 6 on a 200×36 band gives
             // 12; the 3-pixel accent bar with radius 1 gives 2.
-            int anker = Math.Max(1, Math.Min(radius * 2, Math.Min(r.Width, r.Height)));
-            weg.AddArc(r.Left, r.Top, anker, anker, 180, 90);
-            weg.AddArc(r.Right - anker, r.Top, anker, anker, 270, 90);
-            weg.AddArc(r.Right - anker, r.Bottom - anker, anker, anker, 0, 90);
-            weg.AddArc(r.Left, r.Bottom - anker, anker, anker, 90, 90);
+            int durchmesser = Math.Max(1, Math.Min(radius * 2, Math.Min(r.Width, r.Height)));
+            weg.AddArc(r.Left, r.Top, durchmesser, durchmesser, 180, 90);
+            weg.AddArc(r.Right - durchmesser, r.Top, durchmesser, durchmesser, 270, 90);
+            weg.AddArc(r.Right - durchmesser, r.Bottom - durchmesser, durchmesser, durchmesser, 0, 90);
+            weg.AddArc(r.Left, r.Bottom - durchmesser, durchmesser, durchmesser, 90, 90);
             weg.CloseFigure();
             return weg;
         }
@@ -813,10 +813,10 @@ namespace PribeNex
         public string HinweisFuer(Seiteneintrag eintrag)
         {
             if (eintrag == null) return null;
-            string grund = string.IsNullOrWhiteSpace(eintrag.Hinweis) ? eintrag.Text : eintrag.Hinweis;
-            if (!eintrag.Gesperrt) return grund;
+            string hinweis = string.IsNullOrWhiteSpace(eintrag.Hinweis) ? eintrag.Text : eintrag.Hinweis;
+            if (!eintrag.Gesperrt) return hinweis;
             // A blank line separates the reason from the normal hint.
-            return eintrag.Sperrgrund.Trim() + "\n\n" + grund;
+            return eintrag.Sperrgrund.Trim() + "\n\n" + hinweis;
         }
 
         protected override void Dispose(bool disposing)

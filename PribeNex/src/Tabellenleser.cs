@@ -130,10 +130,10 @@ namespace PribeNex
                     int nächsteZeile = -1;
                     foreach (XElement zeile in blatt.Descendants().Where(e => e.Name.LocalName == "row"))
                     {
-                        int aus;
+                        int zeilennummer;
                         // The r attribute is 1-based. A row without it follows the previous row,
                         // and the first such row is row 0.
-                        nächsteZeile = int.TryParse((string)zeile.Attribute("r"), out aus) ? aus - 1 : nächsteZeile + 1;
+                        nächsteZeile = int.TryParse((string)zeile.Attribute("r"), out zeilennummer) ? zeilennummer - 1 : nächsteZeile + 1;
                         int nächsteSpalte = -1;
                         foreach (XElement zelle in zeile.Elements().Where(e => e.Name.LocalName == "c"))
                         {
@@ -355,7 +355,7 @@ namespace PribeNex
 
                 // Verzeichnis durchsuchen.
                 byte[] verzeichnis = kette_lesen(anfangDesDir);
-                byte[] kleinerContainer = null;
+                byte[] miniStrom = null;
                 // Directory entries are 128 bytes each: the name comes first, then its byte length
                 // at offset 64, type at 66, start at 116 and size at 120.
                 for (int pos = 0; pos + 128 <= verzeichnis.Length; pos += 128)
@@ -368,8 +368,8 @@ namespace PribeNex
                     uint start = BitConverter.ToUInt32(verzeichnis, pos + 116);
                     uint länge = BitConverter.ToUInt32(verzeichnis, pos + 120);
                     // The root entry (type 5) holds the mini stream. Until it has been passed,
-                    // kleinerContainer is null and the mini-stream loop reads nothing.
-                    if (typ == 5) kleinerContainer = kette_lesen(start);
+                    // miniStrom is null and the mini-stream loop reads nothing.
+                    if (typ == 5) miniStrom = kette_lesen(start);
                     else if (typ == 2 && Array.IndexOf(namen, name) >= 0)
                     {
                         // Streams shorter than the header threshold live in the mini stream and
@@ -377,18 +377,18 @@ namespace PribeNex
                         if (länge < schwelle)
                         {
                             // Strom unter der Schwelle: die 64-Byte-Einheiten
-                            // des kleinen Containers, der Kette der MiniFAT folgend.
+                            // des Mini-Streams, der Kette der MiniFAT folgend.
                             byte[] minifatRoh = kette_lesen(anfangDesMiniFat);
                             List<uint> minifat = Enumerable.Range(0, minifatRoh.Length / 4)
                                 .Select(i => BitConverter.ToUInt32(minifatRoh, 4 * i)).ToList();
                             MemoryStream ausgabe = new MemoryStream();
                             HashSet<uint> gelesen = new HashSet<uint>();
-                            for (uint s = start; s != Kettenende && s < minifat.Count && kleinerContainer != null && gelesen.Add(s); s = minifat[(int)s])
+                            for (uint s = start; s != Kettenende && s < minifat.Count && miniStrom != null && gelesen.Add(s); s = minifat[(int)s])
                             {
                                 // Mini sector s starts at s·kurzSektor inside the mini stream. For
                                 // example, s = 3 with 64-byte units gives offset 192.
-                                int po = (int)((long)s * kurzSektor);
-                                if (po < kleinerContainer.Length) ausgabe.Write(kleinerContainer, po, Math.Min(kurzSektor, kleinerContainer.Length - po));
+                                int versatz = (int)((long)s * kurzSektor);
+                                if (versatz < miniStrom.Length) ausgabe.Write(miniStrom, versatz, Math.Min(kurzSektor, miniStrom.Length - versatz));
                             }
                             return ausgabe.ToArray().Take((int)Math.Min(länge, ausgabe.Length)).ToArray();
                         }
@@ -407,7 +407,7 @@ namespace PribeNex
                 List<int> xfFormat = new List<int>();
                 Dictionary<int, string> formate = new Dictionary<int, string>();
                 List<List<string>> tabelle = new List<List<string>>();
-                int blatt = 0;       // Tiefe der BOF/EOF-Schachtelung
+                int tiefe = 0;       // Tiefe der BOF/EOF-Schachtelung
                 bool imBlatt = false;
                 int ausstehendeZeile = -1, ausstehendeSpalte = -1;
 
@@ -425,20 +425,20 @@ namespace PribeNex
                     // This is computed before the switch, so it reflects the state before the
                     // current record. Cell records count only inside the first worksheet, at
                     // nesting depth 1.
-                    bool lesen = imBlatt && blatt == 1;
+                    bool lesen = imBlatt && tiefe == 1;
                     switch (art)
                     {
                         case 0x809:
-                            blatt++;
+                            tiefe++;
                             // Only the first BOF at depth 1 whose substream type matches starts
                             // the sheet. Earlier BOF/EOF pairs (the workbook globals) return the
                             // depth to 0.
-                            if (!imBlatt && blatt == 1 && länge >= 4 && BitConverter.ToUInt16(b, daten + 2) == 0x0010) imBlatt = true;
+                            if (!imBlatt && tiefe == 1 && länge >= 4 && BitConverter.ToUInt16(b, daten + 2) == 0x0010) imBlatt = true;
                             break;
                         case 0x000A:
                             // EOF eines Blatts: ein zweites Blatt wird nicht mitgelesen
-                            if (imBlatt && blatt == 1) return Fertig(tabelle);
-                            blatt = Math.Max(0, blatt - 1);
+                            if (imBlatt && tiefe == 1) return Fertig(tabelle);
+                            tiefe = Math.Max(0, tiefe - 1);
                             break;
                         case 0x0E0: // XF
                             // XF and FORMAT records are collected only from the globals before the
@@ -605,8 +605,8 @@ namespace PribeNex
                         }
                         // This counts only whole characters left in this part, so a UTF-16
                         // character is never split across two parts.
-                        int bauteile = (endeDesTeils() - pos) / (utf16 ? 2 : 1);
-                        int read = Math.Min(zeichen - text.Length, bauteile);
+                        int platz = (endeDesTeils() - pos) / (utf16 ? 2 : 1);
+                        int read = Math.Min(zeichen - text.Length, platz);
                         // Stops when nothing more fits (for example a single odd byte left in
                         // UTF-16 mode), which prevents an endless loop.
                         if (read <= 0) break;
@@ -621,9 +621,9 @@ namespace PribeNex
                     // may also cross into the next part.
                     while (rest > 0 && weiter())
                     {
-                        int ok = Math.Min(rest, endeDesTeils() - pos);
-                        pos += ok;
-                        rest -= ok;
+                        int schritt = Math.Min(rest, endeDesTeils() - pos);
+                        pos += schritt;
+                        rest -= schritt;
                     }
                 }
             }
@@ -677,7 +677,7 @@ namespace PribeNex
                 return Fertig(tabelle);
             }
 
-            // UTF-8, UTF-16 mit Stückliste oder Angabe im Kopf, sonst UTF-8, sonst Windows-1252.
+            // UTF-8, UTF-16 mit Byte-Order-Marke oder Angabe im Kopf, sonst UTF-8, sonst Windows-1252.
             private static string Text(byte[] d)
             {
                 if (d.Length >= 3 && d[0] == 0xEF && d[1] == 0xBB && d[2] == 0xBF) return Encoding.UTF8.GetString(d, 3, d.Length - 3);

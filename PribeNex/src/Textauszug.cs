@@ -260,18 +260,18 @@ namespace PribeNex
 
         private static Dictionary<string, int[]> WoerterBauen()
         {
-            var soll = new Dictionary<string, List<int>>(StringComparer.Ordinal);
+            var sprachenJeWort = new Dictionary<string, List<int>>(StringComparer.Ordinal);
             for (int i = 0; i < Listen.Length; i++)
             {
                 foreach (string wort in Listen[i])
                 {
                     if (wort.Length == 0) continue;
                     List<int> sprachen;
-                    if (!soll.TryGetValue(wort, out sprachen)) soll[wort] = sprachen = new List<int>();
+                    if (!sprachenJeWort.TryGetValue(wort, out sprachen)) sprachenJeWort[wort] = sprachen = new List<int>();
                     if (!sprachen.Contains(i)) sprachen.Add(i);
                 }
             }
-            return soll.ToDictionary(p => p.Key, p => p.Value.ToArray(), StringComparer.Ordinal);
+            return sprachenJeWort.ToDictionary(p => p.Key, p => p.Value.ToArray(), StringComparer.Ordinal);
         }
 
         internal static string NormaleEndung(string endung)
@@ -540,11 +540,11 @@ namespace PribeNex
                 // Blätter in der in der Arbeitsmappe angegebenen Reihenfolge.
                 List<KeyValuePair<string, string>> blaetter = new List<KeyValuePair<string, string>>();
                 XDocument mappe = Klein(zip, "xl/workbook.xml");
-                XDocument nummern = Klein(zip, "xl/_rels/workbook.xml.rels");
-                if (mappe != null && nummern != null)
+                XDocument beziehungen = Klein(zip, "xl/_rels/workbook.xml.rels");
+                if (mappe != null && beziehungen != null)
                 {
                     var bezuege = new Dictionary<string, string>();
-                    foreach (XElement beziehung in nummern.Root.Elements(Pr + "Relationship"))
+                    foreach (XElement beziehung in beziehungen.Root.Elements(Pr + "Relationship"))
                         bezuege[(string)beziehung.Attribute("Id") ?? ""] = (string)beziehung.Attribute("Target") ?? "";
                     foreach (XElement blatt in mappe.Descendants(SNs + "sheet"))
                     {
@@ -559,14 +559,14 @@ namespace PribeNex
                     blaetter.AddRange(zip.Entries.Where(e => Regex.IsMatch(e.FullName, @"^xl/worksheets/sheet\d+\.xml$", RegexOptions.IgnoreCase))
                                          .Select(e => new KeyValuePair<string, string>(Path.GetFileNameWithoutExtension(e.FullName), e.FullName)));
 
-                StringBuilder ziel2 = new StringBuilder();
+                StringBuilder ausgabe = new StringBuilder();
                 foreach (KeyValuePair<string, string> blatt in blaetter)
                 {
                     abbruch.ThrowIfCancellationRequested();
                     using (XmlReader tabelle = Teil(zip, blatt.Value, HoechsteTeilBytes))
                     {
                         if (tabelle == null) continue;
-                        if (blaetter.Count > 1) ziel2.Append('[').Append(blatt.Key).Append("]\n");
+                        if (blaetter.Count > 1) ausgabe.Append('[').Append(blatt.Key).Append("]\n");
                         List<string> zeile = new List<string>();
                         int zeilen = 0;
                         tabelle.MoveToContent();
@@ -601,18 +601,18 @@ namespace PribeNex
                             }
                             else if (tabelle.NodeType == XmlNodeType.EndElement && tabelle.NamespaceURI == S && tabelle.LocalName == "row")
                             {
-                                if (zeile.Count > 0) ziel2.Append(string.Join("\t", zeile)).Append('\n');
+                                if (zeile.Count > 0) ausgabe.Append(string.Join("\t", zeile)).Append('\n');
                                 zeile.Clear();
-                                if (ziel2.Length > HoechsteZeichen) return ziel2.ToString();
+                                if (ausgabe.Length > HoechsteZeichen) return ausgabe.ToString();
                                 if (++zeilen % 500 == 0) abbruch.ThrowIfCancellationRequested();
                             }
                             tabelle.Read();
                         }
-                        if (zeile.Count > 0) ziel2.Append(string.Join("\t", zeile)).Append('\n');
+                        if (zeile.Count > 0) ausgabe.Append(string.Join("\t", zeile)).Append('\n');
                     }
-                    ziel2.Append('\n');
+                    ausgabe.Append('\n');
                 }
-                return ziel2.ToString();
+                return ausgabe.ToString();
             }
 
             private static string PowerPoint(ZipArchive zip, System.Threading.CancellationToken abbruch)

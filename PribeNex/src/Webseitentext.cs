@@ -8,7 +8,7 @@ using System.Threading;
 namespace PribeNex
 {
     /// <summary>
-    /// Text von Webseiten. HTML wird zu reinem Text, Textantworten werden entschlüsselt,
+    /// Text von Webseiten. HTML wird zu reinem Text, Textantworten werden dekodiert,
     /// ein Dokument zum Herunterladen (PDF, Word, Excel, Bild) geht über eine temporäre
     /// Datei an den Textauszug. Eine Weiterleitung auf eine Anmeldeseite wird erkannt.
     /// 
@@ -134,9 +134,9 @@ namespace PribeNex
             }
 
             if (typ.Contains("html") || (typ.Length == 0 && SiehtAusWieHtml(daten)))
-                return Textauszug.Bereinigen(HtmlZuText(Entschluesseln(daten, zeichensatz, html: true)));
+                return Textauszug.Bereinigen(HtmlZuText(Dekodieren(daten, zeichensatz, html: true)));
             if (typ.StartsWith("text/", StringComparison.Ordinal))
-                return Textauszug.Bereinigen(Entschluesseln(daten, zeichensatz, html: false));
+                return Textauszug.Bereinigen(Dekodieren(daten, zeichensatz, html: false));
             return DateiLesen(daten, typ, zieldatei, abbruch, out grund);
         }
 
@@ -228,7 +228,7 @@ namespace PribeNex
         /// in HTML eine meta-charset-Angabe aus den ersten 4 KB, danach die
         /// Zeichensatzangabe der Antwort, zuletzt UTF-8.
         /// </summary>
-        private static string Entschluesseln(byte[] daten, string zeichensatz, bool html)
+        private static string Dekodieren(byte[] daten, string zeichensatz, bool html)
         {
             Encoding kod = null;
             if (daten.Length >= 3 && daten[0] == 0xEF && daten[1] == 0xBB && daten[2] == 0xBF)

@@ -49,8 +49,8 @@ namespace PribeNex
                 using (var f = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     daten = new byte[f.Length];
-                    int gele = 0, r;
-                    while (gele < daten.Length && (r = f.Read(daten, gele, daten.Length - gele)) > 0) gele += r;
+                    int gelesen = 0, r;
+                    while (gelesen < daten.Length && (r = f.Read(daten, gelesen, daten.Length - gelesen)) > 0) gelesen += r;
                 }
             }
             catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException
@@ -95,26 +95,26 @@ namespace PribeNex
             }
             int wFlags = BitConverter.ToUInt16(word, 10);
             if ((wFlags & 0x0100) != 0) { grund = Verschluesselt; return string.Empty; }
-            string tabellendatei = (wFlags & 0x0200) != 0 ? "1Table" : "0Table";   // fWhichTblStm
-            byte[] tab = Xls.Strom(d, tabellendatei);
+            string tabellenstrom = (wFlags & 0x0200) != 0 ? "1Table" : "0Table";   // fWhichTblStm
+            byte[] tab = Xls.Strom(d, tabellenstrom);
             if (tab == null) { grund = Beschaedigt; return string.Empty; }
 
             // Dokumentkopf: Blöcke mit 16- und 32-Bit-Werten überspringen, dann folgen die
             // Verweise; Eintrag 66 ist Lage und Länge der Stücktabelle (fcClx/lcbClx)
             int h = 32 + 2 + 2 * BitConverter.ToUInt16(word, 32);
             h += 2 + 4 * BitConverter.ToUInt16(word, h);
-            ushort lwFib = BitConverter.ToUInt16(word, h);
-            int p2 = h + 2;
-            if (lwFib < 34 || p2 + 68 * 4 > word.Length) { grund = Beschaedigt; return string.Empty; }
+            ushort anzahlVerweise = BitConverter.ToUInt16(word, h);
+            int verweise = h + 2;
+            if (anzahlVerweise < 34 || verweise + 68 * 4 > word.Length) { grund = Beschaedigt; return string.Empty; }
 
-            long offsetAbsatze = BitConverter.ToUInt32(word, p2 + 66 * 4);
-            long byteAbsatze = BitConverter.ToUInt32(word, p2 + 66 * 4 + 4);
-            if (byteAbsatze < 5 || offsetAbsatze + byteAbsatze > tab.Length) { grund = Beschaedigt; return string.Empty; }
+            long clxStart = BitConverter.ToUInt32(word, verweise + 66 * 4);
+            long clxLaenge = BitConverter.ToUInt32(word, verweise + 66 * 4 + 4);
+            if (clxLaenge < 5 || clxStart + clxLaenge > tab.Length) { grund = Beschaedigt; return string.Empty; }
 
-            int pos = (int)offsetAbsatze, stapelEnde = (int)(offsetAbsatze + byteAbsatze);
-            while (pos + 3 <= stapelEnde && tab[pos] == 1)   // 0x01 := Formatierungsblock, überspringen
+            int pos = (int)clxStart, clxEnde = (int)(clxStart + clxLaenge);
+            while (pos + 3 <= clxEnde && tab[pos] == 1)   // 0x01 := Formatierungsblock, überspringen
                 pos += 3 + BitConverter.ToUInt16(tab, pos + 1);
-            if (pos + 5 > stapelEnde || tab[pos] != 2) { grund = Beschaedigt; return string.Empty; }   // 0x02 := Text Piece Table
+            if (pos + 5 > clxEnde || tab[pos] != 2) { grund = Beschaedigt; return string.Empty; }   // 0x02 := Text Piece Table
 
             int groesse = BitConverter.ToInt32(tab, pos + 1);
             int start = pos + 5;
@@ -140,7 +140,7 @@ namespace PribeNex
                 if (fc + bytes > word.Length) { grund = Beschaedigt; stuecke = 0; return string.Empty; }
 
                 teil.Append(komprimiert ? ansi.GetString(word, (int)fc, (int)bytes) : Encoding.Unicode.GetString(word, (int)fc, (int)bytes));
-                if (teil.Length > 5000000) break;
+                if (teil.Length > Textauszug.HoechsteZeichen) break;
             }
             return Saeubern(teil.ToString());
         }
@@ -165,21 +165,21 @@ namespace PribeNex
         private static string Saeubern(string roh)
         {
             var s = new StringBuilder(roh.Length);
-            var kandidat = new Stack<bool>(); // je offenem Feld: steht es noch in der Anweisung?
-            int sichtbereich = 0;
+            var inAnweisung = new Stack<bool>(); // je offenem Feld: steht es noch in der Anweisung?
+            int offeneAnweisungen = 0;
             for (int i = 0; i < roh.Length; i++)
             {
                 char c = roh[i];
-                if (c == FeldEin) { kandidat.Push(true); sichtbereich++; }
+                if (c == FeldEin) { inAnweisung.Push(true); offeneAnweisungen++; }
                 else if (c == FeldMitte)
                 {   // ab hier folgt das sichtbare Feldergebnis
-                    if (kandidat.Count > 0 && kandidat.Peek()) { kandidat.Pop(); kandidat.Push(false); sichtbereich--; }
+                    if (inAnweisung.Count > 0 && inAnweisung.Peek()) { inAnweisung.Pop(); inAnweisung.Push(false); offeneAnweisungen--; }
                 }
                 else if (c == FeldAus)
                 {   // ein Feld ohne Trennzeichen endet noch in der Anweisung
-                    if (kandidat.Count > 0 && kandidat.Pop()) sichtbereich--;
+                    if (inAnweisung.Count > 0 && inAnweisung.Pop()) offeneAnweisungen--;
                 }
-                else if (sichtbereich > 0) { }
+                else if (offeneAnweisungen > 0) { }
                 else
                 {
                     switch (c)

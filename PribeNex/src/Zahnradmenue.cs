@@ -35,8 +35,7 @@ namespace PribeNex
                 { ToolTipText = "Vergrößert oder verkleinert die Schrift in allen Fenstern (Strg+Plus, Strg+Minus, Strg+0)." };
             foreach (int stufe in Lesehilfe.Stufen)
             {
-                int wert = stufe;
-                ToolStripMenuItem punkt = new ToolStripMenuItem(stufe + " %", null, (s, e) => Lesehilfe.Setze(wert)) { Tag = stufe };
+                ToolStripMenuItem punkt = new ToolStripMenuItem(stufe + " %", null, (s, e) => Lesehilfe.Setze(stufe)) { Tag = stufe };
                 schrift.DropDownItems.Add(punkt);
             }
             ToolStripMenuItem dunkel = new ToolStripMenuItem("Dunkles Design", null, (s, e) => Farbschema.Dunkel = !Farbschema.Dunkel)
