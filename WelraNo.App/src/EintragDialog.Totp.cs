@@ -288,6 +288,11 @@ namespace WelraNo.App
             TotpZeigen();
         }
 
+        /// <summary>Der Schlüssel, dessen Code gezeigt und kopiert wird, oder null.</summary>
+        // Priority: a pending removal hides everything, then a newly typed key, then the stored
+        // one.
+        Totp AktiverTotp => _totpEntfernt ? null : (_totpNeu ?? _totp);
+
         /// <summary>Zeigt den aktuellen Code mit den restlichen Sekunden und stellt die Knöpfe passend.</summary>
         void TotpZeigen()
         {
@@ -295,9 +300,7 @@ namespace WelraNo.App
             // nothing to show.
             if (_totpCode == null) { return; }
 
-            // Priority: a pending removal hides everything, then a newly typed key, then the
-            // stored one.
-            Totp aktiv = _totpEntfernt ? null : (_totpNeu ?? _totp);
+            Totp aktiv = AktiverTotp;
 
             if (_totpFehler != null)
             {
@@ -331,7 +334,7 @@ namespace WelraNo.App
         {
             // Without an active key or without a clipboard nothing is copied and no message is
             // shown.
-            Totp aktiv = _totpEntfernt ? null : (_totpNeu ?? _totp);
+            Totp aktiv = AktiverTotp;
             if (aktiv == null || Ablage == null) { return; }
 
             // The code goes through a GeschuetzterWert that is disposed right after copying.
