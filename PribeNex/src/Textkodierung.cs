@@ -14,8 +14,7 @@ namespace PribeNex
     {
         /// <summary>
         /// Kodierung einer Textdatei: Bytereihenfolgen-Markierung zuerst, dann Nullbyte-
-        /// Muster. Gültiges UTF-8 gilt vor der Nullbyte-Regel; Windows-1252 ist der
-        /// Rückfall.
+        /// Muster, dann gültiges UTF-8; Windows-1252 ist der Rückfall.
         /// </summary>
         public static Encoding Erkenne(byte[] daten)
         {
@@ -27,9 +26,6 @@ namespace PribeNex
             if (daten.Length >= 4 && daten[0] == 0 && daten[1] == 0 && daten[2] == 0xFE && daten[3] == 0xFF) return new UTF32Encoding(true, true);
             if (daten.Length >= 2 && daten[0] == 0xFF && daten[1] == 0xFE) return new UnicodeEncoding(false, true);
             if (daten.Length >= 2 && daten[0] == 0xFE && daten[1] == 0xFF) return new UnicodeEncoding(true, true);
-
-            // Gültiges UTF-8 gilt vor der Nullbyte-Statistik
-            if (GueltigesUtf8(daten)) return new UTF8Encoding(false);
 
             // Nullbyte-Muster der ersten 4 KB: UTF-16 ohne Markierung hat bei lateinischem
             // Text in der einen Hälfte der Bytes fast überall 0, in der anderen kaum
@@ -43,6 +39,9 @@ namespace PribeNex
 
             if (ungeradeNull > n / 4 && geradeNull * 50 < n) return new UnicodeEncoding(false, false); // UTF-16 LE
             if (geradeNull > n / 4 && ungeradeNull * 50 < n) return new UnicodeEncoding(true, false);  // UTF-16 BE
+
+            // Nullbytes are valid UTF-8, so the pattern above comes first
+            if (GueltigesUtf8(daten)) return new UTF8Encoding(false);
 
             return Encoding.GetEncoding(1252);
         }

@@ -118,7 +118,7 @@ namespace WelraNo.Tests.PribeNex
         }
 
         [Fact]
-        public void KodierungNachMarkeDannUtf8DannNullbytesSonst1252()
+        public void KodierungNachMarkeDannNullbytesDannUtf8Sonst1252()
         {
             string text = "Grüße aus Köln";
             Func<Encoding, bool, byte[]> bytes = (k, marke) => (marke ? k.GetPreamble() : new byte[0]).Concat(k.GetBytes(text)).ToArray();
@@ -134,6 +134,8 @@ namespace WelraNo.Tests.PribeNex
                 Assert.Equal(fall.Value, Textkodierung.Erkenne(fall.Key).WebName);
                 Assert.Equal(text, Textkodierung.LiesDatei(Datei("t.txt", fall.Key)));
             }
+            // UTF-16 of plain Latin letters is valid UTF-8 as well; its zero bytes decide.
+            Assert.Equal("Gruesse aus Koeln", Textkodierung.LiesDatei(Datei("l.txt", Encoding.Unicode.GetBytes("Gruesse aus Koeln"))));
             // A multi-byte sequence cut at the end still counts as UTF-8; an overlong form does not.
             Assert.Equal("utf-8", Textkodierung.Erkenne(new byte[] { 0x41, 0xC3 }).WebName);
             Assert.Equal("Windows-1252", Textkodierung.Erkenne(new byte[] { 0x41, 0xC0, 0x80 }).WebName);
