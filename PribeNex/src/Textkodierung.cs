@@ -7,8 +7,8 @@ namespace PribeNex
 {
     /// <summary>
     /// Zeichenkodierung von Textdateien erkennen und Textdateien damit lesen.
-    /// Reihenfolge: Bytereihenfolgen-Markierung, gültiges UTF-8, Nullbyte-Muster für
-    /// UTF-16 ohne Markierung, sonst Windows-1252.
+    /// Reihenfolge: Bytereihenfolgen-Markierung, Nullbyte-Muster für UTF-16 ohne
+    /// Markierung, gültiges UTF-8, sonst Windows-1252.
     /// </summary>
     public static class Textkodierung
     {
